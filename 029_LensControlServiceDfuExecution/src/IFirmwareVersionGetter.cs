@@ -1,0 +1,20 @@
+using LensControlService.Utilities;
+
+namespace LensControlService.DfuExecution;
+
+public interface IFirmwareVersionGetter
+{
+    /// <summary>
+    /// The tuple's string part is separate from the list; its meaning is set by the implementer.
+    /// </summary>
+    public Task<(List<FirmwareInfo>, string)> GetAvailableFirmwareVersions(string lensProductId);
+    /// <summary>
+    /// isDirectVersionLookup defaults to false, so callers get the stepped lookup unless they ask
+    /// otherwise.
+    /// </summary>
+    public Task<SteppedFirmwareInfo> GetFirmwareInfoByVersion(string lensProductId, string firmwareVersion, string targetVersion,
+        bool isDirectVersionLookup = false);
+
+    public Task<SteppedFirmwareInfo> TryGetNewerSteppedFirmwareVersion(string lensProductId,
+        string currentFirmwareVersion);
+}

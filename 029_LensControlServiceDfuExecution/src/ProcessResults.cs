@@ -1,0 +1,9 @@
+namespace LensControlService.DfuExecution;
+
+public class ProcessResults
+{
+    public int exitCode = 0;
+    public string stdOutput = "", stdError = "", result = "";
+
+    public ProcessResults() { }
+}

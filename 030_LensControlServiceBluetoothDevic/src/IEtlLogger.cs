@@ -1,0 +1,12 @@
+namespace LensControlService.BluetoothDeviceWatcher
+{
+    /// <summary>
+    /// Start and Stop a trace session.
+    /// </summary>
+    public interface IEtlLogger
+    {
+        void Start();
+
+        void Stop();
+    }
+}

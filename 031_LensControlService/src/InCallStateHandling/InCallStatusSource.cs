@@ -1,0 +1,12 @@
+namespace LensControlService.InCallStateHandling
+{
+    /// <summary>
+    /// Each value has one entry in the service's status map, set up in its constructor.
+    /// </summary>
+    public enum InCallStatusSource
+    {
+        Bluetooth,
+        CallControl,
+        RestOverHID
+    }
+}

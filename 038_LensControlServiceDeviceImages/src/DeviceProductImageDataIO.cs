@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using LensControlService.Interfaces;
+using LensControlService.Interfaces.Configuration;
+using LensControlService.Interfaces.Database;
+using LensControlService.Utilities;
+using Microsoft.Extensions.Options;
+using System.Collections.Concurrent;
+
+namespace LensControlService.DeviceImages;
+
+/// <summary>
+/// Helper class to read/save the device product image data to/from the database
+/// </summary>
+public class DeviceProductImageDataIO : IDeviceProductImageDataIO
+{
+    private readonly IObjectDatabase database;
+    private readonly string databaseKeyDirectory;
+    private readonly string deviceProductImages = "DeviceProductImages";
+
+    public DeviceProductImageDataIO(IObjectDatabase database,
+                                    IOptions<ConstantsOptions> constantsOptions)
+    {
+        this.database = database;
+        databaseKeyDirectory = constantsOptions.Value.ServiceProgramDataPath;
+    }
+
+    public void SaveData(IDictionary<string, IEnumerable<ProductImageData>> deviceProductImageData)
+    {
+        // Stored under a fixed name, so each save replaces the whole set rather than merging with
+        // it.
+        database.Save(deviceProductImageData, deviceProductImages, databaseKeyDirectory);
+    }
+
+    public IDictionary<string, IEnumerable<ProductImageData>> LoadData()
+    {
+        // A missing entry yields an empty dictionary rather than null, so callers can index and
+        // add without a null check.
+        return database
+            .Read<ConcurrentDictionary<string, IEnumerable<ProductImageData>>>(deviceProductImages, databaseKeyDirectory) ??
+               new ConcurrentDictionary<string, IEnumerable<ProductImageData>>();
+    }
+}
