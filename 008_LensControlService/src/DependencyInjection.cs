@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace LensControlService;
 
 [ExcludeFromCodeCoverage(Justification = "No logic to test")]
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Registers one shared instance for the service's lifetime; every consumer of the key/value

@@ -7,7 +7,7 @@ using LensControlService.Interfaces.Encryption;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Returns the same collection so further registrations can be chained.

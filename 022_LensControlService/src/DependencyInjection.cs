@@ -3,7 +3,7 @@ namespace LensControlService;
 using DeviceSettingsPoliciesService;
 using Microsoft.Extensions.DependencyInjection;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Registers the policy background service as a hosted service, so the host starts it and stops

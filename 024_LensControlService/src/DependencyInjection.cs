@@ -12,7 +12,7 @@ namespace LensControlService
     /// Registers the platform services as singletons, so each resolver's cached device id lasts for
     /// the host's lifetime, and adds the background service that uses them.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         /// Call exactly one of these two methods; both register IKeyValueDatabase and the hosted

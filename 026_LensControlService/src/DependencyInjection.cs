@@ -3,7 +3,7 @@ using LensControlService.DevicePolicies;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Registers the firmware-update policy service as a hosted service, so the host starts and

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Registers the call usage service as a hosted service, so it starts and stops with the host.

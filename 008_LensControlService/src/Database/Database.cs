@@ -1,6 +1,6 @@
 using System;
 
-namespace LensControlService.Database
+namespace LensControlService.Interfaces.Database
 {
     /// <summary>
     /// Setting key names shared by every store; changing a value orphans entries already saved
@@ -43,6 +43,9 @@ namespace LensControlService.Database
         /// Use this method to clear an entry.
         /// </summary>
         void Delete(string key);
+
+        Task SaveAsync(string key, string value, CancellationToken cancellationToken = default);
+        Task<string> ReadAsync(string key, CancellationToken cancellationToken = default);
     }
 
     public interface IObjectDatabase
@@ -51,17 +54,24 @@ namespace LensControlService.Database
         /// Only reference types can be saved, while reading needs a parameterless constructor, so a
         /// type used for both must meet both constraints.
         /// </summary>
-        void Save<T>(T instance, string fileName, string directory) where T : class;
+        void Save<T>(T instance, string fileName, string directory = "") where T : class;
         /// <summary>
         /// The new() constraint lets a default instance be built, so T must have a public
         /// parameterless constructor.
         /// </summary>
-        T Read<T>(string fileName, string directory) where T : new();
+        T Read<T>(string fileName, string directory = "") where T : new();
+        Task SaveAsync<T>(T instance, string fileName, CancellationToken cancellationToken, string directory = "") where T : class;
+        Task<T> ReadAsync<T>(string fileName, CancellationToken cancellationToken, string directory = "") where T : new();
     }
 
     public interface IProtectedStorage
     {
         // will be base64 encoded
         string GetValue(string key);
+
+        /// <summary>
+        /// Moves the plain secrets file into protected storage where the OS offers it.
+        /// </summary>
+        Task TransferSecretsAsync(CancellationToken cancellationToken);
     }
 }

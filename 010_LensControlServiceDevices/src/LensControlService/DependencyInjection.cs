@@ -15,7 +15,7 @@ namespace LensControlService;
 /// <summary>
 /// Extension methods for the Microsoft.Extensions.DependencyInjection
 /// </summary>
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Use Devices Services

@@ -9,7 +9,7 @@ namespace LensControlService
     /// <summary>
     /// Registers the session-event services with the host container.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         /// All services are singletons, so the window and its subscriptions exist once for the

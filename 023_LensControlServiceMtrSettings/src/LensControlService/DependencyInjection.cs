@@ -15,7 +15,7 @@ namespace LensControlService
     /// Registers everything the room-settings feature needs; the host calls UseMtrSettings once
     /// while building the service collection.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         /// All registrations are singletons, so MtrAppManager's event subscriptions on AppMonitor

@@ -16,7 +16,7 @@ using Process = LensControlService.Utilities.Wrappers.Process.Process;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseDfuExecution(this IServiceCollection services)
     {

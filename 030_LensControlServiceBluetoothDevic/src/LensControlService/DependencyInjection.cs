@@ -10,7 +10,7 @@ namespace LensControlService
     /// <summary>
     /// Extension Method to add services to the dependency injection container.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         /// Adds services to the dependency injection container.

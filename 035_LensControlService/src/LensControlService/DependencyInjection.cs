@@ -4,7 +4,7 @@ using SystemEventMonitor;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Call one platform method together with UseSystemEvents. The Windows watcher depends on

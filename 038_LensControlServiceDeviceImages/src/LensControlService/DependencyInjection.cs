@@ -6,7 +6,7 @@ using Utilities.ConfigurationOptions;
 using LensControlService.DeviceImages;
 using LensControlService.DeviceImages.Data;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Both registration methods add a singleton IDeviceProductImageDataIO; when both run, the

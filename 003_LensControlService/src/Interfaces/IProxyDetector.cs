@@ -1,0 +1,9 @@
+namespace LensControlService.Interfaces.Proxy;
+
+public interface IProxyDetector
+{
+    /// <summary>
+    /// Sets the process-wide proxy; called once at start.
+    /// </summary>
+    void Detect();
+}

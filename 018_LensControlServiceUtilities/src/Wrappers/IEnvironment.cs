@@ -1,0 +1,6 @@
+namespace LensControlService.Utilities.Wrappers;
+
+public interface IEnvironment
+{
+    void Exit(int exitCode);
+}

@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace ProcessWatchdog.Tests;
+
+/// <summary>
+/// Runs the watchdog from its start, in the session of the tests (it refuses session 0, so the
+/// README's test command runs them under setsid).
+/// </summary>
+public class WatchdogTests
+{
+    private static Process StartWatchdog(params string[] arguments)
+    {
+        return Process.Start(Path.Combine(AppContext.BaseDirectory, "ProcessWatchdog"), arguments);
+    }
+
+    private static string WriteProgram(string directory, string name)
+    {
+        var programPath = Path.Combine(directory, name);
+        File.WriteAllText(programPath, $"#!/bin/sh\necho started >> '{directory}/starts'\nsleep 1\n");
+        File.SetUnixFileMode(programPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return programPath;
+    }
+
+    [Fact]
+    public async Task RestartsTheProgramAfterItExits()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        using var watchdog = StartWatchdog(WriteProgram(directory, "restarted-program"));
+        try
+        {
+            var starts = Path.Combine(directory, "starts");
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (DateTime.UtcNow < deadline && (!File.Exists(starts) || File.ReadAllLines(starts).Length < 2))
+                await Task.Delay(200);
+
+            Assert.True(File.ReadAllLines(starts).Length >= 2);
+            Assert.False(watchdog.HasExited);
+        }
+        finally
+        {
+            watchdog.Kill(true);
+        }
+    }
+
+    [Fact]
+    public async Task RefusesASecondWatchdogForTheSameProgramName()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var programPath = WriteProgram(directory, "watched-once");
+        using var first = StartWatchdog(programPath);
+        try
+        {
+            while (!File.Exists(Path.Combine(directory, "starts")))
+                await Task.Delay(100);
+
+            using var second = StartWatchdog(programPath);
+            var exited = second.WaitForExit(TimeSpan.FromSeconds(30));
+            if (!exited)
+                second.Kill(true);
+
+            Assert.True(exited);
+            Assert.Equal(unchecked((byte)-5), second.ExitCode);
+        }
+        finally
+        {
+            first.Kill(true);
+        }
+    }
+
+    [Fact]
+    public async Task ExitsWithErrorCodesWhenThePathIsMissingOrWrong()
+    {
+        using var withoutArgument = StartWatchdog();
+        using var withMissingPath = StartWatchdog("/nonexistent/missing-program");
+        await Task.WhenAll(withoutArgument.WaitForExitAsync(), withMissingPath.WaitForExitAsync());
+
+        Assert.Equal(unchecked((byte)-1), withoutArgument.ExitCode);
+        Assert.Equal(unchecked((byte)-3), withMissingPath.ExitCode);
+    }
+}
