@@ -56,7 +56,8 @@ try
                 .UseEvents()
                 .UseProgramDataDatabase()
                 .UseObjectDatabase()
-                .UseProtectedStorage();
+                .UseProtectedStorage()
+                .UseLensServiceApiSocketServer();
 
             if (GlobalConstants.IsWindowsOS)
             {

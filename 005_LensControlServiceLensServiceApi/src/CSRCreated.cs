@@ -1,4 +1,4 @@
-using JsonMessageClient;
+using LensControlService.JsonMessageClient;
 
 namespace LensControlService.LensServiceApi.Messages;
 

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using LensControlService.LensServiceApi.Messages;
 
 namespace LensControlService.Events;
 
@@ -38,12 +39,17 @@ public record InvitationResult(string InvitationId, string ErrorMessage);
 /// </summary>
 public record TenantAccessorPendingInvitationsRequested : IEvent;
 
-public record ClientRegistered : IEvent
+/// <summary>
+/// Both the bus event and the service's reply to RegisterClient.
+/// </summary>
+public record ClientRegistered : LensClientApiMessage, IEvent
 {
     public string Name { get; init; } = string.Empty;
+    public string ServiceProductName { get; init; } = string.Empty;
+    public string ServiceVersion { get; init; } = string.Empty;
 }
 
-public record ClientUnregistered : IEvent
+public record ClientUnregistered : LensClientApiMessage, IEvent
 {
     public string Name { get; init; } = string.Empty;
 }

@@ -1,0 +1,217 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using LensControlService.Events;
+using LensControlService.Interfaces.Database;
+using LensControlService.Interfaces.Encryption;
+using LensControlService.Interfaces.Version;
+using LensControlService.JsonMessageClient;
+using LensControlService.LensServiceApi.Messages;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace LensControlService.LensServiceApi.SocketServer;
+
+/// <summary>
+/// The service's client API: JSON messages over a socket on the loopback address, at a free port
+/// that is saved under "SocketPortNumber" for the clients. A client registers with RegisterClient
+/// and names the message types it wants; the bus events among those are sent to it, and the bus
+/// events it sends are published on the bus.
+/// </summary>
+public class SocketServerBackgroundService : EventHandlingBackgroundService
+{
+    private const string SocketPortNumberKey = "SocketPortNumber";
+
+    private readonly IKeyValueDatabase database;
+    private readonly IServiceProvider serviceProvider;
+    private readonly ILensControlServiceVersion version;
+    private readonly string productName;
+    private readonly List<Type> eventMessageTypes;
+    private readonly ConcurrentDictionary<JsonSocketClient, ClientConnection> connections = new();
+
+    /// <summary>
+    /// Events that this service published for its clients, so they are not sent back to them.
+    /// </summary>
+    private readonly ConditionalWeakTable<IEvent, object> publishedForClients = new();
+    private TcpListener? listener;
+
+    public SocketServerBackgroundService(
+        ILogger<SocketServerBackgroundService> logger,
+        IBus eventBus,
+        IKeyValueDatabase database,
+        ILensControlServiceVersion version,
+        IServiceProvider serviceProvider)
+        : base(logger, nameof(SocketServerBackgroundService), eventBus, ShutdownTimeouts.SocketServerBackgroundService)
+    {
+        this.database = database;
+        this.version = version;
+        this.serviceProvider = serviceProvider;
+        productName = GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? string.Empty;
+
+        // The messages that are bus events too, as the client's parser finds them.
+        eventMessageTypes = AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(assembly =>
+            {
+                try
+                {
+                    return assembly.GetTypes();
+                }
+                catch
+                {
+                    return Array.Empty<Type>();
+                }
+            })
+            .Where(type => type.IsSubclassOf(typeof(JsonMessage)) && typeof(IEvent).IsAssignableFrom(type) && !type.IsAbstract)
+            .ToList();
+        ForEachEventMessageType(nameof(SendToSubscribedClients));
+    }
+
+    protected override Task InitializeAsync(CancellationToken gracefulShutdownToken)
+    {
+        listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        database.Save(SocketPortNumberKey, port.ToString());
+        if (logger.IsEnabled(LogLevel.Information))
+            logger.LogInformation("Listening for clients on port {Port}", port);
+
+        tasksTracker.Add(AcceptClientsAsync(listener, gracefulShutdownToken));
+        return Task.CompletedTask;
+    }
+
+    protected override Task ShutdownAsync(CancellationToken gracefulShutdownToken)
+    {
+        listener?.Stop();
+        foreach (var client in connections.Keys)
+            client.Dispose();
+        return Task.CompletedTask;
+    }
+
+    private async Task AcceptClientsAsync(TcpListener tcpListener, CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                Accept(await tcpListener.AcceptTcpClientAsync(cancellationToken));
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception exception)
+            {
+                if (logger.IsEnabled(LogLevel.Error))
+                    logger.LogError(exception, "Accepting a client failed");
+            }
+        }
+    }
+
+    private void Accept(TcpClient tcpClient)
+    {
+        var client = new JsonSocketClient(
+            serviceProvider.GetRequiredService<ILogger<JsonSocketClient>>(),
+            tcpClient,
+            serviceProvider.GetRequiredService<IEncryptionService>());
+        var connection = new ClientConnection(client, logger);
+        connections[client] = connection;
+
+        client.RegisterMessageHandler<RegisterClient>(registration => Register(connection, registration));
+        ForEachEventMessageType(nameof(PublishFromClient), client);
+        client.Disconnected += () => Unregister(connection);
+        client.Start();
+    }
+
+    private void Register(ClientConnection connection, RegisterClient registration)
+    {
+        connection.Name = registration.Name;
+        connection.Subscriptions = registration.Subscriptions.ToHashSet();
+        if (logger.IsEnabled(LogLevel.Information))
+            logger.LogInformation("Client {Name} registered for {Subscriptions}", registration.Name, string.Join(", ", registration.Subscriptions));
+
+        var registered = new ClientRegistered { Name = registration.Name, ServiceProductName = productName, ServiceVersion = version.Version };
+        connection.Send(registered);
+        PublishForClient(registered);
+    }
+
+    private void Unregister(ClientConnection connection)
+    {
+        connections.TryRemove(connection.Client, out _);
+        if (connection.Name == null)
+            return;
+
+        if (logger.IsEnabled(LogLevel.Information))
+            logger.LogInformation("Client {Name} disconnected", connection.Name);
+        PublishForClient(new ClientUnregistered { Name = connection.Name });
+    }
+
+    private void PublishForClient(IEvent outgoingEvent)
+    {
+        publishedForClients.AddOrUpdate(outgoingEvent, this);
+        subscription.Publish(outgoingEvent);
+    }
+
+    private void PublishFromClient<T>(JsonSocketClient client) where T : JsonMessage, IEvent
+    {
+        client.RegisterMessageHandler<T>(PublishForClient);
+    }
+
+    private void SendToSubscribedClients<T>() where T : JsonMessage, IEvent
+    {
+        subscription.RegisterBlocking<T>(message =>
+        {
+            if (publishedForClients.TryGetValue(message, out _))
+                return;
+
+            foreach (var connection in connections.Values.Where(c => c.Subscriptions.Contains(message.Type)))
+                connection.Send(message);
+        });
+    }
+
+    private void ForEachEventMessageType(string genericMethodName, params object[] arguments)
+    {
+        var method = typeof(SocketServerBackgroundService).GetMethod(genericMethodName, BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (var type in eventMessageTypes)
+            method.MakeGenericMethod(type).Invoke(this, arguments);
+    }
+
+    private class ClientConnection
+    {
+        private readonly object sendLock = new();
+        private readonly ILogger logger;
+
+        public ClientConnection(JsonSocketClient client, ILogger logger)
+        {
+            Client = client;
+            this.logger = logger;
+        }
+
+        public JsonSocketClient Client { get; }
+
+        /// <summary>
+        /// Null until the client registers.
+        /// </summary>
+        public string? Name { get; set; }
+
+        public IReadOnlySet<string> Subscriptions { get; set; } = new HashSet<string>();
+
+        /// <summary>
+        /// One message at a time, since the bus and the client's own reader both send.
+        /// </summary>
+        public void Send<T>(T message) where T : JsonMessage
+        {
+            try
+            {
+                lock (sendLock)
+                    Client.Send(message);
+            }
+            catch (Exception exception)
+            {
+                if (logger.IsEnabled(LogLevel.Warning))
+                    logger.LogWarning(exception, "Sending {MessageType} to {Name} failed", message.Type, Name);
+            }
+        }
+    }
+}
