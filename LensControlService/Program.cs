@@ -70,7 +70,7 @@ try
         })
         .Build();
 
-    var logger = host.Services.GetRequiredService<ILogger<GlobalConstants>>();
+    var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("LensControlService");
     logger.LogInformation("Starting {ExecutableName} {Version}", GlobalConstants.ExecutableName, host.Services.GetRequiredService<ILensControlServiceVersion>().Version);
     ConfigurationLogger.LogConfigurationSettings(logger, host.Services.GetRequiredService<IConfiguration>(), configFilesErrorMessages);
     host.Services.GetRequiredService<IProxyDetector>().Detect();

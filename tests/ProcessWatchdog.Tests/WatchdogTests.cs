@@ -22,6 +22,18 @@ public class WatchdogTests
         return programPath;
     }
 
+    /// <summary>
+    /// Waits until the program has been started the given number of times.
+    /// </summary>
+    private static async Task<bool> WaitForStartsAsync(string directory, int count)
+    {
+        var starts = Path.Combine(directory, "starts");
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < deadline && (!File.Exists(starts) || File.ReadAllLines(starts).Length < count))
+            await Task.Delay(100);
+        return File.Exists(starts) && File.ReadAllLines(starts).Length >= count;
+    }
+
     [Fact]
     public async Task RestartsTheProgramAfterItExits()
     {
@@ -29,12 +41,7 @@ public class WatchdogTests
         using var watchdog = StartWatchdog(WriteProgram(directory, "restarted-program"));
         try
         {
-            var starts = Path.Combine(directory, "starts");
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (DateTime.UtcNow < deadline && (!File.Exists(starts) || File.ReadAllLines(starts).Length < 2))
-                await Task.Delay(200);
-
-            Assert.True(File.ReadAllLines(starts).Length >= 2);
+            Assert.True(await WaitForStartsAsync(directory, 2));
             Assert.False(watchdog.HasExited);
         }
         finally
@@ -51,8 +58,7 @@ public class WatchdogTests
         using var first = StartWatchdog(programPath);
         try
         {
-            while (!File.Exists(Path.Combine(directory, "starts")))
-                await Task.Delay(100);
+            Assert.True(await WaitForStartsAsync(directory, 1));
 
             using var second = StartWatchdog(programPath);
             var exited = second.WaitForExit(TimeSpan.FromSeconds(30));
