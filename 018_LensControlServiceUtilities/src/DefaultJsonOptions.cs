@@ -40,10 +40,7 @@ public static class DefaultJsonOptions
         Converters = { new StringToNullableBooleanConverter() }
     };
 
-    public static readonly JsonSerializerOptions DeserializeFromLens = new()
-    {
-        PropertyNameCaseInsensitive = true
-    };
+    public static readonly JsonSerializerOptions DeserializeFromLens = Deserialize;
 
     public static readonly JsonSerializerOptions SerializeForDeviceBus = new()
     {

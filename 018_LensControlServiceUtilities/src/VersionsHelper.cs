@@ -8,8 +8,8 @@ public static class VersionsHelper
     /// </summary>
     public static int Compare(string? first, string? second)
     {
-        var firstParts = (first ?? string.Empty).TrimPrecedingLetterVFromVersionString().Split('.');
-        var secondParts = (second ?? string.Empty).TrimPrecedingLetterVFromVersionString().Split('.');
+        var firstParts = first.TrimPrecedingLetterVFromVersionString().Split('.');
+        var secondParts = second.TrimPrecedingLetterVFromVersionString().Split('.');
         for (var i = 0; i < Math.Max(firstParts.Length, secondParts.Length); i++)
         {
             var firstPart = i < firstParts.Length ? firstParts[i].Trim() : "0";
@@ -24,7 +24,7 @@ public static class VersionsHelper
         return 0;
     }
 
-    public static string TrimPrecedingLetterVFromVersionString(this string version)
+    public static string TrimPrecedingLetterVFromVersionString(this string? version)
     {
         return version?.Trim().TrimStart('v', 'V') ?? string.Empty;
     }
