@@ -1,7 +1,7 @@
 #nullable enable
 using LensControlService.Utilities;
 
-namespace LensControlService.LensServiceApi.Messages
+namespace LensControlService.Utilities
 {
     /// <summary>
     /// Record, so equality compares both earbud states, not the reference.

@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices;

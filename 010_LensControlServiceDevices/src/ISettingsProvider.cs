@@ -1,5 +1,5 @@
 using LensControlService.DeviceLibraries;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices;

@@ -25,7 +25,7 @@ using LensControlService.LensMessaging.DeviceSettings;
 using LensControlService.LensMessaging.LogFiles;
 using LensControlService.LensMessaging.TelemetryForwarder;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Logging;

@@ -8,10 +8,10 @@ namespace LensControlService.DeviceLibraries;
 /// Record equality compares every property, so two events for the same device differ if any field
 /// differs, including the settable parent fields.
 /// </summary>
-public record DeviceEventData
+public record DeviceNotificationData
 {
-    public string Path { get; init; }
-    public string ParentPath { get; init; }
+    public string BusDeviceId { get; init; }
+    public string ParentBusDeviceId { get; init; }
     /// <summary>
     /// Parent identifiers are settable rather than init-only, so they can be filled in after the
     /// event is created.
@@ -26,7 +26,7 @@ public record DeviceEventData
     public int Pid { get; init; }
     public int HeadsetPid { get; init; }
     public DeviceState State { get; init; }
-    public MultiComponentState MultiComponentState { get; init; }
+    public MultiComponentState? MultiComponentState { get; init; }
     public DeviceConnection Enumerator { get; init; }
     public string Library { get; init; }
     public string Interface { get; init; }
@@ -37,15 +37,17 @@ public record DeviceEventData
     public DeviceType DeviceType { get; init; }
     public bool IsAbleToBePrimaryForCallControl { get; init; }
     public bool IsLanguageChangeForbidden { get; init; }
+    public bool HasChargeCase { get; init; }
+    public DeviceEncryption DeviceEncryption { get; init; }
 
     /// <summary>
     /// Strings start empty rather than null, so consumers can compare or print them without null
     /// checks; numeric ids default to zero.
     /// </summary>
-    public DeviceEventData()
+    public DeviceNotificationData()
     {
-        Path = string.Empty;
-        ParentPath = string.Empty;
+        BusDeviceId = string.Empty;
+        ParentBusDeviceId = string.Empty;
         ParentSerialNumber = string.Empty;
         Name = string.Empty;
         Library = string.Empty;

@@ -10,7 +10,6 @@ using LensControlService.DeviceLibraries.ValnenexBus.Dll.DataModel;
 using LensControlService.Devices.Device.Certificates;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
-using LensControlService.Messages;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
@@ -1508,14 +1507,14 @@ internal sealed class AttachedDevice : IAttachedDevice
     private string GetSettingValueAsString(string settingName) =>
         GetSettingValueAsStringAsync(settingName, CancellationToken.None).GetAwaiter().GetResult();
 
-    private EarbudPeerConnectionStatus GetEarbudPeerConnectionStatusValue(string settingName, EarbudSide side)
+    private EarbudConnectionStatus GetEarbudPeerConnectionStatusValue(string settingName, EarbudSide side)
     {
         var setting = GetSettingOrNull(settingName);
 
         // A missing or incomplete status setting is treated as a non-primary bud.
         if (setting?.ValueCompound is null || setting.ValueCompound.Count == 0)
         {
-            return new EarbudPeerConnectionStatus
+            return new EarbudConnectionStatus(side)
             {
                 IsPrimaryDevice = false,
                 Status = string.Empty,
@@ -1530,7 +1529,7 @@ internal sealed class AttachedDevice : IAttachedDevice
         {
             var isPrimary = primaryDeviceProperty.ValueBool ?? false;
 
-            return new EarbudPeerConnectionStatus
+            return new EarbudConnectionStatus(side)
             {
                 IsPrimaryDevice = isPrimary,
                 Status = statusProperty.ValueEnum ?? "",
@@ -1538,7 +1537,7 @@ internal sealed class AttachedDevice : IAttachedDevice
             };
         }
 
-        return new EarbudPeerConnectionStatus
+        return new EarbudConnectionStatus(side)
         {
             IsPrimaryDevice = false,
             Status = string.Empty,

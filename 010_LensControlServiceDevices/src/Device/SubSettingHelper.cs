@@ -1,5 +1,5 @@
 using LensControlService.Utilities;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Devices.Device;
 

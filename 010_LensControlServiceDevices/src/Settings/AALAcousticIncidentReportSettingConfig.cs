@@ -3,6 +3,7 @@ using LensControlService.Events;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
+using LensControlService.Devices.Device;
 using static LensControlService.Devices.Device.IAttachedDevice;
 
 namespace LensControlService.Devices.Settings;

@@ -2,6 +2,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using System.Threading.Tasks;
+using LensControlService.Devices.Device;
 using static LensControlService.Devices.Device.IAttachedDevice;
 
 namespace LensControlService.Devices.Settings;

@@ -2,6 +2,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Settings.SettingConfigInheritanceBases;
 using LensControlService.ValnenexDeviceApi;
 using System.Threading.Tasks;
+using LensControlService.Devices.Device;
 using static LensControlService.Devices.Device.IAttachedDevice;
 
 namespace LensControlService.Devices.Settings;

@@ -1,6 +1,7 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Settings.SettingConfigInheritanceBases;
 using LensControlService.ValnenexDeviceApi;
+using LensControlService.Devices.Device;
 using static LensControlService.Devices.Device.IAttachedDevice;
 
 namespace LensControlService.Devices.Settings;

@@ -1,7 +1,7 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Device.Certificates;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Devices.Settings
 {

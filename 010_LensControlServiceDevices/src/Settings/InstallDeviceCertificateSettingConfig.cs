@@ -2,7 +2,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Device.Certificates;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using System.Diagnostics.CodeAnalysis;
 using static LensControlService.Devices.Settings.InstallDeviceCertificateSettingConfig;

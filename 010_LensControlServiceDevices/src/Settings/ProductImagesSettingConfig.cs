@@ -1,5 +1,5 @@
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 using System.Collections.Generic;
 using System.Text.Json;

@@ -1,5 +1,4 @@
 using LensControlService.Utilities.DeviceStructures;
-using LensControlService.Interfaces.Cloud.Entities;
 
 namespace LensControlService.Utilities.Device
 {

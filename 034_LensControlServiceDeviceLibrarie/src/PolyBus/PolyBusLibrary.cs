@@ -1,4 +1,4 @@
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
@@ -10,24 +10,22 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using Interfaces;
-using LensControlService.DeviceLibraries.PolyBus.Dll;
-using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
-using LensControlService.DeviceLibraries.PolyBus.Settings;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.DataModel;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
 using LensControlService.Interfaces.ClientContext;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.DeviceStructures;
 using LensControlService.Utilities.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Utilities;
 
-namespace LensControlService.DeviceLibraries.PolyBus
+namespace LensControlService.DeviceLibraries.ValnenexBus
 {
-    public class PolyBusLibrary : IDeviceLibrary, IDeviceEnumeration, IDeviceOperations, IDeviceEvents, IDeviceSettingsMetadataProvider
+    public class ValnenexBusLibrary : IDeviceLibrary, IDeviceEnumeration, IDeviceOperations, IDeviceEvents, IDeviceSettingsMetadataProvider
     {
         private bool isDisposed;
         private const int InitialBufferSize = 4096;
@@ -56,7 +54,7 @@ namespace LensControlService.DeviceLibraries.PolyBus
             SystemEventNotification
         ];
         private readonly bool isRoom;
-        private readonly ILogger<PolyBusLibrary> logger;
+        private readonly ILogger<ValnenexBusLibrary> logger;
         private readonly IPolyBusDll dll;
         private readonly DeviceEnumerationMode deviceEnumerationMode;
         /// <summary>
@@ -65,7 +63,7 @@ namespace LensControlService.DeviceLibraries.PolyBus
         /// </summary>
         private BusDeviceNotificationCallback deviceNotificationCallback;
 
-        private const string SettingChangeNotificationDebouncerConfigKey = nameof(PolyBusLibrary) + "SettingChangeNotification";
+        private const string SettingChangeNotificationDebouncerConfigKey = nameof(ValnenexBusLibrary) + "SettingChangeNotification";
         private readonly ILibraryNotificationDebouncer<(string path, Setting setting)> settingChangeNotificationDebouncer;
         private readonly ISettingsMetadataCache settingsMetadataCache;
         private readonly SettingVerifier settingVerifier;
@@ -120,9 +118,9 @@ namespace LensControlService.DeviceLibraries.PolyBus
         }.ToFrozenSet();
         private readonly string[] polyBusLibrariesToExclude = [];
 
-        public PolyBusLibrary(
-            ILogger<PolyBusLibrary> logger,
-            IOptions<PolyBusOptions> busOptions,
+        public ValnenexBusLibrary(
+            ILogger<ValnenexBusLibrary> logger,
+            IOptions<ValnenexBusOptions> busOptions,
             IClientContextProvider clientContextProvider,
             ILibraryNotificationDebouncerFactory notificationDebouncerFactory,
             ISettingsMetadataCache settingsMetadataCache,
@@ -997,7 +995,7 @@ namespace LensControlService.DeviceLibraries.PolyBus
 
             var busDeviceId = settingChangeNotification.DeviceId;
             // The setting is validated before debouncing, so invalid payloads raise no event.
-            this.ValidateReceivedSettingValue(settingChangeNotification.Notification.Setting);
+            ValidateReceivedSettingValue(settingChangeNotification.Notification.Setting);
 
             this.DebounceAndTriggerSettingChangedEvent(busDeviceId, settingChangeNotification.Notification.Setting);
         }

@@ -1,6 +1,6 @@
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
-namespace LensControlService.DeviceLibraries.PolyBus;
+namespace LensControlService.DeviceLibraries.ValnenexBus;
 
 /// <summary>
 /// Carries the device and setting names alongside the message so callers can report which setting a
@@ -10,4 +10,11 @@ public class SettingNotSupportedException : InvalidOperationException
 {
     public string DeviceId { get; }
     public string SettingName { get; }
+
+    public SettingNotSupportedException(string deviceId, string settingName)
+        : base($"Setting {settingName} is not supported by device {deviceId}")
+    {
+        DeviceId = deviceId;
+        SettingName = settingName;
+    }
 }

@@ -1,9 +1,9 @@
 using System.Text.Json;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 
-namespace LensControlService.DeviceLibraries.PolyBus;
+namespace LensControlService.DeviceLibraries.ValnenexBus;
 
 public class SettingVerifier
 {

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace LensControlService.DeviceLibraries.PolyBus.Dll;
+namespace LensControlService.DeviceLibraries.ValnenexBus.Dll;
 
 /// <summary>
 /// Thin wrapper around the native bus library so callers can depend on IPolyBusDll and substitute

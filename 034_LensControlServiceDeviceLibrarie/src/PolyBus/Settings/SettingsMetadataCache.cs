@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
 
-namespace LensControlService.DeviceLibraries.PolyBus.Settings;
+namespace LensControlService.DeviceLibraries.ValnenexBus.Settings;
 
 /// <summary>
 /// Caches setting metadata per device, keyed by setting name and also by each compound child name,

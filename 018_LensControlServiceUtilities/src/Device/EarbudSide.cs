@@ -1,0 +1,7 @@
+namespace LensControlService.Utilities.Device;
+
+public enum EarbudSide
+{
+    Left,
+    Right
+}

@@ -1,0 +1,88 @@
+namespace LensControlService.Utilities;
+
+/// <summary>
+/// The state of a device, as the device library reports it and as the service keeps it.
+/// </summary>
+public enum DeviceState
+{
+    Present,
+    Online,
+    Offline,
+    Invalid,
+    Dismissed,
+    NotFound,
+    Preparing,
+    StuckInDfu,
+    StuckInDfuLoop,
+    Detaching,
+    Historical,
+    Removed,
+    ConnectedBlocked
+}
+
+public enum DeviceType
+{
+    Unknown,
+    Headset,
+    Headphones,
+    Earbud,
+    Earbuds,
+    Camera,
+    ConferenceSpeaker,
+    HID,
+    Earpiece_V4w,
+    Headset_V4w
+}
+
+/// <summary>
+/// How a device is connected.
+/// </summary>
+public enum DeviceConnection
+{
+    Usb,
+    USBC,
+    Bluetooth,
+    TC10,
+    Network
+}
+
+/// <summary>
+/// Which protocol updates a device's firmware.
+/// </summary>
+public enum DeviceDfuProtocol
+{
+    Unknown,
+    Lens,
+    UpdateLibrary,
+    Events,
+    Bluetooth
+}
+
+public enum DeviceEncryption
+{
+    NotAvailable,
+    Unencrypted,
+    Encrypted
+}
+
+/// <summary>
+/// Why a setting can't be changed now, or that it is tied to another setting.
+/// </summary>
+public enum SettingStatus
+{
+    Tied,
+    WarningOnDialogBox,
+    LockedByBatteryLevelTooLow,
+    LockedByCallControl,
+    LockedByCallWithEarbuds,
+    LockedByCharging,
+    LockedByDongleOutput,
+    LockedByDownlink,
+    LockedByFWUpgrade,
+    LockedByInitialization,
+    LockedByPendingSensorUpdate,
+    LockedByProtocol,
+    LockedBySettings,
+    LockedByTouchControls,
+    LockedByWornState
+}

@@ -1,0 +1,15 @@
+namespace LensControlService.Utilities.DeviceStructures;
+
+/// <summary>
+/// Device colors, as ColorExtensions names them.
+/// </summary>
+public enum Color
+{
+    Empty,
+    Black,
+    Grey,
+    Red,
+    Carbon,
+    White,
+    Green
+}
