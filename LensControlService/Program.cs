@@ -1,4 +1,6 @@
 using LensControlService;
+using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Proxy;
 using LensControlService.Interfaces.Version;
@@ -34,6 +36,8 @@ try
             { "Constants:ProgramFilesValnenexNotificationsPath", GlobalConstants.ProgramFilesValnenexNotificationsPath },
             { "Constants:ProgramFilesValnenexHpPairPath", GlobalConstants.ProgramFilesValnenexHpPairPath },
             { "Constants:NugetRootPath", GlobalConstants.NugetRootPath },
+            // The offline product catalog that ships beside the service.
+            { "Lens:ProductCatalogPath", Path.Combine(AppContext.BaseDirectory, "ProductCatalog") },
         }))
         .UseWindowsService()
         .UseSerilog((context, loggerConfiguration) => loggerConfiguration
@@ -57,7 +61,12 @@ try
                 .UseProgramDataDatabase()
                 .UseObjectDatabase()
                 .UseProtectedStorage()
-                .UseLensServiceApiSocketServer();
+                .UseLensServiceApiSocketServer()
+                .UseDevices(context.Configuration)
+                // The offline catalog, until the cloud catalog (order 4) and 032's UseLocalProductCatalog join.
+                .Configure<LensOptions>(context.Configuration.GetSection("Lens"))
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+                .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
 
             if (GlobalConstants.IsWindowsOS)
             {

@@ -574,7 +574,7 @@ public class DevicesBackgroundService : EventHandlingBackgroundService
     logger.LogInformation("Reading device library logging configuration");
     try
     {
-      DeviceStructures.Log log = deviceLibrary.GetLoggingConfiguration();
+      Utilities.DeviceStructures.Log log = deviceLibrary.GetLoggingConfiguration();
 
       subscription.Publish(new DeviceLibraryLogRetrieved
       {

@@ -38,7 +38,7 @@ public class SettingsStatusesBackgroundService : EventHandlingBackgroundService
     };
 
     public SettingsStatusesBackgroundService(ILogger<SettingsStatusesBackgroundService> logger, IBus eventBus)
-        : base(logger, nameof(SettingsStatusesBackgroundService), eventBus, Interfaces.ShutdownTimeouts.DevicesBackgroundService)
+        : base(logger, nameof(SettingsStatusesBackgroundService), eventBus, ShutdownTimeouts.DevicesBackgroundService)
     {
         // Handlers are registered in the constructor so no attach or detach event is missed once
         // the service starts.

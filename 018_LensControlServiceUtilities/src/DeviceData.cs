@@ -71,7 +71,7 @@ public record PeerDeviceData
 {
     public string GenesSerialNumber { get; init; } = string.Empty;
     public string TattooSerialNumber { get; init; } = string.Empty;
-    public DeviceState DeviceState { get; init; }
+    public DeviceState DeviceState { get; set; }
 }
 
 /// <summary>

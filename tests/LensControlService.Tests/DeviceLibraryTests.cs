@@ -16,7 +16,7 @@ namespace LensControlService.Tests;
 /// The device library on the stand-in native library (stubs/PolyBus), which the build puts beside
 /// the tests. The native library is one per process, so these tests run one at a time.
 /// </summary>
-[Collection(nameof(DeviceLibraryTests))]
+[Collection("PolyBus stand-in")]
 public class DeviceLibraryTests
 {
     private static readonly string Folder = Path.Combine(AppContext.BaseDirectory, "clockwork");

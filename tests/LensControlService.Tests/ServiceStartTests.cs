@@ -3,6 +3,10 @@ using Xunit;
 
 namespace LensControlService.Tests;
 
+/// <summary>
+/// The service loads the stand-in device library, whose control file the device tests share.
+/// </summary>
+[Collection("PolyBus stand-in")]
 public class ServiceStartTests
 {
     [Fact]

@@ -10,4 +10,7 @@ public static class DevicePropertyNames
     public static string MacAddressPropName = "MAC Address";
     public static string MainMacAddressName = "Device Info Main MAC Address";
     public static string BluetoothMacAddressName = "Device Info Bluetooth MAC Address";
+    public static string PeerBedSerialNumberName = "Peer Bud Serial Number";
+    public static string PeerBedTattooSerialNumberName = "Peer Bud Tattoo Serial Number";
+    public static string ChargeCaseSerialNumberName = "Charge Case Serial Number";
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using LensControlService.Devices;
 using LensControlService.Events;
 using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.Encryption;
@@ -119,6 +120,7 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
         connections[client] = connection;
 
         client.RegisterMessageHandler<RegisterClient>(registration => Register(connection, registration));
+        client.RegisterMessageHandler<GetDeviceList>(_ => SendDeviceList(connection));
         ForEachEventMessageType(nameof(PublishFromClient), client);
         client.Disconnected += () => Unregister(connection);
         client.Start();
@@ -134,6 +136,15 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
         var registered = new ClientRegistered { Name = registration.Name, ServiceProductName = productName, ServiceVersion = version.Version };
         connection.Send(registered);
         PublishForClient(registered);
+    }
+
+    /// <summary>
+    /// Answers only the client that asked, from the devices repository.
+    /// </summary>
+    private void SendDeviceList(ClientConnection connection)
+    {
+        var repository = serviceProvider.GetRequiredService<IDevicesRepository>();
+        connection.Send(new DeviceList { DevicesProperties = repository.GetAllDevicesPropertiesAsync(CancellationToken.None).GetAwaiter().GetResult() });
     }
 
     private void Unregister(ClientConnection connection)

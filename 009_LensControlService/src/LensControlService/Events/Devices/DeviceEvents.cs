@@ -22,11 +22,11 @@ public record DevicesEnumerated : LensClientApiMessage, IEvent
 }
 
 /// <summary>
-/// A client asks for the device list; the service answers with DeviceList.
+/// A client asks for the device list; the service answers that client alone with DeviceList.
 /// </summary>
-public record GetDeviceList : LensClientApiMessage, IEvent;
+public record GetDeviceList : LensClientApiMessage;
 
-public record DeviceList : LensClientApiMessage, IEvent
+public record DeviceList : LensClientApiMessage
 {
     public IImmutableList<DeviceData> DevicesProperties { get; init; } = ImmutableList<DeviceData>.Empty;
 }
