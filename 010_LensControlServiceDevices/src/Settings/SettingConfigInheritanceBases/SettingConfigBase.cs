@@ -121,10 +121,10 @@ internal abstract class SettingConfigBase : IDisposable
     }
 
     /// <summary>
-    /// Announces the child settings with their enabled state following the changed setting, a
-    /// short while after the change itself. Without a predicate a child is disabled only when the
-    /// changed value parses as false, as in <see cref="SubSettingHelper"/>; a disabled child gets
-    /// the Tied status and an enabled one loses it. Children that cannot be read are skipped.
+    /// Announces the child settings with their enabled state following the changed setting.
+    /// Without a predicate a child is disabled only when the changed value parses as false, as in
+    /// <see cref="SubSettingHelper"/>; a disabled child gets the Tied status and an enabled one
+    /// loses it. Children that cannot be read are skipped.
     /// </summary>
     /// <returns>The changed setting, unchanged.</returns>
     protected Setting? ChangeChildSettingsEnablement(Setting changedSetting, IAttachedDevice device, List<string> childSettingNames, Func<Setting, bool>? isChildSettingEnabled = null)
@@ -145,8 +145,8 @@ internal abstract class SettingConfigBase : IDisposable
     }
 
     /// <summary>
-    /// Announces the child settings shown or hidden with the changed setting, a short while after
-    /// the change itself. A child is hidden only when the changed value parses as false.
+    /// Announces the child settings shown or hidden with the changed setting. A child is hidden
+    /// only when the changed value parses as false. Children that cannot be read are skipped.
     /// </summary>
     /// <returns>The changed setting, unchanged.</returns>
     protected Setting? ChangeChildSettingsVisibility(Setting changedSetting, IAttachedDevice device, List<string> childSettingNames)
@@ -164,21 +164,18 @@ internal abstract class SettingConfigBase : IDisposable
     }
 
     /// <summary>
-    /// Children are read and announced on another thread after the delay, so the parent's change
-    /// goes out first and the device is not read on the notification thread.
+    /// Children are read and announced in order before the call returns, so a later cascade over
+    /// the same children wins.
     /// </summary>
     private void AnnounceChildSettings(IAttachedDevice device, List<string> childSettingNames, Func<Setting, Setting> changeChild)
     {
-        Task.Delay(SettingsConstants.ChildSettingNotificationDelay).ContinueWith(_ =>
+        foreach (var childSettingName in childSettingNames)
         {
-            foreach (var childSettingName in childSettingNames)
+            var child = ReadSetting(device, childSettingName);
+            if (child is not null)
             {
-                var child = ReadSetting(device, childSettingName);
-                if (child is not null)
-                {
-                    InvokeSettingChanged(changeChild(child));
-                }
+                InvokeSettingChanged(changeChild(child));
             }
-        });
+        }
     }
 }
