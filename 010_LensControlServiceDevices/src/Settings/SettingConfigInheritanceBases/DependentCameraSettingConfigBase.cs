@@ -31,7 +31,7 @@ internal abstract class DependentCameraSettingConfigBase : SettingConfigBase
     /// <summary>
     /// Gets or sets the name clients see where the camera setting is renamed.
     /// </summary>
-    public string RenamedSettingName { get; protected set; } = string.Empty;
+    protected string RenamedSettingName { get; set; } = string.Empty;
 
     /// <summary>
     /// Gets or sets the camera's own name of the setting where it is not renamed.
