@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using LensControlService.Devices;
 using LensControlService.Database;
 using LensControlService.Events;
 using LensControlService.Events.Devices.Settings;
@@ -8,6 +11,8 @@ using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Encryption;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
+using LensControlService.ValnenexDeviceApi;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -49,7 +54,7 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
     private readonly JsonSocketClient client;
-    private readonly BlockingCollection<JsonMessage> received = [];
+    private readonly List<JsonMessage> received = [];
 
     public DeviceJobsTests(RunningService service)
     {
@@ -74,21 +79,31 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
         registered.Task.Wait(Wait);
     }
 
-    private void Receive<T>() where T : JsonMessage => client.RegisterMessageHandler<T>(received.Add);
+    private void Receive<T>() where T : JsonMessage => client.RegisterMessageHandler<T>(message =>
+    {
+        lock (received)
+        {
+            received.Add(message);
+        }
+    });
 
     public void Dispose() => client.Dispose();
 
+    /// <summary>
+    /// The first message of the type that matches, in the order the service sent them.
+    /// </summary>
     private T Next<T>(Func<T, bool>? match = null) where T : JsonMessage
     {
-        while (received.TryTake(out var message, Wait))
+        T? found = null;
+        Assert.True(SpinWait.SpinUntil(() =>
         {
-            if (message is T typed && (match == null || match(typed)))
+            lock (received)
             {
-                return typed;
+                found = received.OfType<T>().FirstOrDefault(m => match == null || match(m));
+                return found != null && received.Remove(found);
             }
-        }
-
-        throw new TimeoutException("no " + typeof(T).Name);
+        }, Wait), "no " + typeof(T).Name);
+        return found!;
     }
 
     private static void Control(string line) =>
@@ -130,5 +145,162 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
 
         client.Send(new DeviceListCleanupRequested());
         Assert.All(Next<DeviceListCleaned>().DevicesProperties, d => Assert.True(d.Attached));
+    }
+
+    private const string Headset = "PLT_0XAC28_SI2H0001";
+    private const string Camera = "PLT_0X92F0_SI2C0001";
+    private static readonly string ActionLog = Path.Combine(AppContext.BaseDirectory, "clockwork", "PolyBus.actions.log");
+
+    private DeviceSettingUpdated Update(string deviceId, string name, object? value = null, params BusListSettingsValueCompound[] compound)
+    {
+        client.Send(new DeviceSettingUpdateRequested { DeviceId = deviceId, SettingName = name, SettingValue = value, SettingValueCompound = compound.Length > 0 ? compound : null });
+        return Next<DeviceSettingUpdated>(e => e.DeviceId == deviceId && e.SettingName == name);
+    }
+
+    [Fact]
+    public void ReadsAllSettingsOfAHeadsetAndACameraWithTheDerivedOnes()
+    {
+        client.Send(new DeviceSettingsRequested { DeviceId = Headset });
+        var headset = Next<DeviceSettingsRead>(e => e.DeviceId == Headset).Settings.ToDictionary(s => s.Name);
+        Assert.Equal("Standard", headset["Anti-Startle Combined"].ValueEnum);
+        Assert.Contains("ANC Mode Advanced", headset.Keys);
+        Assert.Contains("Custom Button", headset.Keys);
+
+        client.Send(new DeviceSettingsRequested { DeviceId = Camera });
+        var camera = Next<DeviceSettingsRead>(e => e.DeviceId == Camera).Settings.ToDictionary(s => s.Name);
+        Assert.Equal("Group Framing", camera["Camera Tracking Mode"].ValueEnum);
+        Assert.Contains("Admin Restore Defaults", camera.Keys);
+
+        client.Send(new DeviceSettingValueRequested { DeviceId = Headset, SettingName = "Mute Reminder Time" });
+        Assert.Equal(15L, Next<DeviceSettingValueRead>(e => e.Setting.Name == "Mute Reminder Time").Setting.ValueInt);
+    }
+
+    [Fact]
+    public void ChangesPlainAndDerivedSettingsAndReportsChangesMadeOnTheDevice()
+    {
+        Assert.True(Update(Headset, "Mute Reminder Volume", "High").Status);
+        Assert.Equal("High", Next<DeviceSettingValueRead>(e => e.Setting.Name == "Mute Reminder Volume").Setting.ValueEnum);
+
+        Assert.True(Update(Headset, "Anti-Startle Combined", "Enhanced").Status);
+        Assert.Contains("set usb-headset-1 Anti-Startle = true", File.ReadAllText(ActionLog));
+
+        Control("setting usb-camera-1 Maximum Zoom = 3");
+        Assert.Equal(3L, Next<DeviceSettingValueRead>(e => e.DeviceId == Camera && e.Setting.Name == "Maximum Zoom").Setting.ValueInt);
+
+        // A value the device refuses is answered, and the service goes on.
+        Assert.False(Update(Headset, "Mute Reminder Volume", "Deafening").Status);
+    }
+
+    [Fact]
+    public void InstallsCreatesAndDeletesCertificates()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=room", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        File.WriteAllText(Path.Combine(folder, "room.crt"), certificate.ExportCertificatePem());
+        File.WriteAllBytes(Path.Combine(folder, "room.pfx"), certificate.Export(X509ContentType.Pfx, "secret"));
+
+        Assert.True(Update(Headset, "Install Cert", null, new BusListSettingsValueCompound { Name = "ProvisionCert", Type = "binary", Value = Path.Combine(folder, "room.crt") }).Status);
+        Assert.True(Update(Headset, "Install Cert", null, new BusListSettingsValueCompound { Name = "ProvisionCert", Type = "binary", Value = Path.Combine(folder, "room.pfx") },
+            new BusListSettingsValueCompound { Name = "Password", Type = "string", Value = "secret" }).Status);
+        Assert.False(Update(Headset, "Install Cert", null, new BusListSettingsValueCompound { Name = "ProvisionCert", Type = "binary", Value = Path.Combine(folder, "room.pfx") },
+            new BusListSettingsValueCompound { Name = "Password", Type = "string", Value = "wrong" }).Status);
+        var actions = File.ReadAllText(ActionLog);
+        Assert.Contains("set usb-headset-1 Certificate = \"-----BEGIN CERTIFICATE-----", actions);
+        Assert.Contains("set usb-headset-1 Provision Client Cert = ", actions);
+
+        var csr = Path.Combine(folder, "room.csr");
+        Assert.True(Update(Headset, "Create Cert", null, new BusListSettingsValueCompound { Name = "FilePath", ValueString = csr },
+            new BusListSettingsValueCompound { Name = "Common Name", Type = "string", Value = "room", ValueString = "room" }).Status);
+        Assert.Contains("room", File.ReadAllText(csr));
+
+        Assert.True(Update(Headset, "Delete Cert", "ProvisionCert").Status);
+        Assert.Contains("set usb-headset-1 CA Delete CA Type", File.ReadAllText(ActionLog));
+    }
+
+    [Fact]
+    public void ChangesThePasswordRestoresDefaultsRestartsAndResets()
+    {
+        Assert.True(Update(Headset, "Change Device Password", null, new BusListSettingsValueCompound { Name = "Old password", Type = "string", Value = "" },
+            new BusListSettingsValueCompound { Name = "New password", Type = "string", Value = "n3w" }).Status);
+        Assert.True(Next<DevicePasswordChangedReceived>(e => e.DeviceId == Headset).Status);
+
+        Assert.True(Update(Camera, "Admin Restore Defaults", true).Status);
+        Assert.True(Update(Camera, "Restart Device", true).Status);
+        client.Send(new DeviceRebootRequested { DeviceId = Headset });
+        client.Send(new DeviceResetRequested { DeviceId = Headset });
+        Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(ActionLog).Contains("reset usb-headset-1"), Wait));
+        var actions = File.ReadAllText(ActionLog);
+        Assert.Contains("set usb-camera-1 Factory Reset = true", actions);
+        Assert.Contains("restart usb-camera-1", actions);
+        Assert.Contains("restart usb-headset-1", actions);
+    }
+
+    [Fact]
+    public void LanguagesComeFromTheCatalog()
+    {
+        Assert.True(Update(Headset, "Language Selection", "German").Status);
+        Assert.False(Update(Headset, "Language Selection", "Thai").Status);
+    }
+
+    [Fact]
+    public void SettingsAreLockedDuringAFirmwareUpdate()
+    {
+        Control("attach usb-headset-2");
+        var attached = Next<DeviceAttached>(e => e.Properties.PrimaryConnectionBusDeviceId == "usb-headset-2").Properties;
+
+        client.Send(new DeviceDFUStatusResponse { DeviceId = attached.DeviceId, Statuses = [DFUWarning.LockedByFWUpgrade] });
+        Assert.Contains(SettingStatus.LockedByFWUpgrade, Next<DeviceStatusUpdate>(e => e.DeviceId == attached.DeviceId).Statuses);
+        client.Send(new DeviceSettingValueRequested { DeviceId = attached.DeviceId, SettingName = "Calls" });
+        Assert.False(Next<DeviceSettingValueRead>(e => e.DeviceId == attached.DeviceId && e.Setting.Name == "Calls").Setting.Meta!.Enabled);
+
+        client.Send(new DeviceDFUStatusResponse { DeviceId = attached.DeviceId, Statuses = [] });
+        Assert.Empty(Next<DeviceStatusUpdate>(e => e.DeviceId == attached.DeviceId).Statuses);
+        Control("detach usb-headset-2");
+        Next<DeviceDetached>(e => e.Properties.DeviceId == attached.DeviceId);
+    }
+
+    [Fact]
+    public void LibraryLogSettingsThePrimaryDeviceAndHarmlessErrors()
+    {
+        client.Send(new DeviceLibrarySetLogRequested { Path = "/tmp/standin-device-library.log", LogLevel = 5 });
+        client.Send(new DeviceLibraryLogRequested());
+        var log = Next<DeviceLibraryLogRetrieved>();
+        Assert.Equal(("/tmp/standin-device-library.log", 5), (log.Path, log.LogLevel));
+
+        client.Send(new SetPrimaryDeviceRequested { DeviceId = Headset });
+        Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(ActionLog).Contains("primary usb-headset-1"), Wait));
+
+        client.Send(new DeviceSettingValueRequested { DeviceId = "NO_SUCH_DEVICE", SettingName = "Calls" });
+        Assert.Contains("Device does not exist", Next<ErrorOccurred>().Message);
+        client.Send(new DeviceSettingValueRequested { DeviceId = Headset, SettingName = "No Such Setting" });
+        Assert.Contains("No Such Setting", Next<ErrorOccurred>().Message);
+        client.Send(new GetDeviceList());
+        Assert.NotEmpty(Next<DeviceList>().DevicesProperties);
+    }
+
+    [Fact]
+    public async Task AllSettingsOfTheDevicesAreLockedDuringACall()
+    {
+        var bus = new ServiceCollection().AddLogging().UseEvents().BuildServiceProvider().GetRequiredService<IBus>();
+        using var service = new SettingsStatusesBackgroundService(NullLogger<SettingsStatusesBackgroundService>.Instance, bus);
+        var updates = new BlockingCollection<DeviceStatusUpdate>();
+        using var listener = bus.Subscribe("listener").RegisterBlocking<DeviceStatusUpdate>(updates.Add);
+        using var stop = new CancellationTokenSource();
+        _ = listener.WaitForEventsAsync(stop.Token);
+        using var publisher = bus.Subscribe("publisher");
+        await service.StartAsync(CancellationToken.None);
+
+        publisher.Publish(new DeviceAttached { Properties = new DeviceData { DeviceId = "A" } });
+        publisher.Publish(new InCallUpdated { IsInCall = true });
+        Assert.True(updates.TryTake(out var locked, Wait));
+        Assert.Equal("A", locked.DeviceId);
+        Assert.Equal([SettingStatus.WarningOnDialogBox], locked.Statuses);
+        publisher.Publish(new InCallUpdated { IsInCall = true });
+        publisher.Publish(new InCallUpdated { IsInCall = false });
+        Assert.True(updates.TryTake(out var unlocked, Wait));
+        Assert.Empty(unlocked.Statuses);
+        await service.StopAsync(CancellationToken.None);
+        stop.Cancel();
     }
 }
