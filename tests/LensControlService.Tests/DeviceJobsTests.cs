@@ -192,6 +192,32 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
     }
 
     [Fact]
+    public void DerivedSettingsFollowTheirParentsAndWriteTheRealOnes()
+    {
+        Assert.True(Update(Headset, "Manage All", false).Status);
+        var calls = Next<DeviceSettingValueRead>(e => e.DeviceId == Headset && e.Setting.Name == "Calls").Setting;
+        Assert.False(calls.Meta!.Enabled);
+        Assert.Contains(SettingStatus.Tied, calls.Meta.Statuses);
+        Assert.True(Update(Headset, "Manage All", true).Status);
+        Assert.True(Next<DeviceSettingValueRead>(e => e.DeviceId == Headset && e.Setting.Name == "Calls").Setting.Meta!.Enabled);
+
+        Assert.True(Update(Headset, "Mute Reminder", "Off").Status);
+        Assert.False(Next<DeviceSettingValueRead>(e => e.Setting.Name == "Mute Reminder Time").Setting.Meta!.Visible);
+        Assert.True(Update(Headset, "Mute Reminder", "Time-Based").Status);
+        Assert.True(Next<DeviceSettingValueRead>(e => e.Setting.Name == "Mute Reminder Time").Setting.Meta!.Visible);
+
+        // A headset whose ANC has two values shows it as a switch, which writes the mode and the active state.
+        Control("attach usb-headset-2");
+        var lite = Next<DeviceAttached>(e => e.Properties.PrimaryConnectionBusDeviceId == "usb-headset-2").Properties.DeviceId;
+        Assert.True(Update(lite, "ANC Mode Bool", true).Status);
+        var actions = File.ReadAllText(ActionLog);
+        Assert.Contains("set usb-headset-2 ANC Mode = \"Standard\"", actions);
+        Assert.Contains("set usb-headset-2 ANC Transparency State = \"Anc Mode Active\"", actions);
+        Control("detach usb-headset-2");
+        Next<DeviceDetached>(e => e.Properties.DeviceId == lite);
+    }
+
+    [Fact]
     public void InstallsCreatesAndDeletesCertificates()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
