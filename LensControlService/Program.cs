@@ -63,10 +63,18 @@ try
                 .UseProtectedStorage()
                 .UseLensServiceApiSocketServer()
                 .UseDevices(context.Configuration)
-                // The offline catalog, until the cloud catalog (order 4) and 032's UseLocalProductCatalog join.
-                .Configure<LensOptions>(context.Configuration.GetSection("Lens"))
-                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
-                .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
+                .Configure<LensOptions>(context.Configuration.GetSection("Lens"));
+
+            // One switch between the cloud catalog and the offline one that ships beside the service.
+            if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
+            {
+                services.AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+                    .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
+            }
+            else
+            {
+                services.UseGraphQlQuery(context.Configuration);
+            }
 
             if (GlobalConstants.IsWindowsOS)
             {

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Cloud;
 using LensControlService.Devices;
 using LensControlService.Database;
 using LensControlService.Events;
@@ -12,6 +13,7 @@ using LensControlService.LensServiceApi.Encryption;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
 using LensControlService.ValnenexDeviceApi;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -20,57 +22,92 @@ using Xunit;
 namespace LensControlService.Tests;
 
 /// <summary>
-/// Starts the service from its start, on the stand-in device library, for the device jobs.
+/// Starts the cloud stand-in on a free port, then the service from its start, on the stand-in
+/// device library. The device jobs run offline, so the cloud is up only to show it isn't asked.
 /// </summary>
-public sealed class RunningService : IAsyncLifetime
+public class RunningService : IAsyncLifetime
 {
     public string DataPath { get; } = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data");
+    public RequestLog CloudRequests => cloud!.Services.GetRequiredService<RequestLog>();
+    protected virtual bool Offline => true;
+    private WebApplication? cloud;
     private Process? service;
 
     public async Task InitializeAsync()
     {
+        cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0"]);
+        await cloud.StartAsync();
+        service = await StartAsync(DataPath);
+    }
+
+    /// <summary>
+    /// A service on the given data path, once it has loaded the device library.
+    /// </summary>
+    public async Task<Process> StartAsync(string dataPath)
+    {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LensControlService")) { RedirectStandardOutput = true };
-        startInfo.Environment["Constants__ServiceProgramDataPath"] = DataPath;
-        startInfo.Environment["Constants__ServiceLogsProgramDataPath"] = Path.Combine(DataPath, "..", "logs");
-        service = Process.Start(startInfo)!;
+        startInfo.Environment["Constants__ServiceProgramDataPath"] = dataPath;
+        startInfo.Environment["Constants__ServiceLogsProgramDataPath"] = Path.Combine(dataPath, "..", "logs");
+        startInfo.Environment["Lens__DisableCloudConnectivity"] = Offline.ToString();
+        startInfo.Environment["Lens__GraphQlEndpoint"] = cloud!.Urls.Single() + "/graphql";
+        startInfo.Environment["Lens__GraphQlRetryWindowInHours"] = "0.002";
+        var started = Process.Start(startInfo)!;
         string? line;
-        while ((line = await service.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30))) != null
+        while ((line = await started.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30))) != null
                && !line.Contains("Loaded device library"))
         {
         }
 
-        _ = service.StandardOutput.ReadToEndAsync();
+        _ = started.StandardOutput.ReadToEndAsync();
+        return started;
+    }
+
+    public static async Task StopAsync(Process service)
+    {
+        Process.Start("kill", $"-TERM {service.Id}")!.WaitForExit();
+        await service.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     public async Task DisposeAsync()
     {
-        Process.Start("kill", $"-TERM {service!.Id}")!.WaitForExit();
-        await service.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        await StopAsync(service!);
+        await cloud!.DisposeAsync();
     }
 }
 
-[Collection("PolyBus stand-in")]
-public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
+public sealed class RunningCloudService : RunningService
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-    private readonly JsonSocketClient client;
+    protected override bool Offline => false;
+}
+
+/// <summary>
+/// A client of the running service, registered for the device messages, and the device stand-in's
+/// control file.
+/// </summary>
+public abstract class ServiceClientTests : IDisposable
+{
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+    protected const string Headset = "PLT_0XAC28_SI2H0001";
+    protected const string Camera = "PLT_0X92F0_SI2C0001";
+    protected static readonly string ActionLog = Path.Combine(AppContext.BaseDirectory, "clockwork", "PolyBus.actions.log");
+    protected readonly JsonSocketClient client;
     private readonly List<JsonMessage> received = [];
 
-    public DeviceJobsTests(RunningService service)
+    protected ServiceClientTests(RunningService service)
     {
         var database = new ProgramDataDatabase(NullLogger<ProgramDataDatabase>.Instance,
             Options.Create(new ConstantsOptions { ServiceProgramDataPath = service.DataPath }));
         client = new JsonSocketClient(NullLogger<JsonSocketClient>.Instance, database, new EncryptionService());
         var registered = new TaskCompletionSource();
         client.RegisterMessageHandler<ClientRegistered>(_ => registered.TrySetResult());
-        var registration = new RegisterClient { Name = "DeviceJobsTests" };
+        var registration = new RegisterClient { Name = GetType().Name };
         registration.SubscribeTo<ClientRegistered>();
         foreach (var type in new[] { typeof(DeviceAttached), typeof(DeviceDetached), typeof(DeviceUpdated), typeof(DeviceSettingsRead), typeof(DeviceSettingValueRead),
                      typeof(DeviceSettingUpdated), typeof(DeviceDeleted), typeof(DeviceListCleaned), typeof(DevicesEnumerated), typeof(DevicePasswordChangedReceived),
                      typeof(DeviceLibraryLogRetrieved), typeof(DeviceStatusUpdate), typeof(ErrorOccurred), typeof(DeviceList), typeof(CSRCreated) })
         {
             registration.Subscriptions.Add(type.Name);
-            typeof(DeviceJobsTests).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            typeof(ServiceClientTests).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                 .MakeGenericMethod(type).Invoke(this, null);
         }
 
@@ -92,7 +129,7 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
     /// <summary>
     /// The first message of the type that matches, in the order the service sent them.
     /// </summary>
-    private T Next<T>(Func<T, bool>? match = null) where T : JsonMessage
+    protected T Next<T>(Func<T, bool>? match = null) where T : JsonMessage
     {
         T? found = null;
         Assert.True(SpinWait.SpinUntil(() =>
@@ -106,13 +143,30 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
         return found!;
     }
 
-    private static void Control(string line) =>
+    protected static void Control(string line) =>
         File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "clockwork", "PolyBus.control"), line + "\n");
 
-    private DeviceData Device(string serialNumber)
+    protected DeviceData Device(string serialNumber)
     {
         client.Send(new GetDeviceList());
         return Next<DeviceList>().DevicesProperties.Single(d => d.SerialNumber == serialNumber);
+    }
+
+    protected DeviceSettingUpdated Update(string deviceId, string name, object? value = null, params BusListSettingsValueCompound[] compound)
+    {
+        client.Send(new DeviceSettingUpdateRequested { DeviceId = deviceId, SettingName = name, SettingValue = value, SettingValueCompound = compound.Length > 0 ? compound : null });
+        return Next<DeviceSettingUpdated>(e => e.DeviceId == deviceId && e.SettingName == name);
+    }
+}
+
+[Collection("PolyBus stand-in")]
+public class DeviceJobsTests : ServiceClientTests, IClassFixture<RunningService>
+{
+    private readonly RunningService service;
+
+    public DeviceJobsTests(RunningService service) : base(service)
+    {
+        this.service = service;
     }
 
     [Fact]
@@ -145,16 +199,6 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
 
         client.Send(new DeviceListCleanupRequested());
         Assert.All(Next<DeviceListCleaned>().DevicesProperties, d => Assert.True(d.Attached));
-    }
-
-    private const string Headset = "PLT_0XAC28_SI2H0001";
-    private const string Camera = "PLT_0X92F0_SI2C0001";
-    private static readonly string ActionLog = Path.Combine(AppContext.BaseDirectory, "clockwork", "PolyBus.actions.log");
-
-    private DeviceSettingUpdated Update(string deviceId, string name, object? value = null, params BusListSettingsValueCompound[] compound)
-    {
-        client.Send(new DeviceSettingUpdateRequested { DeviceId = deviceId, SettingName = name, SettingValue = value, SettingValueCompound = compound.Length > 0 ? compound : null });
-        return Next<DeviceSettingUpdated>(e => e.DeviceId == deviceId && e.SettingName == name);
     }
 
     [Fact]
@@ -263,10 +307,12 @@ public class DeviceJobsTests : IClassFixture<RunningService>, IDisposable
     }
 
     [Fact]
-    public void LanguagesComeFromTheCatalog()
+    public void OfflineLanguagesComeFromTheLocalCatalogDevicesKeepTheirNamesAndTheCloudIsNotAsked()
     {
         Assert.True(Update(Headset, "Language Selection", "German").Status);
         Assert.False(Update(Headset, "Language Selection", "Thai").Status);
+        Assert.Equal("Stand-in USB Headset", Device("SI2H0001").ProductName);
+        Assert.Empty(service.CloudRequests.Requests);
     }
 
     [Fact]

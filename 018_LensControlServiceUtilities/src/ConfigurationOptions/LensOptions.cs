@@ -6,6 +6,11 @@ public class LensOptions
 
     public string ProductCatalogPath { get; set; } = string.Empty;
 
+    /// <summary>
+    /// The cloud's GraphQL endpoint that GraphQlQuery asks.
+    /// </summary>
+    public string GraphQlEndpoint { get; set; } = string.Empty;
+
     public double DeviceRegistrationRetryIntervalInSeconds { get; set; }
 
     public double GraphQlRetryIntervalInSeconds { get; set; }

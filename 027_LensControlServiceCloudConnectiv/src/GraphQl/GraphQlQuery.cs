@@ -119,7 +119,7 @@ namespace LensControlService.CloudConnectivity.GraphQl
             // out on an error response, that last response is returned, and the caller must still
             // check it for errors.
             var waitAndRetryPolicy = Policy<GraphQLResponse<dynamic>>
-               .HandleResult<GraphQLResponse<dynamic>>(response => response.Errors != null && response.Errors.Length > 0)
+               .HandleResult(response => response.Errors != null && response.Errors.Length > 0)
                .Or<Exception>()
                .WaitAndRetryAsync(
                    computedRetryCount,

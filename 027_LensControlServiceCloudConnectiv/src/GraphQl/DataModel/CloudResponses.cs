@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel
 {
     /// <summary>
@@ -14,6 +16,33 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel
 
     public class UserInvites
     {
+    }
+
+    public class UserInvitesResponse
+    {
+        public UserInvites? UserInvites { get; set; }
+    }
+
+    public class TenantAccessorAcceptUserInviteResponse
+    {
+        [JsonPropertyName("acceptUserInvite")]
+        public UserInviteData? UserInviteData { get; set; }
+    }
+
+    public class TenantAccessorDeclineUserInviteResponse
+    {
+        [JsonPropertyName("rejectUserInvite")]
+        public UserInviteData? UserInviteData { get; set; }
+    }
+
+    public class UserInviteData
+    {
+        public UserInvite? Invite { get; set; }
+    }
+
+    public class UserInvite
+    {
+        public string Id { get; set; } = string.Empty;
     }
 
     public class GlobalSettingsResponse

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 
 /// <summary>
@@ -11,6 +13,7 @@ public class FirmwareResponse
 
 public class MatchedFirmwareResponse
 {
+    [JsonPropertyName("getSyraRixMatchedVersion")]
     public string? MatchedVersion { get; set; }
     public HardwareProductSoftware? HardwareProduct { get; set; }
 }
@@ -42,7 +45,14 @@ public class ProductSoftware
 
 public class SoftwareReleases
 {
+    public PageInfo? PageInfo { get; set; }
     public List<Edge> Edges { get; set; } = [];
+}
+
+public class PageInfo
+{
+    public string? EndCursor { get; set; }
+    public bool HasNextPage { get; set; }
 }
 
 public class Edge
