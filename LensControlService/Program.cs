@@ -7,6 +7,7 @@ using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Logging;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -63,26 +64,39 @@ try
                 .UseProtectedStorage()
                 .UseLensServiceApiSocketServer()
                 .UseDevices(context.Configuration)
-                .Configure<LensOptions>(context.Configuration.GetSection("Lens"));
+                .Configure<LensOptions>(context.Configuration.GetSection("Lens"))
+                .UseDfuOptions(context.Configuration)
+                .UseServiceOptions(context.Configuration)
+                .UseSilentAudioOptions(context.Configuration)
+                .UseServiceUpdateOptions(context.Configuration)
+                .UseDfuExecution()
+                .UseDfuValidation()
+                .UseDevicePolicies();
 
             // One switch between the cloud catalog and the offline one that ships beside the service.
             if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
             {
                 services.AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
-                    .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
+                    .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
+                    .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>();
             }
             else
             {
-                services.UseGraphQlQuery(context.Configuration);
+                services.UseGraphQlQuery(context.Configuration)
+                    .AddTransient<IWebFileDownloader, WebFileDownloader>();
             }
 
             if (GlobalConstants.IsWindowsOS)
             {
-                services.UseWindowsRegistrySystemDatabase();
+                services.UseWindowsRegistrySystemDatabase()
+                    .UseWindowsDesktopInstaller()
+                    .UseValnenexUpdateServiceHandler()
+                    .UseWUSDfuExecution();
             }
             else
             {
-                services.UseMacSystemDatabase();
+                services.UseMacSystemDatabase()
+                    .UseMacDesktopInstaller();
             }
         })
         .Build();

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
-using LensControlService.Executors;
+using LensControlService.DfuExecution.Executor;
 using Microsoft.Extensions.Logging;
 using LensControlService.Utilities;
 

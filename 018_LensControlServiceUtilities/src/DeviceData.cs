@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Text.Json.Serialization;
 using LensControlService.Utilities.Device;
 using LensControlService.Utilities.DeviceStructures;
 
@@ -16,6 +17,11 @@ public record DeviceData
     public string Vid { get; set; } = string.Empty;
     public string PrimaryConnectionBusDeviceId { get; set; } = string.Empty;
     public string UsbConnectionBusDeviceId { get; set; } = string.Empty;
+    /// <summary>
+    /// The device's USB path, set when it is on USB whatever its primary connection.
+    /// </summary>
+    [JsonIgnore]
+    public string PathUsb => UsbConnectionBusDeviceId;
     public string ProductName { get; set; } = string.Empty;
     public string ManufacturerName { get; set; } = string.Empty;
     public string SerialNumber { get; set; } = string.Empty;

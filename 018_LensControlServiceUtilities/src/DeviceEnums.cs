@@ -6,27 +6,41 @@ namespace LensControlService.Utilities;
 public enum DeviceState
 {
     Present,
-    Online,
+    Online = Present,
+    DeviceStateOnline = Present,
+    Normal = Present,
     Offline,
     Invalid,
     Dismissed,
     NotFound,
     Preparing,
+    Dfu = Preparing,
     StuckInDfu,
+    UskDfu = StuckInDfu,
     StuckInDfuLoop,
     Detaching,
     Historical,
     Removed,
-    ConnectedBlocked
+    ConnectedBlocked,
+    Updater,
+    NotPresent,
+    UpdatingDevice,
+    UpdatingFirmware,
+    BtDisabled,
+    DeviceStateOff,
+    DeviceStateUpgrading,
+    DeviceStateUpdateAvailable
 }
 
 public enum DeviceType
 {
     Unknown,
     Headset,
+    HeadsetE100 = Headset,
     Headphones,
     Earbud,
     Earbuds,
+    TrueWireless = Earbuds,
     Camera,
     ConferenceSpeaker,
     HID,
@@ -55,7 +69,9 @@ public enum DeviceDfuProtocol
     Lens,
     UpdateLibrary,
     Events,
-    Bluetooth
+    Bluetooth,
+    Recovery,
+    SaharaBasedProtocol
 }
 
 public enum DeviceEncryption

@@ -26,6 +26,7 @@ public record FirmwareComponentsVersions
     public string InternalDeviceUsb { get; init; } = string.Empty;
     public string HpVersion { get; init; } = string.Empty;
     public string SetId { get; init; } = string.Empty;
+    public string ReleaseNotesUrl { get; init; } = string.Empty;
 
     public bool IsEmpty() => GetType().GetProperties().All(property => string.IsNullOrEmpty(property.GetValue(this) as string));
 }

@@ -9,5 +9,5 @@ public class SteppedFirmwareInfo
     public string? ReleaseNotes { get; set; }
     public string? Url { get; set; }
     public string? Version { get; set; }
-    public List<SteppedFirmwareInfo> SteppedVersionList { get; set; } = [];
+    public List<string>? SteppedVersionList { get; set; } = [];
 }

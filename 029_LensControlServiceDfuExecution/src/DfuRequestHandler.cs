@@ -9,7 +9,6 @@ using LensControlService.DfuExecution.Executor;
 using LensControlService.Utilities.Web;
 using LensControlService.Interfaces.Configuration;
 using Messages = LensControlService.LensServiceApi.Messages;
-using LensControlService.Executors;
 
 namespace LensControlService.DfuExecution
 {

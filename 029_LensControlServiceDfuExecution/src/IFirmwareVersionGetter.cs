@@ -5,9 +5,9 @@ namespace LensControlService.DfuExecution;
 public interface IFirmwareVersionGetter
 {
     /// <summary>
-    /// The tuple's string part is separate from the list; its meaning is set by the implementer.
+    /// The tuple's string part is the version the catalog offers as available.
     /// </summary>
-    public Task<(List<FirmwareInfo>, string)> GetAvailableFirmwareVersions(string lensProductId);
+    public Task<(List<FirmwareInfo> availableFirmwareVersions, string versionOfProductSoftware)> GetAvailableFirmwareVersions(string lensProductId);
     /// <summary>
     /// isDirectVersionLookup defaults to false, so callers get the stepped lookup unless they ask
     /// otherwise.

@@ -1,4 +1,4 @@
-using LensControlService.Executors;
+using LensControlService.DfuExecution.Executor;
 
 namespace LensControlService.DfuExecution;
 

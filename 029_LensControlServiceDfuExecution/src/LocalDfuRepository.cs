@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using LensControlService.Executors;
+using LensControlService.DfuExecution.Executor;
 using LensControlService.Interfaces.Configuration;
 
 using Microsoft.Extensions.Options;

@@ -28,7 +28,8 @@ namespace Cloud
             var dataFile = builder.Configuration["DataFile"] ?? Path.Combine(AppContext.BaseDirectory, "Cloud.data.json");
             builder.Services.AddSingleton(Catalog.Load(dataFile));
             builder.Services.AddSingleton<RequestLog>();
-            builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>();
+            builder.Services.AddHttpContextAccessor();
+            builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>().AddSingleton<ProductBuildResolver>();
             builder.Services.AddGraphQL(b => b.AddSchema(_ => Catalog.CreateSchema()).AddSystemTextJson());
 
             var app = builder.Build();
@@ -45,8 +46,22 @@ namespace Cloud
                 await next();
             });
             app.UseGraphQL("/graphql");
+            app.MapGet("/files/{productId}/{version}/{file}", (string productId, string version, string file, Catalog catalog) =>
+            {
+                if (catalog.FindArchive(productId, version, file) is null)
+                {
+                    return Results.NotFound();
+                }
+                requestLog.AddDownload($"{productId}/{version}/{file}");
+                logger.LogInformation("Download of {File} of {ProductId} {Version}", file, productId, version);
+                return Results.Bytes(ArchiveBytes(productId, version, file), "application/octet-stream", file);
+            });
             return app;
         }
+
+        /// <summary>The made-up content of an archive: a line naming it, the same on every download.</summary>
+        public static byte[] ArchiveBytes(string productId, string version, string file) =>
+            System.Text.Encoding.UTF8.GetBytes($"Stand-in archive {file} of {productId} {version}\n");
 
         private static async Task<CloudRequest> ReadRequestAsync(HttpRequest request)
         {

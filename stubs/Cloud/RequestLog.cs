@@ -4,10 +4,11 @@ namespace Cloud;
 /// <summary>One POST /graphql request: its root field names (comma-separated), variables as JSON text and Authorization header.</summary>
 public record CloudRequest(string Fields, string Variables, string? Authorization);
 
-/// <summary>Every POST /graphql request the server got, in order.</summary>
+/// <summary>Every POST /graphql request the server got, in order, and every archive download.</summary>
 public class RequestLog
 {
     private readonly List<CloudRequest> requests = [];
+    private readonly List<string> downloads = [];
 
     /// <summary>A snapshot of the requests so far.</summary>
     public IReadOnlyList<CloudRequest> Requests
@@ -21,11 +22,31 @@ public class RequestLog
         }
     }
 
+    /// <summary>A snapshot of the archives served so far, as "productId/version/file".</summary>
+    public IReadOnlyList<string> Downloads
+    {
+        get
+        {
+            lock (downloads)
+            {
+                return downloads.ToArray();
+            }
+        }
+    }
+
     public void Add(CloudRequest request)
     {
         lock (requests)
         {
             requests.Add(request);
+        }
+    }
+
+    public void AddDownload(string file)
+    {
+        lock (downloads)
+        {
+            downloads.Add(file);
         }
     }
 }

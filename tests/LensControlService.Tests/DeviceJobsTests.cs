@@ -29,11 +29,17 @@ public class RunningService : IAsyncLifetime
 {
     public string DataPath { get; } = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data");
     public RequestLog CloudRequests => cloud!.Services.GetRequiredService<RequestLog>();
+    /// <summary>
+    /// Where the firmware update tools and the installers stand-ins log their arguments.
+    /// </summary>
+    public string ExecutorLog => Path.Combine(DataPath, "..", "executor.log");
+    public string InstallerLog => Path.Combine(DataPath, "..", "installers.log");
     protected virtual bool Offline => true;
+    protected virtual Dictionary<string, string> Environment => [];
     private WebApplication? cloud;
     private Process? service;
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0"]);
         await cloud.StartAsync();
@@ -51,6 +57,17 @@ public class RunningService : IAsyncLifetime
         startInfo.Environment["Lens__DisableCloudConnectivity"] = Offline.ToString();
         startInfo.Environment["Lens__GraphQlEndpoint"] = cloud!.Urls.Single() + "/graphql";
         startInfo.Environment["Lens__GraphQlRetryWindowInHours"] = "0.002";
+        // The firmware and installer stand-ins (README), and the desktop app's version in a plist.
+        var plist = Path.Combine(dataPath, "..", "LensDesktop.plist");
+        File.WriteAllText(plist, "<plist><dict><key>Version</key><string>1.0.0</string></dict></plist>");
+        startInfo.Environment["MacRegistryPlistFiles__0"] = plist;
+        startInfo.Environment["Constants__DfuProgramDataPath"] = Path.Combine(dataPath, "..", "dfu");
+        startInfo.Environment["Dfu__SilentUpdateInitialDelayInSeconds"] = "0";
+        startInfo.Environment["STUBDFU_LOG"] = ExecutorLog;
+        startInfo.Environment["INSTALLERS_LOG"] = InstallerLog;
+        startInfo.Environment["PATH"] = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/installers")) + ":" + startInfo.Environment["PATH"];
+        foreach (var (name, value) in Environment)
+            startInfo.Environment[name] = value;
         var started = Process.Start(startInfo)!;
         string? line;
         while ((line = await started.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30))) != null
@@ -75,7 +92,7 @@ public class RunningService : IAsyncLifetime
     }
 }
 
-public sealed class RunningCloudService : RunningService
+public class RunningCloudService : RunningService
 {
     protected override bool Offline => false;
 }
@@ -104,7 +121,10 @@ public abstract class ServiceClientTests : IDisposable
         registration.SubscribeTo<ClientRegistered>();
         foreach (var type in new[] { typeof(DeviceAttached), typeof(DeviceDetached), typeof(DeviceUpdated), typeof(DeviceSettingsRead), typeof(DeviceSettingValueRead),
                      typeof(DeviceSettingUpdated), typeof(DeviceDeleted), typeof(DeviceListCleaned), typeof(DevicesEnumerated), typeof(DevicePasswordChangedReceived),
-                     typeof(DeviceLibraryLogRetrieved), typeof(DeviceStatusUpdate), typeof(ErrorOccurred), typeof(DeviceList), typeof(CSRCreated) })
+                     typeof(DeviceLibraryLogRetrieved), typeof(DeviceStatusUpdate), typeof(ErrorOccurred), typeof(DeviceList), typeof(CSRCreated),
+                     typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(GetAvailableDeviceFirmwareResponse), typeof(ScheduleDfuRequested),
+                     typeof(DeviceRequestedToBeReplugged), typeof(DfuAutomaticUpdateSettingsChanged), typeof(NewestSoftwareVersionRetrieved),
+                     typeof(SoftwareUpdateExecutionStatusChanged), typeof(LensDesktopUpdateStatusEvent) })
         {
             registration.Subscriptions.Add(type.Name);
             typeof(ServiceClientTests).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
@@ -129,15 +149,23 @@ public abstract class ServiceClientTests : IDisposable
     /// <summary>
     /// The first message of the type that matches, in the order the service sent them.
     /// </summary>
-    protected T Next<T>(Func<T, bool>? match = null) where T : JsonMessage
+    protected T Next<T>(Func<T, bool>? match = null) where T : JsonMessage => Take(received, match);
+
+    /// <summary>
+    /// Takes the first item of the type that matches out of the list, waiting for it to come.
+    /// </summary>
+    public static T Take<T>(System.Collections.IList received, Func<T, bool>? match = null)
     {
-        T? found = null;
+        T? found = default;
         Assert.True(SpinWait.SpinUntil(() =>
         {
             lock (received)
             {
                 found = received.OfType<T>().FirstOrDefault(m => match == null || match(m));
-                return found != null && received.Remove(found);
+                if (found == null)
+                    return false;
+                received.Remove(found);
+                return true;
             }
         }, Wait), "no " + typeof(T).Name);
         return found!;

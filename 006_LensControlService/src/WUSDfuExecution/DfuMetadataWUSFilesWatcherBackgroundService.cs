@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Events;
-using LensControlService.Events.Handlers;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.Interfaces.Database;

@@ -12,6 +12,7 @@ using System.Security;
 using LensControlService.Utilities.Impersonation.Enums;
 using LensControlService.Utilities.Impersonation.Structs;
 using ComponentModel = System.ComponentModel;
+using Process = System.Diagnostics.Process;
 
 namespace LensControlService.Utilities.Impersonation;
 

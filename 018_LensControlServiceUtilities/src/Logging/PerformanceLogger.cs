@@ -40,6 +40,11 @@ public sealed class PerformanceLogger : IDisposable
 public static class Logger
 {
     /// <summary>
+    /// Takes line breaks out of a text from outside, so it can't forge log entries.
+    /// </summary>
+    public static string SanitizeForLogs(string? text) => (text ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ');
+
+    /// <summary>
     /// Puts a text on one line, so that JSON read from devices logs as one entry.
     /// </summary>
     public static string RemoveFormatting(string? text) =>

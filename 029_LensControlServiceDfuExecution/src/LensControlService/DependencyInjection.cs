@@ -5,7 +5,6 @@ using LensControlService.DfuExecution.ServiceUpdate;
 using LensControlService.DfuExecution.ServiceUpdate.ServiceUpdateOptions;
 using LensControlService.DfuExecution.SoftwareUpdate;
 using LensControlService.DfuExecution.SoftwareUpdate.LensDesktop;
-using LensControlService.Executors;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Wrappers;

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using LensControlService.DfuExecution.FirmwareTools;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.Interfaces.Database;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.Maintenance;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.DependencyInjection;

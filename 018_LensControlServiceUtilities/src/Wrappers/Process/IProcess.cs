@@ -11,6 +11,7 @@ public interface IProcess
     ProcessStartInfo StartInfo { get; set; }
     bool EnableRaisingEvents { get; set; }
     int ExitCode { get; }
+    int SessionId { get; }
     event DataReceivedEventHandler OutputDataReceived;
     event DataReceivedEventHandler ErrorDataReceived;
     bool Start();

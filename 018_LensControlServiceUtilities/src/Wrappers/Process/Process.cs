@@ -18,6 +18,7 @@ public class Process : IProcess
     public ProcessStartInfo StartInfo { get => process.StartInfo; set => process.StartInfo = value; }
     public bool EnableRaisingEvents { get => process.EnableRaisingEvents; set => process.EnableRaisingEvents = value; }
     public int ExitCode => process.ExitCode;
+    public int SessionId => process.SessionId;
 
     public event DataReceivedEventHandler OutputDataReceived
     {

@@ -178,10 +178,21 @@ public record DeviceDFUStatusResponse : LensClientApiMessage, IEvent
 
 public record DfuStatusChanged : LensClientApiMessage, IEvent
 {
+    public Guid DfuRequestId { get; init; }
     public string DeviceId { get; init; } = string.Empty;
+    public string LensProductId { get; init; } = string.Empty;
+    public string LensDeviceId { get; init; } = string.Empty;
+    public string FirmwareVersion { get; init; } = string.Empty;
+    public string ArchiveFile { get; init; } = string.Empty;
+    public string Progress { get; init; } = string.Empty;
     public DfuStatus ScheduleStatus { get; init; }
     public DfuFailedToStartEvents FailedToStartStatus { get; init; }
-    public Guid DfuRequestId { get; init; }
+    public DfuFailedInProcessEvents? DfuFailedInProcessStatus { get; init; }
+    public DownloadStatus DfuFileDownloadStatus { get; init; }
+    public long? DfuFileDownloadProgressTotal { get; init; }
+    public long? DfuFileDownloadProgressReceived { get; init; }
+    public int ExecutorReturn { get; init; }
+    public List<string>? SteppedVersionsList { get; init; }
 }
 
 public record DeviceStuckInDfu : IEvent
@@ -195,13 +206,23 @@ public record PreparingForDfuFailed : IEvent
     public Guid DfuRequestId { get; init; }
 }
 
-public record ScheduleDfuRequested : IEvent
+/// <summary>
+/// A firmware update to run; FirmwareUrl is filled in from the policy when the request has none.
+/// </summary>
+public record ScheduleDfuRequested : LensClientApiMessage, IEvent
 {
     public Guid Id { get; init; }
     public string DeviceId { get; init; } = string.Empty;
     public DfuExecutionType DfuType { get; init; }
     public string FirmwareVersion { get; init; } = string.Empty;
+    public string FirmwareUrl { get; set; } = string.Empty;
+    public string FirmwareId { get; init; } = string.Empty;
+    public string FirmwareFile { get; init; } = string.Empty;
+    public List<string>? SteppedVersionsList { get; init; }
     public bool IsTimeToExecuteDfu { get; init; }
+    public bool PolicyRequested { get; init; }
+    public bool RecheckEveryDay { get; init; }
+    public bool SilentUpdate { get; init; }
     public string LanguageId { get; init; } = string.Empty;
 }
 
