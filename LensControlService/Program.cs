@@ -7,6 +7,7 @@ using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Logging;
+using LensControlService.Utilities.Networking;
 using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
@@ -14,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
+using SystemEventMonitor;
 
 // The service's start: the generic host as a service, configured from appsettings.json beside it
 // over the paths that GlobalConstants computes.
@@ -37,6 +39,7 @@ try
             { "Constants:ProgramFilesValnenexNotificationsPath", GlobalConstants.ProgramFilesValnenexNotificationsPath },
             { "Constants:ProgramFilesValnenexHpPairPath", GlobalConstants.ProgramFilesValnenexHpPairPath },
             { "Constants:NugetRootPath", GlobalConstants.NugetRootPath },
+            { "Constants:DevicesDataLogsPath", Path.Combine(GlobalConstants.ServiceLogsProgramDataPath, "Devices") },
             // The offline product catalog that ships beside the service.
             { "Lens:ProductCatalogPath", Path.Combine(AppContext.BaseDirectory, "ProductCatalog") },
         }))
@@ -64,7 +67,7 @@ try
                 .UseProtectedStorage()
                 .UseLensServiceApiSocketServer()
                 .UseDevices(context.Configuration)
-                .Configure<LensOptions>(context.Configuration.GetSection("Lens"))
+                .UseLensOptions(context.Configuration)
                 .UseDfuOptions(context.Configuration)
                 .UseServiceOptions(context.Configuration)
                 .UseSilentAudioOptions(context.Configuration)
@@ -76,19 +79,23 @@ try
             // One switch between the cloud catalog and the offline one that ships beside the service.
             if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
             {
-                services.AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
-                    .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
-                    .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>();
+                services.UseLocalProductCatalog();
             }
             else
             {
                 services.UseGraphQlQuery(context.Configuration)
-                    .AddTransient<IWebFileDownloader, WebFileDownloader>();
+                    .AddTransient<IWebFileDownloader, WebFileDownloader>()
+                    .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
+                    .UseLensMessaging()
+                    .UseDeviceSettingsPolicies()
+                    .UseAuthCache()
+                    .UseCloudDeviceSettings();
             }
 
             if (GlobalConstants.IsWindowsOS)
             {
                 services.UseWindowsRegistrySystemDatabase()
+                    .AddSingleton<INetwork, WindowsNetwork>()
                     .UseWindowsDesktopInstaller()
                     .UseValnenexUpdateServiceHandler()
                     .UseWUSDfuExecution();
@@ -96,6 +103,7 @@ try
             else
             {
                 services.UseMacSystemDatabase()
+                    .AddSingleton<INetwork, MacNetwork>()
                     .UseMacDesktopInstaller();
             }
         })

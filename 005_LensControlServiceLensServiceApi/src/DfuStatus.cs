@@ -28,7 +28,8 @@ public enum DfuStatus
     DfuStatusNew,
     DfuStatusIrelandNotAvailable,
     DfuStatusDecline,
-    DfuStatusWaitAutoRetry
+    DfuStatusWaitAutoRetry,
+    Started_By_Device
 }
 
 /// <summary>

@@ -7,7 +7,8 @@ public enum ErrorSource
 {
     ValnenexLensControlService,
     Service,
-    Device
+    Device,
+    LensMessagingBackgroundService
 }
 
 public enum ErrorCode
@@ -17,5 +18,17 @@ public enum ErrorCode
     Timeout,
     ExceptionWhileWaitingForOperationResult,
     ServiceFailedToReadSetting,
-    DeviceFailedToPrepareForUpdate
+    DeviceFailedToPrepareForUpdate,
+    // The cloud messaging's errors (032).
+    RegisterRoomFailed,
+    IoTConnectionFailed,
+    DeviceLost,
+    InvalidInit,
+    InitPinCodeOnboarding,
+    FetchOnboardingMethod,
+    LensMessagingReset,
+    DBMtrOnboardingStatus,
+    MtrOnboardingStatusChange,
+    InternalLensMessagingError,
+    OutboundLensMessagingError
 }

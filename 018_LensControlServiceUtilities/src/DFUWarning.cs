@@ -67,7 +67,10 @@ public enum DFUWarning
     DFUWarningAvailable,
     DFUWarningCanBePostponed,
     DFUWarningPolicy,
-    DFUWarningPostponed
+    DFUWarningPostponed,
+    DFUTransferNotAllowedNewerFilesAvailable,
+    DFUTransferNotAllowedFileAlreadyExistsOnDevice,
+    DFUTransferNotAllowedSameFileAlreadyOnDevice
 }
 
 /// <summary>

@@ -29,7 +29,13 @@ public enum DeviceState
     BtDisabled,
     DeviceStateOff,
     DeviceStateUpgrading,
-    DeviceStateUpdateAvailable
+    DeviceStateUpdateAvailable,
+    // The names that the cloud messaging (032) and the cloud's device state use.
+    Connected = Present,
+    Disconnected = Offline,
+    NotAvailable = NotPresent,
+    NOT_CONNECTED = Offline,
+    NOT_UPDATING = Present
 }
 
 public enum DeviceType

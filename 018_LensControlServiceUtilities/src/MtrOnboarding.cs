@@ -11,3 +11,12 @@ public enum MtrOnboarding
     Onboarded,
     Completed
 }
+
+public static class MtrOnboardingUtilities
+{
+    /// <summary>
+    /// A room that is known to the cloud but not yet onboarded joins by PIN code.
+    /// </summary>
+    public static bool IsPinCodeOnboardingPath(MtrOnboarding status) =>
+        status is MtrOnboarding.Known or MtrOnboarding.Pending;
+}

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using LensControlService.Utilities;
+using LensControlService.LensServiceApi.Messages;
 using LensControlService.CloudConnectivity.DeviceRegistration;
 using LensControlService.Events;
 using LensControlService.Interfaces.Database;

@@ -1,4 +1,5 @@
 using LensControlService.Utilities;
+using LensControlService.LensServiceApi.Messages;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using Microsoft.Azure.Devices.Client;
 

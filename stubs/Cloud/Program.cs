@@ -1,4 +1,4 @@
-// Stand-in for the cloud's GraphQL endpoint, for running the service without the cloud (README).
+// Stand-in for the cloud (GraphQL, token endpoint, DPS, IoT hub, blob storage, telemetry), for running the service without the cloud (README).
 using System.Text.Json;
 using Cloud;
 using GraphQL;
@@ -15,7 +15,8 @@ namespace Cloud
         /// <summary>
         /// Builds the server: it listens on <see cref="DefaultUrl"/> unless <c>--urls</c> (configuration key
         /// <c>urls</c>) names another address, and reads <c>Cloud.data.json</c> beside the program unless the
-        /// configuration key <c>DataFile</c> names another file.
+        /// configuration key <c>DataFile</c> names another file. Beside GraphQL it serves the token endpoint,
+        /// DPS, the hub, blob storage, the telemetry sink and the /test routes (README).
         /// </summary>
         public static WebApplication Build(string[] args)
         {
@@ -27,9 +28,11 @@ namespace Cloud
 
             var dataFile = builder.Configuration["DataFile"] ?? Path.Combine(AppContext.BaseDirectory, "Cloud.data.json");
             builder.Services.AddSingleton(Catalog.Load(dataFile));
+            builder.Services.AddSingleton(Accounts.Load(dataFile)).AddSingleton<Tokens>().AddSingleton<Hub>().AddSingleton<Blobs>();
             builder.Services.AddSingleton<RequestLog>();
             builder.Services.AddHttpContextAccessor();
-            builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>().AddSingleton<ProductBuildResolver>();
+            builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>().AddSingleton<ProductBuildResolver>()
+                .AddSingleton<MutationResolver>();
             builder.Services.AddGraphQL(b => b.AddSchema(_ => Catalog.CreateSchema()).AddSystemTextJson());
 
             var app = builder.Build();
@@ -45,7 +48,10 @@ namespace Cloud
                 }
                 await next();
             });
+            app.MapHub();
             app.UseGraphQL("/graphql");
+            app.MapAuth();
+            app.MapBlobs();
             app.MapGet("/files/{productId}/{version}/{file}", (string productId, string version, string file, Catalog catalog) =>
             {
                 if (catalog.FindArchive(productId, version, file) is null)

@@ -11,6 +11,11 @@ public class LensOptions
     /// </summary>
     public string GraphQlEndpoint { get; set; } = string.Empty;
 
+    /// <summary>
+    /// The cloud's OAuth token endpoint that LensAuth posts client credentials to.
+    /// </summary>
+    public string AuthTokenEndpoint { get; set; } = string.Empty;
+
     public double DeviceRegistrationRetryIntervalInSeconds { get; set; }
 
     public double GraphQlRetryIntervalInSeconds { get; set; }

@@ -99,3 +99,16 @@ public class LocalProductCatalogFileDownloader : FileDownloaderBase
         return Task.FromResult<(Stream, long)>((source, source.Length));
     }
 }
+
+/// <summary>
+/// Makes a downloader for each download, of the kind the start registered.
+/// </summary>
+public interface IWebFileDownloaderFactory
+{
+    IWebFileDownloader Create();
+}
+
+public class WebFileDownloaderFactory(IServiceProvider serviceProvider) : IWebFileDownloaderFactory
+{
+    public IWebFileDownloader Create() => (IWebFileDownloader)serviceProvider.GetService(typeof(IWebFileDownloader))!;
+}

@@ -27,7 +27,7 @@ public class DeviceSettingsPolicyProcessor
 
     private readonly IKeyValueDatabase keyDatabase;
     private ConcurrentDictionary<string, ConcurrentDictionary<string, string>>? DeviceSettingsMap { get; set; }
-    public DeviceSettingsPolicyProcessor(ILogger<DeviceSettingsPolicyProcessor> logger, ISubscription subscription, Utilities.Wrappers.IFileSystem fileSystem)
+    public DeviceSettingsPolicyProcessor(ILogger<DeviceSettingsPolicyProcessor> logger, ISubscription subscription, LensControlService.Utilities.Wrappers.IFileSystem fileSystem)
     {
         this.logger = logger;
         this.subscription = subscription;
@@ -85,7 +85,7 @@ public class DeviceSettingsPolicyProcessor
 
         // Malformed JSON throws here and is not caught in this method, so it surfaces to the event
         // handler.
-        C10Policy? policy = JsonSerializer.Deserialize<C10Policy>(policyData, Utilities.DefaultJsonOptions.DeserializeLensCloudStringKeyValuePairs);
+        C10Policy? policy = JsonSerializer.Deserialize<C10Policy>(policyData, LensControlService.Utilities.DefaultJsonOptions.DeserializeLensCloudStringKeyValuePairs);
 
         if (policy == null)
         {
@@ -236,18 +236,18 @@ public class DeviceSettingsPolicyProcessor
             case "Tracking Speed":
                 if (value.Equals(TrackingSpeedOptions.Slow, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Utilities.CameraTrackingSpeed.Slow.ToString();
+                    return LensControlService.Utilities.CameraTrackingSpeed.Slow.ToString();
                 }
                 else if (value.Equals(TrackingSpeedOptions.Normal, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Utilities.CameraTrackingSpeed.Medium.ToString();
+                    return LensControlService.Utilities.CameraTrackingSpeed.Medium.ToString();
                 }
 
                 // Any value other than slow or normal is treated as fast.
-                return Utilities.CameraTrackingSpeed.Fast.ToString();
+                return LensControlService.Utilities.CameraTrackingSpeed.Fast.ToString();
 
             case "Camera Tracking Mode":
-                return Utilities.CameraTrackingMode.GetTrackingModeForLibrary(value.ToLower());
+                return LensControlService.Utilities.CameraTrackingMode.GetTrackingModeForLibrary(value.ToLower());
 
             case "Maximum Zoom":
                 return value;
@@ -255,14 +255,14 @@ public class DeviceSettingsPolicyProcessor
             case "Frame Size":
                 if (value.Equals(FrameSizeOptions.Tight, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Utilities.FrameSize.Tight.ToString();
+                    return LensControlService.Utilities.FrameSize.Tight.ToString();
                 }
                 else if (value.Equals(FrameSizeOptions.Medium, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Utilities.FrameSize.Medium.ToString();
+                    return LensControlService.Utilities.FrameSize.Medium.ToString();
                 }
 
-                return Utilities.FrameSize.Wide.ToString();
+                return LensControlService.Utilities.FrameSize.Wide.ToString();
 
             case "Anti-flicker (50Hz / 60Hz) solution":
                 // Only "1" selects 50 Hz. Every other value, including "0", selects 60 Hz.

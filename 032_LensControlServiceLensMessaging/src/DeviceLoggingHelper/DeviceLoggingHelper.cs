@@ -32,7 +32,7 @@ internal class DeviceLoggingHelper : IDeviceLoggingHelper
     public string GetDeviceLogPath(string deviceId)
     {
         // Everything related to the folder structure is to meet the RTF format "{deviceId}-{date}-{time}-deviceLogs.gz"
-        var fileName = $"{deviceId}-{DateTime.UtcNow:yyyyMMd-HHmmss}-deviceLogs.gz";
+        var fileName = $"{deviceId}-{DateTime.UtcNow:yyyyMMdd-HHmmss}-deviceLogs.gz";
         // Each device gets its own subfolder under the configured logs path, so files from
         // different devices never share a directory.
         var deviceFolderName = fileSystem.Combine(devicesDataLogsPath, deviceId);

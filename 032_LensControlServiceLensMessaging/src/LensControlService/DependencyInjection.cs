@@ -31,7 +31,7 @@ public static partial class DependencyInjection
             .AddSingleton<LensMessageSender>()
             .AddSingleton<IDeviceLoggingHelper, DeviceLoggingHelper>()
             .AddSingleton<ILogFilesUploader, LogFilesUploader>()
-            .AddSingleton<ILogFileCompressor, LogFileCompressor>()
+            .AddSingleton<ILogFileCompressor, LensMessaging.LogFileCompressor.LogFileCompressor>()
             .AddSingleton<IBlobClientFactory, BlobClientFactory>()
             .AddSingleton<IDeviceRegistration, DeviceRegistration>()
             .AddSingleton<ILensAuthLoginless, LensAuthLoginless>()

@@ -1,6 +1,5 @@
 using Destructurama.Attributed;
 using LensControlService.Interfaces.Configuration;
-using LensControlService.Utilities.Extensions;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -16,7 +15,7 @@ namespace LensControlService.LensMessaging.LogFileCompressor
     /// <summary>
     /// The archive holds at most one file per application folder plus two service logs.
     /// </summary>
-    internal class LogFileCompressor : ILogFileCompressor
+    internal class LogFileCompressor : LogFiles.ILogFileCompressor
     {
         private readonly ILogger<LogFileCompressor> logger;
         private readonly IFileSystem fileSystem;
@@ -86,7 +85,7 @@ namespace LensControlService.LensMessaging.LogFileCompressor
 
         private void AddFileToZip(
             ZipArchive zip,
-            [NotLogged] string sourceFilePath,
+            string sourceFilePath,
             string entryName,
             string servicelogDirectory)
         {

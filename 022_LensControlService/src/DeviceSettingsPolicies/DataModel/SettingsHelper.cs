@@ -2,6 +2,7 @@ namespace LensControlService.DeviceSettingsPolicies.DataModel;
 
 using System.Reflection;
 using CloudConnectivity.LensMessaging.DataModel;
+using CloudConnectivity.LensMessaging.DataModel.Incoming;
 
 /// <summary>
 /// Represents a helper class for handling settings and policies.

@@ -54,6 +54,13 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentia
 {
     public class ClientCredentialsFromTenantTokenModelRootObject
     {
+        public ClientCredentialsFromTenantToken ClientCredentialsFromTenantToken { get; set; } = new();
+    }
+
+    public class ClientCredentialsFromTenantToken
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Secret { get; set; } = string.Empty;
     }
 }
 
@@ -61,6 +68,14 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicK
 {
     public class ExchangePublicKeyModelRootObject
     {
+        public ExchangePublicKey ExchangePublicKey { get; set; } = new();
+    }
+
+    public class ExchangePublicKey
+    {
+        public bool Success { get; set; }
+        public string ServerPublicKey { get; set; } = string.Empty;
+        public string ServerVector { get; set; } = string.Empty;
     }
 }
 
@@ -68,6 +83,17 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDevic
 {
     public class RegisteredDeviceModelRootObject
     {
+        public RegisterMTRDevice RegisterMTRDevice { get; set; } = new();
+    }
+
+    public class RegisterMTRDevice
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
+        public string DeviceKey { get; set; } = string.Empty;
+        public string IdScope { get; set; } = string.Empty;
+        public string TenantId { get; set; } = string.Empty;
     }
 }
 
@@ -75,6 +101,17 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUs
 {
     public class RegisteredEndUserDeviceForTenantModelRootObject
     {
+        public RegisterEndUserDeviceForTenant RegisterEndUserDeviceForTenant { get; set; } = new();
+    }
+
+    public class RegisterEndUserDeviceForTenant
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
+        public string DeviceKey { get; set; } = string.Empty;
+        public string IdScope { get; set; } = string.Empty;
+        public string TenantId { get; set; } = string.Empty;
     }
 }
 
@@ -82,5 +119,16 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUs
 {
     public class RegisteredEndUserDeviceModelRootObject
     {
+        public RegisterEndUserDevice RegisterEndUserDevice { get; set; } = new();
+    }
+
+    public class RegisterEndUserDevice
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
+        public string DeviceKey { get; set; } = string.Empty;
+        public string IdScope { get; set; } = string.Empty;
+        public string TenantId { get; set; } = string.Empty;
     }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Outgoing;
-using LensControlService.Common.Interfaces;
 
 namespace LensControlService.CloudConnectivity.LensMessaging.DataModel;
 

@@ -186,7 +186,7 @@ public record DfuStatusChanged : LensClientApiMessage, IEvent
     public string ArchiveFile { get; init; } = string.Empty;
     public string Progress { get; init; } = string.Empty;
     public DfuStatus ScheduleStatus { get; init; }
-    public DfuFailedToStartEvents FailedToStartStatus { get; init; }
+    public DfuFailedToStartEvents? FailedToStartStatus { get; init; }
     public DfuFailedInProcessEvents? DfuFailedInProcessStatus { get; init; }
     public DownloadStatus DfuFileDownloadStatus { get; init; }
     public long? DfuFileDownloadProgressTotal { get; init; }
@@ -255,7 +255,38 @@ public record DeviceAttachedPeripheralsChanged : LensClientApiMessage, IEvent
 public record DeviceAttachedPeripheral
 {
     public string Connection { get; init; } = string.Empty;
-    public string DeviceInfo { get; init; } = string.Empty;
+    public PeripheralDeviceInfo DeviceInfo { get; init; } = new();
     public string DeviceType { get; init; } = string.Empty;
     public string Status { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// A peripheral of a room device, and the devices attached to it.
+/// </summary>
+public record PeripheralDeviceInfo
+{
+    public string MacAddress { get; init; } = string.Empty;
+    public string ProductName { get; init; } = string.Empty;
+    public string SystemName { get; init; } = string.Empty;
+    public string SoftwareVersion { get; init; } = string.Empty;
+    public List<PeripheralAttachedDevice> ConnectedDevices { get; init; } = [];
+}
+
+public record PeripheralAttachedDevice
+{
+    public string DeviceType { get; init; } = string.Empty;
+    public string SerialNumber { get; init; } = string.Empty;
+    public string ProductName { get; init; } = string.Empty;
+    public string SystemName { get; init; } = string.Empty;
+    public string SoftwareVersion { get; init; } = string.Empty;
+    public string ConnectionType { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// A peripheral's connection as the device library reports it, lower-cased.
+/// </summary>
+public enum ConnectionState
+{
+    CONNECTED,
+    DISCONNECTED
 }

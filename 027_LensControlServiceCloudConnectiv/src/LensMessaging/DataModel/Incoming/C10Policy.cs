@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 
 /// <summary>
@@ -24,9 +26,40 @@ public class C10Policy
     }
 }
 
+/// <summary>
+/// The sections of a policy. Each settings section is sent to the devices the policy names;
+/// mtr goes to the room application and management to telemetry.
+/// </summary>
 public class ValnenexSchema
 {
     public SoftwareUpdateSchema? SoftwareUpdate { get; set; }
+
+    [JsonPropertyName("video")]
+    public VideoPolicyUpdates? VideoPolicyUpdates { get; set; }
+
+    [JsonPropertyName("audio")]
+    public AudioPolicyUpdates? AudioPolicyUpdates { get; set; }
+
+    [JsonPropertyName("custom")]
+    public CustomPolicyUpdates? CustomPolicyUpdates { get; set; }
+
+    [JsonPropertyName("general_settings")]
+    public GeneralUpdateSchema? GeneralSettingsPolicyUpdate { get; set; }
+
+    [JsonPropertyName("diagnostics")]
+    public DiagnosticsUpdateSchema? DiagnosticsPolicyUpdate { get; set; }
+
+    [JsonPropertyName("call_control")]
+    public CallControlUpdate? CallControlUpdates { get; set; }
+
+    [JsonPropertyName("wireless_settings")]
+    public WirelessSettingsSchema? WirelessSettingsUpdate { get; set; }
+
+    [JsonPropertyName("mtr")]
+    public MtrSchema? MtrUpdate { get; set; }
+
+    [JsonPropertyName("management")]
+    public ManagementSchema? ManagementSchema { get; set; }
 }
 
 /// <summary>
