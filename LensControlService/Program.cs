@@ -1,21 +1,14 @@
 using LensControlService;
-using LensControlService.CloudConnectivity.GraphQl;
-using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
-using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Proxy;
 using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Logging;
-using LensControlService.Utilities.Networking;
-using LensControlService.Utilities.Web;
-using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
-using SystemEventMonitor;
 
 // The service's start: the generic host as a service, configured from appsettings.json beside it
 // over the paths that GlobalConstants computes.
@@ -26,23 +19,7 @@ try
 {
     using var host = Host.CreateDefaultBuilder(args)
         .UseContentRoot(AppContext.BaseDirectory)
-        .ConfigureHostConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            { "Constants:ProgramDataPath", GlobalConstants.ProgramDataPath },
-            { "Constants:ServiceProgramDataPath", GlobalConstants.ServiceProgramDataPath },
-            { "Constants:DfuProgramDataPath", GlobalConstants.DfuProgramDataPath },
-            { "Constants:ServiceLogsProgramDataPath", GlobalConstants.ServiceLogsProgramDataPath },
-            { "Constants:ValnenexLensRoomLogsProgramDataPath", GlobalConstants.ValnenexLensRoomLogsProgramDataPath },
-            { "Constants:HpPairDriverLogsProgramDataPath", GlobalConstants.HpPairDriverLogsProgramDataPath },
-            { "Constants:ClockworkLogsProgramDataPath", GlobalConstants.ClockworkLogsProgramDataPath },
-            { "Constants:OobeClientLogsPath", GlobalConstants.OobeClientLogsPath },
-            { "Constants:ProgramFilesValnenexNotificationsPath", GlobalConstants.ProgramFilesValnenexNotificationsPath },
-            { "Constants:ProgramFilesValnenexHpPairPath", GlobalConstants.ProgramFilesValnenexHpPairPath },
-            { "Constants:NugetRootPath", GlobalConstants.NugetRootPath },
-            { "Constants:DevicesDataLogsPath", Path.Combine(GlobalConstants.ServiceLogsProgramDataPath, "Devices") },
-            // The offline product catalog that ships beside the service.
-            { "Lens:ProductCatalogPath", Path.Combine(AppContext.BaseDirectory, "ProductCatalog") },
-        }))
+        .ConfigureHostConfiguration(configuration => configuration.AddInMemoryCollection(ServiceStart.Constants))
         .UseWindowsService()
         .UseSerilog((context, loggerConfiguration) => loggerConfiguration
             .ReadFrom.Configuration(context.Configuration)
@@ -50,63 +27,7 @@ try
             .WriteTo.Console()
             .WriteTo.File(Path.Combine(context.Configuration["Constants:ServiceLogsProgramDataPath"]!, "LensControlService.log"),
                 fileSizeLimitBytes: 10 * 1024 * 1024, rollOnFileSizeLimit: true, retainedFileCountLimit: 10))
-        .ConfigureServices((context, services) =>
-        {
-            services.Configure<HostOptions>(options => options.ShutdownTimeout = ShutdownTimeouts.ServiceHost);
-            services.AddSingleton<IClientContextProvider, ClientContextProvider>()
-                .AddSingleton<IEnvironmentProvider, EnvironmentProvider>()
-                .AddSingleton<ILensControlServiceVersion, LensControlServiceVersion>()
-                .AddSingleton<IFileSystem, FileSystem>();
-
-            services.UseConstantsOptions(context.Configuration)
-                .UseProxyOptions(context.Configuration)
-                .UseConfigurationProxy()
-                .UseEvents()
-                .UseProgramDataDatabase()
-                .UseObjectDatabase()
-                .UseProtectedStorage()
-                .UseLensServiceApiSocketServer()
-                .UseDevices(context.Configuration)
-                .UseLensOptions(context.Configuration)
-                .UseDfuOptions(context.Configuration)
-                .UseServiceOptions(context.Configuration)
-                .UseSilentAudioOptions(context.Configuration)
-                .UseServiceUpdateOptions(context.Configuration)
-                .UseDfuExecution()
-                .UseDfuValidation()
-                .UseDevicePolicies();
-
-            // One switch between the cloud catalog and the offline one that ships beside the service.
-            if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
-            {
-                services.UseLocalProductCatalog();
-            }
-            else
-            {
-                services.UseGraphQlQuery(context.Configuration)
-                    .AddTransient<IWebFileDownloader, WebFileDownloader>()
-                    .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
-                    .UseLensMessaging()
-                    .UseDeviceSettingsPolicies()
-                    .UseAuthCache()
-                    .UseCloudDeviceSettings();
-            }
-
-            if (GlobalConstants.IsWindowsOS)
-            {
-                services.UseWindowsRegistrySystemDatabase()
-                    .AddSingleton<INetwork, WindowsNetwork>()
-                    .UseWindowsDesktopInstaller()
-                    .UseValnenexUpdateServiceHandler()
-                    .UseWUSDfuExecution();
-            }
-            else
-            {
-                services.UseMacSystemDatabase()
-                    .AddSingleton<INetwork, MacNetwork>()
-                    .UseMacDesktopInstaller();
-            }
-        })
+        .ConfigureServices(ServiceStart.ConfigureServices)
         .Build();
 
     var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("LensControlService");

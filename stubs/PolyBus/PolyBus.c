@@ -296,6 +296,13 @@ static int change(cJSON *s, const cJSON *v, const cJSON *comp, char *err, size_t
 }
 /* What the device does by itself after a setting was written: a new CSR after "CSR Info Provision". */
 static void after_set(cJSON *d, const cJSON *s) {
+    if (!strcmp(str(s, "name"), "System Log")) {
+        /* The device writes its log to the path it was given. */
+        FILE *f = fopen(str(s, "value"), "w");
+        if (f) fprintf(f, "stand-in log of %s\n", str(d, "deviceId")), fclose(f);
+        act("log %s %s%s", str(d, "deviceId"), str(s, "value"), f ? "" : " FAILED: cannot write");
+        return;
+    }
     cJSON *csr = find_named(item(d, "settings"), "CSR File Provision", 0);
     if (strcmp(str(s, "name"), "CSR Info Provision") || !csr) return;
     char *info = print(item(s, "valueCompound")), txt[4096];

@@ -1,0 +1,95 @@
+using LensControlService.Interfaces.ClientContext;
+using LensControlService.Interfaces.Version;
+using LensControlService.Utilities;
+using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.Networking;
+using LensControlService.Utilities.Web;
+using LensControlService.Utilities.Wrappers;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SystemEventMonitor;
+
+namespace LensControlService;
+
+/// <summary>
+/// What the service's start composes: the paths that GlobalConstants computes, and the services.
+/// </summary>
+public static class ServiceStart
+{
+    public static Dictionary<string, string?> Constants => new()
+    {
+        { "Constants:ProgramDataPath", GlobalConstants.ProgramDataPath },
+        { "Constants:ServiceProgramDataPath", GlobalConstants.ServiceProgramDataPath },
+        { "Constants:DfuProgramDataPath", GlobalConstants.DfuProgramDataPath },
+        { "Constants:ServiceLogsProgramDataPath", GlobalConstants.ServiceLogsProgramDataPath },
+        { "Constants:ValnenexLensRoomLogsProgramDataPath", GlobalConstants.ValnenexLensRoomLogsProgramDataPath },
+        { "Constants:HpPairDriverLogsProgramDataPath", GlobalConstants.HpPairDriverLogsProgramDataPath },
+        { "Constants:ClockworkLogsProgramDataPath", GlobalConstants.ClockworkLogsProgramDataPath },
+        { "Constants:OobeClientLogsPath", GlobalConstants.OobeClientLogsPath },
+        { "Constants:ProgramFilesValnenexNotificationsPath", GlobalConstants.ProgramFilesValnenexNotificationsPath },
+        { "Constants:ProgramFilesValnenexHpPairPath", GlobalConstants.ProgramFilesValnenexHpPairPath },
+        { "Constants:NugetRootPath", GlobalConstants.NugetRootPath },
+        { "Constants:DevicesDataLogsPath", Path.Combine(GlobalConstants.ServiceLogsProgramDataPath, "Devices") },
+        // The offline product catalog that ships beside the service.
+        { "Lens:ProductCatalogPath", Path.Combine(AppContext.BaseDirectory, "ProductCatalog") },
+    };
+
+    public static void ConfigureServices(HostBuilderContext context, IServiceCollection services)
+    {
+        services.Configure<HostOptions>(options => options.ShutdownTimeout = ShutdownTimeouts.ServiceHost);
+        services.AddSingleton<IClientContextProvider, ClientContextProvider>()
+            .AddSingleton<IEnvironmentProvider, EnvironmentProvider>()
+            .AddSingleton<ILensControlServiceVersion, LensControlServiceVersion>()
+            .AddSingleton<IFileSystem, FileSystem>();
+
+        services.UseConstantsOptions(context.Configuration)
+            .UseProxyOptions(context.Configuration)
+            .UseConfigurationProxy()
+            .UseEvents()
+            .UseProgramDataDatabase()
+            .UseObjectDatabase()
+            .UseProtectedStorage()
+            .UseLensServiceApiSocketServer()
+            .UseDevices(context.Configuration)
+            .UseLensOptions(context.Configuration)
+            .UseDfuOptions(context.Configuration)
+            .UseServiceOptions(context.Configuration)
+            .UseSilentAudioOptions(context.Configuration)
+            .UseServiceUpdateOptions(context.Configuration)
+            .UseDfuExecution()
+            .UseDfuValidation()
+            .UseDevicePolicies();
+
+        // One switch between the cloud catalog and the offline one that ships beside the service.
+        if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
+        {
+            services.UseLocalProductCatalog();
+        }
+        else
+        {
+            services.UseGraphQlQuery(context.Configuration)
+                .AddTransient<IWebFileDownloader, WebFileDownloader>()
+                .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
+                .UseLensMessaging()
+                .UseDeviceSettingsPolicies()
+                .UseAuthCache()
+                .UseCloudDeviceSettings();
+        }
+
+        if (GlobalConstants.IsWindowsOS)
+        {
+            services.UseWindowsRegistrySystemDatabase()
+                .AddSingleton<INetwork, WindowsNetwork>()
+                .UseWindowsDesktopInstaller()
+                .UseValnenexUpdateServiceHandler()
+                .UseWUSDfuExecution();
+        }
+        else
+        {
+            services.UseMacSystemDatabase()
+                .AddSingleton<INetwork, MacNetwork>()
+                .UseMacDesktopInstaller();
+        }
+    }
+}
