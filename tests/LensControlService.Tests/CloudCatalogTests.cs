@@ -34,8 +34,9 @@ public class CloudCatalogTests : ServiceClientTests, IClassFixture<RunningCloudS
         client.Send(new DeviceSettingValueRequested { DeviceId = device.DeviceId, SettingName = "Quick Start URL" });
         Assert.Equal(device.ProductQuickStartUrl, Next<DeviceSettingValueRead>(e => e.Setting.Name == "Quick Start URL").Setting.Value?.ToString());
         client.Send(new DeviceSettingsRequested { DeviceId = device.DeviceId });
-        var images = Next<DeviceSettingsRead>(e => e.DeviceId == device.DeviceId).Settings.Single(s => s.Name == "Product Images");
-        Assert.Contains("AC29-black.png", images.Value?.ToString());
+        // The attach made a read of its own (036) before the catalog answered; the one asked for has the image.
+        Next<DeviceSettingsRead>(e => e.DeviceId == device.DeviceId
+            && e.Settings.Single(s => s.Name == "Product Images").Value?.ToString()?.Contains("AC29-black.png") == true);
 
         Control("detach usb-headset-2");
         Next<DeviceDetached>(e => e.Properties.DeviceId == device.DeviceId);
