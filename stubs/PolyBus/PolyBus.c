@@ -492,6 +492,8 @@ static void control_line(char *line) {
         int on = !strcmp(cmd, "attach");
         if (attached(d) == on) { act("control: %s is already %sed", id, cmd); return; }
         put(d, "attached", cJSON_CreateBool(on));
+        /* A detached device is reported offline, an attached one present. */
+        put(item(d, "data"), "deviceState", cJSON_CreateString(on ? "Present" : "Offline"));
         queue_dev_event(d, on ? "DEVICE_ATTACHED" : "DEVICE_DETACHED");
         if (on ? !*S.primary && can_be_primary(d) : !strcmp(S.primary, id)) {   /* the primary device changes */
             if (on) set_primary(id); else pick_primary();

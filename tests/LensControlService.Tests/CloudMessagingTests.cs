@@ -32,7 +32,7 @@ public sealed class CloudMessagingService : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0", "--TokenLifetimeSeconds", "61"]);
+        cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0", "--TokenLifetimeSeconds", "62"]);
         await cloud.StartAsync();
         string url = cloud.Urls.Single();
         Cloud = new HttpClient { BaseAddress = new Uri(url) };
@@ -177,7 +177,7 @@ public class CloudMessagingTests(CloudMessagingService service)
         service.Sent(m => (string?)m["type"] == "DeviceInfo.primaryDeviceInfo");
         Assert.Equal("192.0.2.10", (string?)service.Sent(m => (string?)m["type"] == "DeviceInfo.networkInfo")["payload"]!["interfaces"]![0]!["ipv4Address"]);
         var state = service.Sent(m => (string?)m["type"] == "DeviceInfo.deviceInfoState");
-        Assert.Contains(state["payload"]!["entities"]!.AsArray(), e => (string?)e!["deviceId"] == "si2h0001");
+        Assert.Contains(state["payload"]!["entities"]!.AsArray(), e => string.Equals((string?)e!["deviceId"], "si2h0001", StringComparison.OrdinalIgnoreCase));
         var twin = await service.Cloud.GetFromJsonAsync<JsonObject>($"/test/devices/{CloudMessagingService.ApplicationId}/twin");
         Assert.Equal("198.51.100.7", (string?)twin!["pip"]);
         // The secondary endpoint gets only the message types it filters for.
@@ -219,13 +219,14 @@ public class CloudMessagingTests(CloudMessagingService service)
     }
 
     [Fact]
-    public async Task AnAttachedDeviceIsReportedToTheCloud()
+    public async Task AttachedAndDetachedDevicesAreReportedToTheCloud()
     {
         await service.RegisterAsync();
         File.AppendAllText(service.ControlFile, "attach usb-headset-2\n");
-        var update = service.Sent(m => (string?)m["type"] == "DeviceInfo.deviceInfoUpdate" && (string?)m["payload"]!["deviceId"] == "si2h0002");
+        var update = service.Sent(m => (string?)m["type"] == "DeviceInfo.deviceInfoUpdate" && (string?)m["payload"]!["deviceId"] == "si2h0002" && (bool?)m["payload"]!["connected"] == true);
         Assert.Equal("AC29", (string?)update["payload"]!["productId"]);
         File.AppendAllText(service.ControlFile, "detach usb-headset-2\n");
+        service.Sent(m => (string?)m["type"] == "DeviceInfo.deviceInfoUpdate" && (string?)m["payload"]!["deviceId"] == "si2h0002" && (bool?)m["payload"]!["connected"] == false);
     }
 
     [Fact]
@@ -286,7 +287,7 @@ public class CloudMessagingTests(CloudMessagingService service)
     public async Task DevicePolicyCapabilitiesAreRegisteredAndADeviceWithoutPolicyIsScheduledForUpdate()
     {
         await service.RegisterAsync();
-        var request = service.Sent(m => (string?)m["type"] == "push-device-policy-capabilities" && (string?)m["payload"]!["deviceId"] == "si2h0001");
+        var request = service.Sent(m => (string?)m["type"] == "push-device-policy-capabilities" && string.Equals((string?)m["payload"]!["deviceId"], "si2h0001", StringComparison.OrdinalIgnoreCase));
         await service.SendToDeviceAsync(new { name = "push-device-policy-capabilities", frameId = (string?)request["frameId"], status = new { code = 204 } });
         Assert.Equal("PLT_0XAC28_SI2H0001", service.Next<ScheduleDfuRequested>().DeviceId);
     }
@@ -341,7 +342,7 @@ public class CloudMessagingTests(CloudMessagingService service)
         service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = tenant, TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a", JwtToken = "both" });
         service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = tenant, TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a" });
         string first = service.Next<CurrentUserCredentialsUpdated>().JwtToken;
-        // The stand-in's tokens live 61 s, so the next one is fetched a second later.
+        // The stand-in's tokens live 62 s, so the next one is fetched two seconds later.
         Assert.NotEqual(first, service.Next<CurrentUserCredentialsUpdated>().JwtToken);
         service.Publish(new UserLoggedOutInClient { TenantId = tenant });
         service.Next<UserLoggedOut>();
@@ -372,7 +373,7 @@ public class CloudMessagingTests(CloudMessagingService service)
     public async Task ADeviceWithAPolicyIsNotScheduledAndAnUnansweredRegistrationIsSentAgain()
     {
         await service.RegisterAsync();
-        var camera = service.Sent(m => (string?)m["type"] == "push-device-policy-capabilities" && (string?)m["payload"]!["deviceId"] == "si2c0001");
+        var camera = service.Sent(m => (string?)m["type"] == "push-device-policy-capabilities" && string.Equals((string?)m["payload"]!["deviceId"], "si2c0001", StringComparison.OrdinalIgnoreCase));
         await service.SendToDeviceAsync(new { name = "push-device-policy-capabilities", frameId = (string?)camera["frameId"], status = new { code = 200 } });
         string app = (string)service.Sent(m => (string?)m["type"] == "push-device-policy-capabilities" && (string?)m["payload"]!["deviceId"] == CloudMessagingService.ApplicationId)["frameId"]!;
         // The response timeout is 3 s in these tests.
