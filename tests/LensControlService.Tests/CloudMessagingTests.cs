@@ -32,6 +32,9 @@ public sealed class CloudMessagingService : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // What the start detects here (no room or desktop file); set, so that the room file another
+        // test writes for a moment can't make this process a room.
+        GlobalConstants.ClientContext = ClientContext.VANILLA;
         cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0", "--TokenLifetimeSeconds", "62"]);
         await cloud.StartAsync();
         string url = cloud.Urls.Single();

@@ -35,6 +35,7 @@ public sealed class FirmwareUpdateBus : IDisposable
 
     public FirmwareUpdateBus()
     {
+        GlobalConstants.ClientContext = ClientContext.VANILLA;
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
