@@ -279,6 +279,8 @@ public class CloudMessagingTests(CloudMessagingService service)
         Assert.Equal(policy, service.Next<DevicePolicyUpdateReceived>().Policy);
         Assert.Equal("Advanced", service.Next<DeviceSettingUpdateRequested>(e => e.SettingName == "ANC Mode" && e.DeviceId == "PLT_0XAC28_SI2H0001").SettingValue?.ToString());
         service.Next<DeviceResetRequested>(e => e.DeviceId == "PLT_0XAC28_SI2H0001");
+        // The headset's new setting goes back to the cloud as its entity's property.
+        service.Sent(m => (string?)m["type"] == "DeviceInfo.zooEntityUpdate" && (string?)m["payload"]!["data"]!["com"]!["valnenex"]!["settings"]?["ANC Mode"] == "Advanced");
         Assert.Equal(reports, service.Next<TelemetryConfigurationRequested>().ServerUrl);
         service.Next<TelemetryZooEntityUpdateRequested>(e => e.DeviceId == "si2h0001" && e.ReportsEnabled);
         // From now on the app's messages go to the reports server too.

@@ -43,12 +43,12 @@ internal class DeviceSettingsProcessor
             {
                 property.SetValue(callControl, new BaseStringProperty
                 {
-                    Data = new PropertyData<string?> { Value = setting.ValueString, Mutable = true, Readable = true }
+                    Data = new PropertyData<string?> { Value = ValueOf(setting), Mutable = true, Readable = true }
                 });
             }
             else
             {
-                others[setting.Name] = setting.ValueString;
+                others[setting.Name] = ValueOf(setting);
             }
         }
 
@@ -70,7 +70,7 @@ internal class DeviceSettingsProcessor
         Send(deviceId, new Valnenex { Settings = ToSettings(settings) });
 
     public void ProcessMtrSettings(string deviceId, MtrSettingsRead settingsRead) =>
-        Send(deviceId, new Valnenex { Settings = settingsRead.Settings.ToDictionary(s => s.Name, s => s.ValueString) });
+        Send(deviceId, new Valnenex { Settings = settingsRead.Settings.ToDictionary(s => s.Name, ValueOf) });
 
     private void Send(string entityId, Valnenex valnenex) =>
         lensMessageSender.SendZooEntityUpdateMessage(new DeviceZooEntityUpdateData
@@ -78,6 +78,8 @@ internal class DeviceSettingsProcessor
             EntityId = entityId,
             Data = new Data { Com = new Com { Valnenex = valnenex } }
         });
+
+    private static string? ValueOf(ValnenexDeviceApi.Setting setting) => setting.Value?.ToString() ?? setting.ValueString;
 
     /// <summary>
     /// The values of an object's set properties, by name.
