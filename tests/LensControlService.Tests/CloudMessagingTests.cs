@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using Cloud;
 using LensControlService.Events;
 using LensControlService.LensServiceApi.Messages;
+using LensControlService.Utilities;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,14 +18,17 @@ namespace LensControlService.Tests;
 /// <summary>
 /// The service as its start composes it, in this process, so that a test can publish what 024
 /// (order 7) will collect; with the cloud stand-in, and the device stand-in on files of its own.
+/// One runs at a time (the collection), as the device stand-in and the client context are the
+/// process's.
 /// </summary>
-public sealed class CloudMessagingService : IAsyncLifetime
+public class CloudMessagingService : IAsyncLifetime
 {
     public const string ApplicationId = "app-1";
     public string Folder { get; } = Directory.CreateTempSubdirectory().FullName;
     public string ControlFile => Path.Combine(Folder, "PolyBus.control");
     public string ShutdownLog => Path.Combine(Folder, "shutdown.log");
     public HttpClient Cloud { get; private set; } = new();
+    protected virtual ClientContext Context => ClientContext.VANILLA;
     public IServiceProvider Services => host!.Services;
     private readonly List<IEvent> received = [];
     private WebApplication? cloud;
@@ -34,7 +39,7 @@ public sealed class CloudMessagingService : IAsyncLifetime
     {
         // What the start detects here (no room or desktop file); set, so that the room file another
         // test writes for a moment can't make this process a room.
-        GlobalConstants.ClientContext = ClientContext.VANILLA;
+        GlobalConstants.ClientContext = Context;
         cloud = CloudServer.Build(["--urls", "http://127.0.0.1:0", "--TokenLifetimeSeconds", "62"]);
         await cloud.StartAsync();
         string url = cloud.Urls.Single();
@@ -51,6 +56,7 @@ public sealed class CloudMessagingService : IAsyncLifetime
             {
                 ["Constants:ServiceProgramDataPath"] = Path.Combine(Folder, "data"),
                 ["Constants:ServiceLogsProgramDataPath"] = Path.Combine(Folder, "logs"),
+                ["Constants:ValnenexLensRoomLogsProgramDataPath"] = Path.Combine(Folder, "room-logs"),
                 ["Constants:DevicesDataLogsPath"] = Path.Combine(Folder, "devices"),
                 ["Constants:DfuProgramDataPath"] = Path.Combine(Folder, "dfu"),
                 ["Lens:GraphQlEndpoint"] = url + "/graphql",
@@ -74,7 +80,7 @@ public sealed class CloudMessagingService : IAsyncLifetime
                      typeof(DeviceRebootRequested), typeof(DeviceResetRequested), typeof(MtrOnboardingStatusChanged), typeof(DevicePolicyUpdateReceived),
                      typeof(ScheduleDfuRequested), typeof(ClientLogFilesNeeded), typeof(DeviceSettingUpdateRequested),
                      typeof(MtrSettingUpdateRequested), typeof(TelemetryConfigurationRequested), typeof(TelemetryZooEntityUpdateRequested),
-                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead) }.Distinct())
+                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead), typeof(MtrSettingValueRequested) }.Distinct())
             typeof(CloudMessagingService).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                 .MakeGenericMethod(type).Invoke(this, null);
         await host.StartAsync();
@@ -163,14 +169,20 @@ public sealed class CloudMessagingService : IAsyncLifetime
         await host!.StopAsync();
         host.Dispose();
         await cloud!.DisposeAsync();
+        GlobalConstants.ClientContext = ClientContext.VANILLA;
     }
 }
 
-[CollectionDefinition("cloud messaging")]
-public class CloudMessagingCollection : ICollectionFixture<CloudMessagingService>;
+/// <summary>
+/// The same as a room system.
+/// </summary>
+public sealed class RoomMessagingService : CloudMessagingService
+{
+    protected override ClientContext Context => ClientContext.MTR;
+}
 
 [Collection("cloud messaging")]
-public class CloudMessagingTests(CloudMessagingService service)
+public class CloudMessagingTests(CloudMessagingService service) : IClassFixture<CloudMessagingService>
 {
     [Fact]
     public async Task TheDesktopAppRegistersConnectsAndReportsItselfAndItsDevices()
@@ -385,5 +397,45 @@ public class CloudMessagingTests(CloudMessagingService service)
         Assert.True(SpinWait.SpinUntil(() => service.Cloud.GetFromJsonAsync<JsonArray>($"/test/devices/{CloudMessagingService.ApplicationId}/d2c").Result!
             .Count(m => m is JsonObject o && (string?)o["frameId"] == app) > 1, TimeSpan.FromSeconds(15)));
         Assert.False(service.Got<ScheduleDfuRequested>(e => e.DeviceId == "PLT_0X92F0_SI2C0001"));
+    }
+}
+
+[Collection("cloud messaging")]
+public class RoomMessagingTests(RoomMessagingService service) : IClassFixture<RoomMessagingService>
+{
+    [Fact]
+    public async Task ARoomIsOnboardedByPinAndUploadsItsLogs()
+    {
+        // What 023 (order 8) reads of the room.
+        service.Next<MtrSettingValueRequested>();
+        service.Publish(new MtrSettingValueRead { Setting = new Setting { Name = "MTRUserDisplayName", ValueString = "Room 1" } });
+        service.Publish(new RegisterEndUserApplicationWithTenantTokenRequested
+        {
+            TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a", ApplicationId = CloudMessagingService.ApplicationId, ProxyAgentVersion = "1.0.0"
+        });
+        service.Next<MtrOnboardingStatusChanged>(e => e.Status == MtrOnboarding.Onboarded);
+        var init = service.Sent(m => (string?)m["type"] == "INIT");
+        await service.SendToDeviceAsync(new { name = "INIT", frameId = (string?)init["frameId"], status = new { code = 200 }, payload = new { isOnboarded = true } });
+        service.Next<LensCloudRegistrationComplete>();
+
+        // Onboarding by PIN: the cloud gives the PIN, then tells that the room is provisioned.
+        service.Publish(new MtrOnboardingMethodSelected { SelectedOnboardingMethod = MtrOnboarding.Known });
+        init = service.Sent(m => (string?)m["type"] == "INIT" && (string?)m["frameId"] != (string?)init["frameId"]);
+        await service.SendToDeviceAsync(new
+        {
+            name = "INIT", frameId = (string?)init["frameId"], status = new { code = 200 },
+            payload = new { isOnboarded = false, onboardingCode = "4321", onboardingCodeExpiration = 600, onboardingUrl = "http://127.0.0.1/onboard", onboardingQrUrl = "http://127.0.0.1/qr" }
+        });
+        Assert.Equal("4321", service.Next<MtrOnboardingStatusChanged>(e => e.Status == MtrOnboarding.Pending).Pin);
+        await service.SendToDeviceAsync(new { name = "CLOUD_MESSAGE", frameId = Guid.NewGuid().ToString(), status = new { code = 200 }, payload = new { attr = "DeviceProvisioned", tenantId = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a01" } });
+        service.Next<MtrOnboardingStatusChanged>(e => e.Status == MtrOnboarding.Onboarded);
+
+        // A room uploads its newest logs itself.
+        Directory.CreateDirectory(Path.Combine(service.Folder, "room-logs", "app"));
+        File.WriteAllText(Path.Combine(service.Folder, "room-logs", "app", "room.log"), "room log");
+        Directory.CreateDirectory(Path.Combine(service.Folder, "logs"));
+        File.WriteAllText(Path.Combine(service.Folder, "logs", "LensControlService.log"), "service log");
+        Assert.Equal(200, (int?)(await service.AskAsync("UPLOAD_DIAGNOSTICS"))["status"]!["code"]);
+        Assert.Contains((await service.Cloud.GetFromJsonAsync<JsonArray>("/test/blobs"))!, b => ((string)b!["name"]!).Contains("RoomLogs_"));
     }
 }

@@ -114,6 +114,8 @@ public sealed class FirmwareUpdateBus : IDisposable
     }
 }
 
+// With the in-process cloud hosts, as they set the process's client context.
+[Collection("cloud messaging")]
 public class FirmwareUpdateBusTests
 {
     private static string Policy(string deviceId, string policy, string archiveUrl = "") =>
