@@ -12,6 +12,7 @@ public interface ITelemetryConfigurationService
     /// Applies telemetry settings carried by a received device policy.
     /// </summary>
     void ProcessTelemetrySettings(DevicePolicyUpdateReceived policy);
+    void SendZooEntityUpdate(string deviceId, bool? reportsEnabled, string? reportsServer);
     bool GetCurrentTelemetryEnabled();
     string GetCurrentTelemetryServer();
 }

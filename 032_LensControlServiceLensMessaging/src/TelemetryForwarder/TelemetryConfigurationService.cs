@@ -259,7 +259,7 @@ namespace LensControlService.LensMessaging.TelemetryForwarder
             SaveTelemetryConfiguration(enabled, serverUrl);
         }
 
-        private void SendZooEntityUpdate(string deviceId, bool? reportsEnabled, string? reportsServer)
+        public void SendZooEntityUpdate(string deviceId, bool? reportsEnabled, string? reportsServer)
         {
             var zooEntityUpdate = CreateTelemetryZooEntityUpdate(deviceId, reportsEnabled, reportsServer);
             this.lensMessageSender.SendZooEntityUpdateMessage(zooEntityUpdate);
