@@ -48,6 +48,19 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel
     public class GlobalSettingsResponse
     {
     }
+
+    /// <summary>
+    /// The answer of each device registration mutation.
+    /// </summary>
+    public class RegisteredDevice
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
+        public string DeviceKey { get; set; } = string.Empty;
+        public string IdScope { get; set; } = string.Empty;
+        public string TenantId { get; set; } = string.Empty;
+    }
 }
 
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel
@@ -83,17 +96,7 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDevic
 {
     public class RegisteredDeviceModelRootObject
     {
-        public RegisterMTRDevice RegisterMTRDevice { get; set; } = new();
-    }
-
-    public class RegisterMTRDevice
-    {
-        public bool Success { get; set; }
-        public string Error { get; set; } = string.Empty;
-        public string DeviceId { get; set; } = string.Empty;
-        public string DeviceKey { get; set; } = string.Empty;
-        public string IdScope { get; set; } = string.Empty;
-        public string TenantId { get; set; } = string.Empty;
+        public RegisteredDevice RegisterMTRDevice { get; set; } = new();
     }
 }
 
@@ -101,17 +104,7 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUs
 {
     public class RegisteredEndUserDeviceForTenantModelRootObject
     {
-        public RegisterEndUserDeviceForTenant RegisterEndUserDeviceForTenant { get; set; } = new();
-    }
-
-    public class RegisterEndUserDeviceForTenant
-    {
-        public bool Success { get; set; }
-        public string Error { get; set; } = string.Empty;
-        public string DeviceId { get; set; } = string.Empty;
-        public string DeviceKey { get; set; } = string.Empty;
-        public string IdScope { get; set; } = string.Empty;
-        public string TenantId { get; set; } = string.Empty;
+        public RegisteredDevice RegisterEndUserDeviceForTenant { get; set; } = new();
     }
 }
 
@@ -119,16 +112,6 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUs
 {
     public class RegisteredEndUserDeviceModelRootObject
     {
-        public RegisterEndUserDevice RegisterEndUserDevice { get; set; } = new();
-    }
-
-    public class RegisterEndUserDevice
-    {
-        public bool Success { get; set; }
-        public string Error { get; set; } = string.Empty;
-        public string DeviceId { get; set; } = string.Empty;
-        public string DeviceKey { get; set; } = string.Empty;
-        public string IdScope { get; set; } = string.Empty;
-        public string TenantId { get; set; } = string.Empty;
+        public RegisteredDevice RegisterEndUserDevice { get; set; } = new();
     }
 }
