@@ -30,10 +30,9 @@ public class CloudMessagingService : IAsyncLifetime
     public HttpClient Cloud { get; private set; } = new();
     protected virtual ClientContext Context => ClientContext.VANILLA;
     public IServiceProvider Services => host!.Services;
-    private readonly List<IEvent> received = [];
     private WebApplication? cloud;
     private IHost? host;
-    private ISubscription? subscription;
+    private RecordedEvents? events;
 
     public async Task InitializeAsync()
     {
@@ -75,16 +74,13 @@ public class CloudMessagingService : IAsyncLifetime
             .ConfigureLogging(logging => logging.ClearProviders())
             .ConfigureServices(ServiceStart.ConfigureServices)
             .Build();
-        subscription = host.Services.GetRequiredService<IBus>().Subscribe("test");
-        foreach (var type in new[] { typeof(LensCloudRegistrationComplete), typeof(LensCloudRegistrationTerminated), typeof(UserLoggedIn), typeof(ErrorOccurred),
+        events = new RecordedEvents(host.Services.GetRequiredService<IBus>(), new[] { typeof(LensCloudRegistrationComplete), typeof(LensCloudRegistrationTerminated), typeof(UserLoggedIn), typeof(ErrorOccurred),
                      typeof(DeviceRebootRequested), typeof(DeviceResetRequested), typeof(MtrOnboardingStatusChanged), typeof(DevicePolicyUpdateReceived),
                      typeof(ScheduleDfuRequested), typeof(ClientLogFilesNeeded), typeof(DeviceSettingUpdateRequested),
                      typeof(MtrSettingUpdateRequested), typeof(TelemetryConfigurationRequested), typeof(TelemetryZooEntityUpdateRequested),
-                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead), typeof(MtrSettingValueRequested) }.Distinct())
-            typeof(CloudMessagingService).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .MakeGenericMethod(type).Invoke(this, null);
+                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead), typeof(MtrSettingValueRequested) });
         await host.StartAsync();
-        _ = subscription.WaitForEventsAsync(CancellationToken.None);
+        events.Start(CancellationToken.None);
         // What 024 reports of this machine.
         Publish(new SystemInformationCollected { SystemInformation = new SystemInformationData { ApplicationId = ApplicationId, SystemName = "desk-1", DeviceName = "desk-1", BiosSerialNumber = "BIOS-1" } });
         Publish(new NetworkInformationCollected { Interfaces = [new NetworkInterfaceData { Ipv4Address = "192.0.2.10", ConnectionType = "Ethernet" }] });
@@ -94,27 +90,13 @@ public class CloudMessagingService : IAsyncLifetime
     [System.Runtime.InteropServices.DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
-    private void Receive<T>() where T : IEvent => subscription!.RegisterBlocking<T>(e =>
-    {
-        lock (received)
-            received.Add(e);
-    });
+    public void Publish<T>(T e) where T : IEvent => events!.Publish(e);
 
-    public void Publish<T>(T e) where T : IEvent => subscription!.Publish(e);
+    public T Next<T>(Func<T, bool>? match = null) where T : IEvent => events!.Next(match);
 
-    public T Next<T>(Func<T, bool>? match = null) where T : IEvent => ServiceClientTests.Take(received, match);
+    public bool Any<T>(Func<T, bool> match) where T : IEvent => events!.Any(match);
 
-    public bool Got<T>(Func<T, bool> match) where T : IEvent
-    {
-        lock (received)
-            return received.OfType<T>().Any(match);
-    }
-
-    public void Forget()
-    {
-        lock (received)
-            received.Clear();
-    }
+    public void Forget() => events!.Forget();
 
     public async Task<string> JwtAsync() =>
         (await (await Cloud.PostAsync("/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -396,7 +378,7 @@ public class CloudMessagingTests(CloudMessagingService service) : IClassFixture<
         // The response timeout is 3 s in these tests.
         Assert.True(SpinWait.SpinUntil(() => service.Cloud.GetFromJsonAsync<JsonArray>($"/test/devices/{CloudMessagingService.ApplicationId}/d2c").Result!
             .Count(m => m is JsonObject o && (string?)o["frameId"] == app) > 1, TimeSpan.FromSeconds(15)));
-        Assert.False(service.Got<ScheduleDfuRequested>(e => e.DeviceId == "PLT_0X92F0_SI2C0001"));
+        Assert.False(service.Any<ScheduleDfuRequested>(e => e.DeviceId == "PLT_0X92F0_SI2C0001"));
     }
 }
 

@@ -29,8 +29,7 @@ public sealed class FirmwareUpdateBus : IDisposable
     public string Folder { get; } = Directory.CreateTempSubdirectory().FullName;
     public IServiceProvider Services => host.Services;
     private readonly IHost host;
-    private readonly ISubscription subscription;
-    private readonly List<IEvent> received = [];
+    private readonly RecordedEvents events;
     private readonly CancellationTokenSource stop = new();
 
     public FirmwareUpdateBus()
@@ -71,23 +70,14 @@ public sealed class FirmwareUpdateBus : IDisposable
         host = builder.Build();
         host.Services.GetRequiredService<IKeyValueDatabase>().Save(GlobalConstants.DeviceIdDatabaseKey, "app-1");
 
-        subscription = host.Services.GetRequiredService<IBus>().Subscribe("test");
-        foreach (var type in new[] { typeof(PoliciesUpdatePostponeChanged), typeof(FirmwareUpdateRequestChanged), typeof(RemoveAllDfuScheduleRequested),
-                     typeof(DfuAutomaticUpdateSettingsChangeRequested), typeof(SilentDfuModeChanged), typeof(DfuStatusChanged), typeof(ScheduleDfuRequested),
-                     typeof(DeviceSettingValueRequested) })
-            typeof(FirmwareUpdateBus).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .MakeGenericMethod(type).Invoke(this, null);
+        events = new RecordedEvents(host.Services.GetRequiredService<IBus>(), typeof(PoliciesUpdatePostponeChanged), typeof(FirmwareUpdateRequestChanged),
+            typeof(RemoveAllDfuScheduleRequested), typeof(DfuAutomaticUpdateSettingsChangeRequested), typeof(SilentDfuModeChanged), typeof(DfuStatusChanged),
+            typeof(ScheduleDfuRequested), typeof(DeviceSettingValueRequested));
         host.StartAsync().Wait();
-        _ = subscription.WaitForEventsAsync(stop.Token);
+        events.Start(stop.Token);
     }
 
-    private void Receive<T>() where T : IEvent => subscription.RegisterBlocking<T>(e =>
-    {
-        lock (received)
-            received.Add(e);
-    });
-
-    public void Publish<T>(T e) where T : IEvent => subscription.Publish(e);
+    public void Publish<T>(T e) where T : IEvent => events.Publish(e);
 
     /// <summary>
     /// A headset on USB, as the devices part reports it.
@@ -98,6 +88,44 @@ public sealed class FirmwareUpdateBus : IDisposable
         FirmwareVersion = firmwareVersion, State = DeviceState.Online, Attached = true, DeviceType = DeviceType.Headset, DeviceConnectionTypeToHostPc = "USB",
     };
 
+    public T Next<T>(Func<T, bool>? match = null) where T : IEvent => events.Next(match);
+
+    public bool Any<T>(Func<T, bool> match) where T : IEvent => events.Any(match);
+
+    public void Dispose()
+    {
+        host.StopAsync().Wait();
+        stop.Cancel();
+        host.Dispose();
+    }
+}
+
+/// <summary>
+/// The events of the given types that a test's subscription to a bus received.
+/// </summary>
+public sealed class RecordedEvents
+{
+    private readonly ISubscription subscription;
+    private readonly List<IEvent> received = [];
+
+    public RecordedEvents(IBus bus, params Type[] types)
+    {
+        subscription = bus.Subscribe("test");
+        foreach (var type in types)
+            typeof(RecordedEvents).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .MakeGenericMethod(type).Invoke(this, null);
+    }
+
+    private void Receive<T>() where T : IEvent => subscription.RegisterBlocking<T>(e =>
+    {
+        lock (received)
+            received.Add(e);
+    });
+
+    public void Start(CancellationToken cancellationToken) => _ = subscription.WaitForEventsAsync(cancellationToken);
+
+    public void Publish<T>(T e) where T : IEvent => subscription.Publish(e);
+
     public T Next<T>(Func<T, bool>? match = null) where T : IEvent => ServiceClientTests.Take(received, match);
 
     public bool Any<T>(Func<T, bool> match) where T : IEvent
@@ -106,11 +134,10 @@ public sealed class FirmwareUpdateBus : IDisposable
             return received.OfType<T>().Any(match);
     }
 
-    public void Dispose()
+    public void Forget()
     {
-        host.StopAsync().Wait();
-        stop.Cancel();
-        host.Dispose();
+        lock (received)
+            received.Clear();
     }
 }
 
