@@ -74,7 +74,8 @@ public static class ServiceStart
                 .UseLensMessaging()
                 .UseDeviceSettingsPolicies()
                 .UseAuthCache()
-                .UseCloudDeviceSettings();
+                .UseCloudDeviceSettings()
+                .UseCallStatistics();
         }
 
         if (GlobalConstants.IsWindowsOS)

@@ -8,7 +8,8 @@ using Microsoft.IdentityModel.Tokens;
 
 namespace Cloud;
 
-public record TenantAccount(string TenantId, string TenantToken);
+// DailyCallSeconds: each app's call seconds on every day, for the call analytics.
+public record TenantAccount(string TenantId, string TenantToken, Dictionary<string, long>? DailyCallSeconds = null);
 
 // A client that may get a JWT from /oauth/token: one of the data file's, or one issued for a tenant token.
 public record ClientAccount(string ClientId, string ClientSecret, string TenantId, string? Oid = null, string? Email = null, string? Name = null);
@@ -46,6 +47,8 @@ public class Accounts
     public string IdScope { get; }
 
     public TenantAccount? FindTenant(string? tenantToken) => tenants.FirstOrDefault(t => t.TenantToken == tenantToken);
+
+    public TenantAccount? FindTenantById(string tenantId) => tenants.FirstOrDefault(t => t.TenantId == tenantId);
 
     public ClientAccount? FindClient(string? clientId, string? clientSecret) =>
         clients.Concat(issuedClients.Values).FirstOrDefault(c => c.ClientId == clientId && c.ClientSecret == clientSecret);

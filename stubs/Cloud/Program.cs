@@ -32,7 +32,7 @@ namespace Cloud
             builder.Services.AddSingleton<RequestLog>();
             builder.Services.AddHttpContextAccessor();
             builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>().AddSingleton<ProductBuildResolver>()
-                .AddSingleton<MutationResolver>();
+                .AddSingleton<MutationResolver>().AddSingleton<TenantResolver>().AddSingleton<TenantAnalyticsResolver>();
             builder.Services.AddGraphQL(b => b.AddSchema(_ => Catalog.CreateSchema()).AddSystemTextJson());
 
             var app = builder.Build();

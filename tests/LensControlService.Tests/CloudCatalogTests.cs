@@ -88,4 +88,27 @@ public class CloudCatalogTests : ServiceClientTests, IClassFixture<RunningCloudS
             await RunningService.StopAsync(restarted);
         }
     }
+
+    [Fact]
+    public void CallUsageOfATenantTokenCoversTheSevenWholeDaysBeforeToday()
+    {
+        client.Send(new GetCallUsageRequested { TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a", TenantId = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a01" });
+        var usage = Next<CallUsageRetrieved>();
+        Assert.True(usage.IsSuccess);
+        var teams = usage.CallDurationByApp.Single(a => a.AppName == "Microsoft Teams");
+        Assert.Equal(7 * 1800, teams.TotalSeconds);
+        Assert.Equal(DateTime.UtcNow.Date.AddDays(-7), teams.TimeSeries[0].DateTime.ToUniversalTime());
+        Assert.Equal(DateTime.UtcNow.Date.AddDays(-1), teams.TimeSeries[^1].DateTime.ToUniversalTime());
+        Assert.Contains(service.CloudRequests.Requests, r => r.Fields == "tenant" && r.Authorization!.StartsWith("Bearer ")
+            && r.Variables.Contains($"\"end\":\"{DateTime.UtcNow.Date.AddSeconds(-1):yyyy-MM-ddTHH:mm:ss}Z\""));
+    }
+
+    [Fact]
+    public void CallUsageWithoutACredentialOrTenantFails()
+    {
+        client.Send(new GetCallUsageRequested { TenantId = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a01" });
+        Assert.False(Next<CallUsageRetrieved>().IsSuccess);
+        client.Send(new GetCallUsageRequested { TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a", TenantId = " " });
+        Assert.False(Next<CallUsageRetrieved>().IsSuccess);
+    }
 }

@@ -57,6 +57,7 @@ public class RunningService : IAsyncLifetime
         startInfo.Environment["Lens__DisableCloudConnectivity"] = Offline.ToString();
         startInfo.Environment["Lens__GraphQlEndpoint"] = cloud!.Urls.Single() + "/graphql";
         startInfo.Environment["Lens__GraphQlRetryWindowInHours"] = "0.002";
+        startInfo.Environment["Lens__AuthTokenEndpoint"] = cloud!.Urls.Single() + "/oauth/token";
         // The firmware and installer stand-ins (README), and the desktop app's version in a plist.
         var plist = Path.Combine(dataPath, "..", "LensDesktop.plist");
         File.WriteAllText(plist, "<plist><dict><key>Version</key><string>1.0.0</string></dict></plist>");
@@ -124,7 +125,7 @@ public abstract class ServiceClientTests : IDisposable
                      typeof(DeviceLibraryLogRetrieved), typeof(DeviceStatusUpdate), typeof(ErrorOccurred), typeof(DeviceList), typeof(CSRCreated),
                      typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(GetAvailableDeviceFirmwareResponse), typeof(ScheduleDfuRequested),
                      typeof(DeviceRequestedToBeReplugged), typeof(DfuAutomaticUpdateSettingsChanged), typeof(NewestSoftwareVersionRetrieved),
-                     typeof(SoftwareUpdateExecutionStatusChanged), typeof(LensDesktopUpdateStatusEvent) })
+                     typeof(SoftwareUpdateExecutionStatusChanged), typeof(LensDesktopUpdateStatusEvent), typeof(CallUsageRetrieved) })
         {
             registration.Subscriptions.Add(type.Name);
             typeof(ServiceClientTests).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!

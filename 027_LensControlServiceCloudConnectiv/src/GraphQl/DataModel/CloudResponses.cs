@@ -8,6 +8,35 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel
     /// </summary>
     public class CallDurationResponse
     {
+        public CallDurationTenant Tenant { get; set; } = new();
+    }
+
+    public class CallDurationTenant
+    {
+        public CallDurationAnalytics Analytics { get; set; } = new();
+    }
+
+    public class CallDurationAnalytics
+    {
+        public CallDuration CallDuration { get; set; } = new();
+    }
+
+    public class CallDuration
+    {
+        public List<CallDurationByApp> ByApp { get; set; } = [];
+    }
+
+    public class CallDurationByApp
+    {
+        public string AppName { get; set; } = string.Empty;
+        public List<CallDurationTimeSeries> TimeSeries { get; set; } = [];
+        public long TotalSeconds { get; set; }
+    }
+
+    public class CallDurationTimeSeries
+    {
+        public long TotalSeconds { get; set; }
+        public DateTime DateTime { get; set; }
     }
 
     public class RootGetMyIp

@@ -274,3 +274,18 @@ public record MtrSettingUpdateRequested : IEvent
     public string Name { get; init; } = string.Empty;
     public string Value { get; init; } = string.Empty;
 }
+
+// The tenant's call usage of the last seven days (037 answers each request once).
+
+public record GetCallUsageRequested : LensClientApiMessage, IEvent
+{
+    public string JwtToken { get; init; } = string.Empty;
+    public string? TenantToken { get; init; }
+    public string TenantId { get; init; } = string.Empty;
+}
+
+public record CallUsageRetrieved : LensClientApiMessage, IEvent
+{
+    public IImmutableList<Data.CallDurationForApp> CallDurationByApp { get; init; } = ImmutableList<Data.CallDurationForApp>.Empty;
+    public bool IsSuccess { get; init; }
+}
