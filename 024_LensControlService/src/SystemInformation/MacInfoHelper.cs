@@ -315,5 +315,20 @@ namespace LensControlService.SystemInformation
 
             return string.Empty;
         }
+
+        // MacSystemInformation leaves these fields empty on macOS, so there is nothing to read.
+        public string GetInstalledRamGb() => string.Empty;
+
+        public string GetUsableRamGb() => string.Empty;
+
+        public string GetCPUType() => string.Empty;
+
+        public string GetEdition() => string.Empty;
+
+        public string GetBiosSerialNumber() => string.Empty;
+
+        public string GetBaseBoardManufacturer() => string.Empty;
+
+        public string GetBaseBoardProduct() => string.Empty;
     }
 }

@@ -23,7 +23,7 @@ public class SystemInformationBackgroundService : BackgroundService
     private readonly IGraphQlQuery graphQlQuery;
     private readonly IEnvironmentProvider environmentProvider;
     private readonly IDeviceIdResolver deviceIdResolver;
-    private readonly SystemEventMonitor.INetworkChangeEvents networkChangeEvents;
+    private readonly global::SystemEventMonitor.INetworkChangeEvents networkChangeEvents;
     private readonly TasksTracker tasksTracker = new();
 
     public SystemInformationBackgroundService(
@@ -33,7 +33,7 @@ public class SystemInformationBackgroundService : BackgroundService
         ISystemInformation systemInformation,
         IGraphQlQuery graphQlQuery,
         IEnvironmentProvider environmentProvider,
-        SystemEventMonitor.INetworkChangeEvents networkChangeEvents,
+        global::SystemEventMonitor.INetworkChangeEvents networkChangeEvents,
         IDeviceIdResolver deviceIdResolver)
     {
         this.logger = logger;

@@ -12,6 +12,12 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel
 
     public class RootGetMyIp
     {
+        public GetMyIp? GetMyIp { get; set; }
+    }
+
+    public class GetMyIp
+    {
+        public string? Ip { get; set; }
     }
 
     public class UserInvites
