@@ -2,7 +2,6 @@ using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
-using LensControlService.Utilities.Networking;
 using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
@@ -59,7 +58,9 @@ public static class ServiceStart
             .UseServiceUpdateOptions(context.Configuration)
             .UseDfuExecution()
             .UseDfuValidation()
-            .UseDevicePolicies();
+            .UseDevicePolicies()
+            // 024's system information follows the network with the cloud and without it.
+            .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>();
 
         // One switch between the cloud catalog and the offline one that ships beside the service.
         if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
@@ -70,7 +71,6 @@ public static class ServiceStart
         {
             services.UseGraphQlQuery(context.Configuration)
                 .AddTransient<IWebFileDownloader, WebFileDownloader>()
-                .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
                 .UseLensMessaging()
                 .UseDeviceSettingsPolicies()
                 .UseAuthCache()
@@ -80,7 +80,7 @@ public static class ServiceStart
         if (GlobalConstants.IsWindowsOS)
         {
             services.UseWindowsRegistrySystemDatabase()
-                .AddSingleton<INetwork, WindowsNetwork>()
+                .UseWindowsSystemInformation()
                 .UseWindowsDesktopInstaller()
                 .UseValnenexUpdateServiceHandler()
                 .UseWUSDfuExecution();
@@ -88,7 +88,7 @@ public static class ServiceStart
         else
         {
             services.UseMacSystemDatabase()
-                .AddSingleton<INetwork, MacNetwork>()
+                .UseMacSystemInformation()
                 .UseMacDesktopInstaller();
         }
     }

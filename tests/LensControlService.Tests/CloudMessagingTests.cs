@@ -16,8 +16,8 @@ using Xunit;
 namespace LensControlService.Tests;
 
 /// <summary>
-/// The service as its start composes it, in this process, so that a test can publish what 024
-/// (order 7) will collect; with the cloud stand-in, and the device stand-in on files of its own.
+/// The service as its start composes it, in this process, so that a test can publish in place of
+/// what 024 collects of this machine; with the cloud stand-in, and the device stand-in on files of its own.
 /// One runs at a time (the collection), as the device stand-in and the client context are the
 /// process's.
 /// </summary>
@@ -78,10 +78,11 @@ public class CloudMessagingService : IAsyncLifetime
                      typeof(DeviceRebootRequested), typeof(DeviceResetRequested), typeof(MtrOnboardingStatusChanged), typeof(DevicePolicyUpdateReceived),
                      typeof(ScheduleDfuRequested), typeof(ClientLogFilesNeeded), typeof(DeviceSettingUpdateRequested),
                      typeof(MtrSettingUpdateRequested), typeof(TelemetryConfigurationRequested), typeof(TelemetryZooEntityUpdateRequested),
-                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead), typeof(MtrSettingValueRequested) });
+                     typeof(GetJWTForTenantTokenResponse), typeof(CurrentUserCredentialsUpdated), typeof(UserLoggedOut), typeof(DeviceSettingsRead), typeof(MtrSettingValueRequested), typeof(NetworkInformationCollected) });
         await host.StartAsync();
         events.Start(CancellationToken.None);
-        // What 024 reports of this machine.
+        // Once 024 has reported this machine (its last report), a machine with the ids and addresses the tests name.
+        Next<NetworkInformationCollected>();
         Publish(new SystemInformationCollected { SystemInformation = new SystemInformationData { ApplicationId = ApplicationId, SystemName = "desk-1", DeviceName = "desk-1", BiosSerialNumber = "BIOS-1" } });
         Publish(new NetworkInformationCollected { Interfaces = [new NetworkInterfaceData { Ipv4Address = "192.0.2.10", ConnectionType = "Ethernet" }] });
         Publish(new PublicIpAddressCollected { PublicIp = "198.51.100.7" });

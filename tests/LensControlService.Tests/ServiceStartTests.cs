@@ -16,6 +16,8 @@ public class ServiceStartTests
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LensControlService")) { RedirectStandardOutput = true };
         startInfo.Environment["Constants__ServiceProgramDataPath"] = Path.Combine(directory, "data");
         startInfo.Environment["Constants__ServiceLogsProgramDataPath"] = Path.Combine(directory, "logs");
+        // No cloud here: 024's public IP lookup, which the stop waits for, gives up after a second.
+        startInfo.Environment["Lens__GraphQlRetryWindowInHours"] = "0.0003";
         using var service = Process.Start(startInfo)!;
         try
         {
