@@ -57,6 +57,7 @@ public static class ServiceStart
             .UseServiceOptions(context.Configuration)
             .UseSilentAudioOptions(context.Configuration)
             .UseServiceUpdateOptions(context.Configuration)
+            .UseImageDownloaderOptions(context.Configuration)
             .UseDfuExecution()
             .UseDfuValidation()
             .UseDevicePolicies();
@@ -64,12 +65,14 @@ public static class ServiceStart
         // One switch between the cloud catalog and the offline one that ships beside the service.
         if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
         {
-            services.UseLocalProductCatalog();
+            services.UseLocalProductCatalog()
+                .UseGetCloudlessDeviceImageEvents();
         }
         else
         {
             services.UseGraphQlQuery(context.Configuration)
                 .AddTransient<IWebFileDownloader, WebFileDownloader>()
+                .UseGetDeviceImageEvents()
                 .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
                 .UseLensMessaging()
                 .UseDeviceSettingsPolicies()

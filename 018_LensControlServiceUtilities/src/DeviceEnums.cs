@@ -51,7 +51,8 @@ public enum DeviceType
     ConferenceSpeaker,
     HID,
     Earpiece_V4w,
-    Headset_V4w
+    Headset_V4w,
+    SPOKES
 }
 
 /// <summary>

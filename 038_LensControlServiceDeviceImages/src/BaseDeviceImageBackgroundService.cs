@@ -115,7 +115,7 @@ public abstract class BaseDeviceImageBackgroundService : EventHandlingBackground
             return false;
         }
 
-        var file = url.Replace(@"media:///", string.Empty).Replace(@"/", @"\");
+        var file = url.Replace(@"media:///", string.Empty).Replace("/", Path.DirectorySeparatorChar.ToString());
 
         return !string.IsNullOrWhiteSpace(file) && FileSystem.FileExists(file);
     }

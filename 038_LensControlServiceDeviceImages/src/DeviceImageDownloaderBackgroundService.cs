@@ -416,8 +416,8 @@ public class DeviceImageDownloaderBackgroundService : EventHandlingBackgroundSer
             return false;
         }
 
-        // Undoes the URL form built in the download step, turning slashes back into backslashes.
-        var localPath = url.Replace(DeviceImageBackgroundServiceConst.MEDIA_PREFIX, string.Empty).Replace("/", "\\");
+        // Undoes the URL form built in the download step, turning slashes back into the platform's separator.
+        var localPath = url.Replace(DeviceImageBackgroundServiceConst.MEDIA_PREFIX, string.Empty).Replace("/", Path.DirectorySeparatorChar.ToString());
         return !string.IsNullOrWhiteSpace(localPath) && fileSystem.FileExists(localPath);
     }
 
@@ -442,7 +442,7 @@ public class DeviceImageDownloaderBackgroundService : EventHandlingBackgroundSer
         
         // Writes the new cushion type onto the attached device so later device events carry it
         // too.
-        device.Properties.EarCushionType = read.Setting.ValueEnum.ToEarCushionType();
+        device.EarCushionType = read.Setting.ValueEnum.ToEarCushionType();
 
         if (logger.IsEnabled(LogLevel.Information))
         {

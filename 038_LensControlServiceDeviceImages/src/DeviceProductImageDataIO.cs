@@ -24,19 +24,24 @@ public class DeviceProductImageDataIO : IDeviceProductImageDataIO
         databaseKeyDirectory = constantsOptions.Value.ServiceProgramDataPath;
     }
 
-    public void SaveData(IDictionary<string, IEnumerable<ProductImageData>> deviceProductImageData)
+    public Task SaveDataAsync(IDictionary<string, IEnumerable<ProductImageData>> deviceProductImageData, CancellationToken cancellationToken)
     {
         // Stored under a fixed name, so each save replaces the whole set rather than merging with
         // it.
-        database.Save(deviceProductImageData, deviceProductImages, databaseKeyDirectory);
+        return database.SaveAsync(deviceProductImageData, deviceProductImages, cancellationToken, databaseKeyDirectory);
     }
 
-    public IDictionary<string, IEnumerable<ProductImageData>> LoadData()
+    public async Task<IDictionary<string, IEnumerable<ProductImageData>>> LoadDataAsync(CancellationToken cancellationToken)
     {
         // A missing entry yields an empty dictionary rather than null, so callers can index and
         // add without a null check.
-        return database
-            .Read<ConcurrentDictionary<string, IEnumerable<ProductImageData>>>(deviceProductImages, databaseKeyDirectory) ??
+        return await database
+            .ReadAsync<ConcurrentDictionary<string, IEnumerable<ProductImageData>>>(deviceProductImages, cancellationToken, databaseKeyDirectory) ??
                new ConcurrentDictionary<string, IEnumerable<ProductImageData>>();
+    }
+
+    // Holds nothing of its own to release; the database is the container's.
+    public void Dispose()
+    {
     }
 }

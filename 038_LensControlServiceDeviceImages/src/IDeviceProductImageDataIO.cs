@@ -5,16 +5,16 @@ namespace LensControlService.DeviceImages;
 /// <summary>
 /// Read and write DeviceProductImageData
 /// </summary>
-public interface IDeviceProductImageDataIO
+public interface IDeviceProductImageDataIO : IDisposable
 {
     /// <summary>
     /// Save the Device Product Image Data
     /// </summary>
     /// <param name="deviceProductImageData"></param>
-    void SaveData(IDictionary<string, IEnumerable<ProductImageData>> deviceProductImageData);
+    Task SaveDataAsync(IDictionary<string, IEnumerable<ProductImageData>> deviceProductImageData, CancellationToken cancellationToken);
 
     /// <summary>
     /// Load the Device Product Image Data
     /// </summary>
-    IDictionary<string, IEnumerable<ProductImageData>> LoadData();
+    Task<IDictionary<string, IEnumerable<ProductImageData>>> LoadDataAsync(CancellationToken cancellationToken);
 }

@@ -20,4 +20,10 @@ public record ProductImageData
     /// </summary>
     [JsonPropertyName("url")]
     public string Url { get; init; }
+
+    /// <summary>
+    /// The url the image was downloaded from
+    /// </summary>
+    [JsonPropertyName("originUrl")]
+    public string OriginUrl { get; init; }
 }

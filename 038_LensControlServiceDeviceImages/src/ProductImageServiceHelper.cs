@@ -1,5 +1,7 @@
 using System;
+using LensControlService.DeviceImages.Data;
 using LensControlService.Utilities;
+using LensControlService.Utilities.Device;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -43,6 +45,27 @@ public static class ProductImageServiceHelper
             colorBlockDictionary.Add("green", ["green", "black"]);
             return colorBlockDictionary;
         }
+    }
+
+    /// <summary>
+    /// The pictures tagged with the device's ear cushion type if there are any, else all of them,
+    /// chosen by colour and form factor.
+    /// </summary>
+    public static IEnumerable<ProductImageData> GetImagesWithTags(ProductImageParam param)
+    {
+        var productImages = param.ProductImages;
+        // The enum names upper-cased are the tag values: NONE, ONEAR, OVEREAR.
+        var cushion = param.EarCushionType?.ToString().ToUpperInvariant();
+        var cushionEdges = productImages?.Edges
+            .Where(edge => edge.Node.Tags?.Any(tag => tag.Key == EarCushionTypeExtensions.TAG_KEY_EAR_CUSHION_TYPE && tag.Value == cushion) == true)
+            .ToList();
+
+        if (cushionEdges is { Count: > 0 })
+        {
+            productImages = productImages! with { Edges = cushionEdges };
+        }
+
+        return GetImagesWithTags(productImages, ColorExtensions.ToColorString(param.ColorCode));
     }
 
     public static IEnumerable<ProductImageData> GetImagesWithTags(ProductImages productImages,
