@@ -33,6 +33,7 @@ namespace Cloud
             builder.Services.AddHttpContextAccessor();
             builder.Services.AddSingleton<QueryResolver>().AddSingleton<HardwareProductResolver>().AddSingleton<ProductBuildResolver>()
                 .AddSingleton<MutationResolver>();
+            builder.Services.AddSingleton<CatalogImageResolver>();
             builder.Services.AddGraphQL(b => b.AddSchema(_ => Catalog.CreateSchema()).AddSystemTextJson());
 
             var app = builder.Build();
@@ -62,6 +63,13 @@ namespace Cloud
                 logger.LogInformation("Download of {File} of {ProductId} {Version}", file, productId, version);
                 return Results.Bytes(ArchiveBytes(productId, version, file), "application/octet-stream", file);
             });
+            // The pictures the catalog names, from images/ beside the program; each request is logged.
+            app.MapGet("/images/{file}", (string file) =>
+            {
+                requestLog.AddDownload($"images/{file}");
+                var path = Path.Combine(AppContext.BaseDirectory, "images", Path.GetFileName(file));
+                return File.Exists(path) ? Results.File(path, "image/png") : Results.NotFound();
+            });
             return app;
         }
 
@@ -78,7 +86,7 @@ namespace Cloud
                 using var body = await JsonDocument.ParseAsync(request.Body);
                 var query = body.RootElement.TryGetProperty("query", out var q) && q.ValueKind == JsonValueKind.String ? q.GetString() : null;
                 var variables = body.RootElement.TryGetProperty("variables", out var v) ? JsonSerializer.Serialize(v) : "null";
-                return new CloudRequest(RootFields(query), variables, authorization);
+                return new CloudRequest(RootFields(query), variables, authorization, query ?? "");
             }
             catch (JsonException)
             {

@@ -1,10 +1,10 @@
 // Stand-in for the cloud's GraphQL endpoint: the log of what the service asked for (README).
 namespace Cloud;
 
-/// <summary>One POST /graphql request: its root field names (comma-separated), variables as JSON text and Authorization header.</summary>
-public record CloudRequest(string Fields, string Variables, string? Authorization);
+/// <summary>One POST /graphql request: its root field names (comma-separated), variables as JSON text, Authorization header and query text.</summary>
+public record CloudRequest(string Fields, string Variables, string? Authorization, string Query = "");
 
-/// <summary>Every POST /graphql request the server got, in order, and every archive download.</summary>
+/// <summary>Every POST /graphql request the server got, in order, and every archive and picture download.</summary>
 public class RequestLog
 {
     private readonly List<CloudRequest> requests = [];
@@ -22,7 +22,7 @@ public class RequestLog
         }
     }
 
-    /// <summary>A snapshot of the archives served so far, as "productId/version/file".</summary>
+    /// <summary>A snapshot of the archives served so far, as "productId/version/file", and of the pictures asked for, as "images/file".</summary>
     public IReadOnlyList<string> Downloads
     {
         get
