@@ -27,7 +27,7 @@ public class CloudCatalogTests : ServiceClientTests, IClassFixture<RunningCloudS
         Control("attach usb-headset-2");
         var device = Next<DeviceUpdated>(e => e.Properties.ProductName == "Catalog Headset AC29").Properties;
         Assert.EndsWith("/docs/AC29/quick-start.pdf", device.ProductQuickStartUrl);
-        Assert.EndsWith("/images/AC29-black.png", Assert.Single(device.ProductImages.Edges).Node.Url);
+        Assert.Contains(device.ProductImages.Edges, e => e.Node.Url.EndsWith("/images/AC29-black.png"));
         Assert.Equal(2099, device.HardwareModel.LaunchDate!.Value.Year);
         Assert.Equal(DeviceSupportState.Prerelease, device.SupportData.State);
 
@@ -81,7 +81,8 @@ public class CloudCatalogTests : ServiceClientTests, IClassFixture<RunningCloudS
         {
             // The firmware is matched anew at each start, and its languages asked once the catalog step is done.
             Assert.True(SpinWait.SpinUntil(() => CloudWasAsked("\"id\":\"AC28\",\"version\":\"1.4.2.142\"", asked), Wait));
-            Assert.False(CloudWasAsked("\"hardwareProductId\":\"AC28\"", asked));
+            // The device's pictures (038) are asked again, its catalog data is not.
+            Assert.False(service.CloudRequests.Requests.Skip(asked).Any(r => r.Variables.Contains("\"hardwareProductId\":\"AC28\"") && r.Query.Contains("metadata")));
         }
         finally
         {

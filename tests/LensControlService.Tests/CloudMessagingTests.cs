@@ -28,6 +28,7 @@ public class CloudMessagingService : IAsyncLifetime
     public string ControlFile => Path.Combine(Folder, "PolyBus.control");
     public string ShutdownLog => Path.Combine(Folder, "shutdown.log");
     public HttpClient Cloud { get; private set; } = new();
+    public RequestLog CloudRequests => cloud!.Services.GetRequiredService<RequestLog>();
     protected virtual ClientContext Context => ClientContext.VANILLA;
     public IServiceProvider Services => host!.Services;
     private WebApplication? cloud;
@@ -53,6 +54,7 @@ public class CloudMessagingService : IAsyncLifetime
             .ConfigureHostConfiguration(configuration => configuration.AddInMemoryCollection(ServiceStart.Constants))
             .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
+                ["Constants:ProgramDataPath"] = Folder,
                 ["Constants:ServiceProgramDataPath"] = Path.Combine(Folder, "data"),
                 ["Constants:ServiceLogsProgramDataPath"] = Path.Combine(Folder, "logs"),
                 ["Constants:ValnenexLensRoomLogsProgramDataPath"] = Path.Combine(Folder, "room-logs"),
@@ -70,6 +72,7 @@ public class CloudMessagingService : IAsyncLifetime
                 ["TelemetryForwarder:MessageTypeFilters:0"] = "DeviceInfo.deviceInfoUpdate",
                 ["Shutdown:Command"] = Path.Combine(Folder, "shutdown.sh"),
                 ["Dfu:SilentUpdateInitialDelayInSeconds"] = "3600",
+                ["ImageDownloader:RetryDownloadImageDelayInMinutes"] = "0.001",
             }))
             .ConfigureLogging(logging => logging.ClearProviders())
             .ConfigureServices(ServiceStart.ConfigureServices)

@@ -53,6 +53,7 @@ public class RunningService : IAsyncLifetime
     {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LensControlService")) { RedirectStandardOutput = true };
         startInfo.Environment["Constants__ServiceProgramDataPath"] = dataPath;
+        startInfo.Environment["Constants__ProgramDataPath"] = Path.GetDirectoryName(dataPath);
         startInfo.Environment["Constants__ServiceLogsProgramDataPath"] = Path.Combine(dataPath, "..", "logs");
         startInfo.Environment["Lens__DisableCloudConnectivity"] = Offline.ToString();
         startInfo.Environment["Lens__GraphQlEndpoint"] = cloud!.Urls.Single() + "/graphql";
@@ -77,6 +78,15 @@ public class RunningService : IAsyncLifetime
 
         _ = started.StandardOutput.ReadToEndAsync();
         return started;
+    }
+
+    /// <summary>
+    /// Stops the service and starts it again on the same data.
+    /// </summary>
+    public async Task RestartAsync()
+    {
+        await StopAsync(service!);
+        service = await StartAsync(DataPath);
     }
 
     public static async Task StopAsync(Process service)

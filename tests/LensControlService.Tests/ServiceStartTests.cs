@@ -14,6 +14,7 @@ public class ServiceStartTests
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LensControlService")) { RedirectStandardOutput = true };
+        startInfo.Environment["Constants__ProgramDataPath"] = directory;
         startInfo.Environment["Constants__ServiceProgramDataPath"] = Path.Combine(directory, "data");
         startInfo.Environment["Constants__ServiceLogsProgramDataPath"] = Path.Combine(directory, "logs");
         using var service = Process.Start(startInfo)!;
