@@ -117,6 +117,13 @@ public class Tokens(IConfiguration configuration)
         });
     }
 
+    // The JWT of the request's Authorization: Bearer header, else null.
+    public static string? Bearer(HttpContext? context)
+    {
+        var header = context?.Request.Headers.Authorization.ToString() ?? "";
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : null;
+    }
+
     // The token's claims when this server signed it and it has not expired; else null and the reason.
     public ClaimsPrincipal? Validate(string? jwt, out string error)
     {

@@ -47,8 +47,7 @@ public class TenantAnalyticsResolver(Accounts accounts, Tokens tokens, IHttpCont
     // One point per day that starts within the range, each with the app's daily seconds of the data file.
     public CallDuration CallDuration([FromSource] TenantRef tenant, TimeRange timeRange, string? increment, bool? filterCurrentUser)
     {
-        var header = http.HttpContext?.Request.Headers.Authorization.ToString() ?? "";
-        var principal = tokens.Validate(header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : null, out var error);
+        var principal = tokens.Validate(Tokens.Bearer(http.HttpContext), out var error);
         if (principal is null || principal.FindFirst("tid")?.Value != tenant.Id)
         {
             throw new ExecutionError(principal is null ? error : $"Not a JWT of tenant {tenant.Id}");

@@ -106,12 +106,8 @@ public class MtrDeviceInput
 public class MutationResolver(Accounts accounts, Tokens tokens, IHttpContextAccessor http, ILogger<MutationResolver> logger)
 {
     // The user's JWT comes as the request's Authorization: Bearer header; the tenant is its tid claim.
-    public RegistrationAnswer RegisterEndUserDevice(EndUserDeviceInput device)
-    {
-        var header = http.HttpContext?.Request.Headers.Authorization.ToString() ?? "";
-        var jwt = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : null;
-        return Register(device.DeviceId, TenantOfJwt(jwt, out var error), error);
-    }
+    public RegistrationAnswer RegisterEndUserDevice(EndUserDeviceInput device) =>
+        Register(device.DeviceId, TenantOfJwt(Tokens.Bearer(http.HttpContext), out var error), error);
 
     public RegistrationAnswer RegisterEndUserDeviceForTenant(EndUserDeviceForTenantInput registerRequest) =>
         Register(registerRequest.DeviceId, accounts.FindTenant(registerRequest.TenantToken)?.TenantId, "Unknown tenant token");
