@@ -60,6 +60,8 @@ public static class ServiceStart
             .UseDfuExecution()
             .UseDfuValidation()
             .UseDevicePolicies()
+            .UserCallControlPrimaryDeviceSupport()
+            .UseSoftphoneSupport()
             // 024's system information follows the network with the cloud and without it.
             .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>();
 

@@ -6,6 +6,7 @@ using Cloud;
 using LensControlService.Devices;
 using LensControlService.Database;
 using LensControlService.Events;
+using LensControlService.Events.Data;
 using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.JsonMessageClient;
@@ -135,7 +136,8 @@ public abstract class ServiceClientTests : IDisposable
                      typeof(DeviceLibraryLogRetrieved), typeof(DeviceStatusUpdate), typeof(ErrorOccurred), typeof(DeviceList), typeof(CSRCreated),
                      typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(GetAvailableDeviceFirmwareResponse), typeof(ScheduleDfuRequested),
                      typeof(DeviceRequestedToBeReplugged), typeof(DfuAutomaticUpdateSettingsChanged), typeof(NewestSoftwareVersionRetrieved),
-                     typeof(SoftwareUpdateExecutionStatusChanged), typeof(LensDesktopUpdateStatusEvent), typeof(CallUsageRetrieved) })
+                     typeof(SoftwareUpdateExecutionStatusChanged), typeof(LensDesktopUpdateStatusEvent), typeof(CallUsageRetrieved),
+                     typeof(NewPrimaryDeviceSet), typeof(SoftphonesRegistered), typeof(SoftphoneControl) })
         {
             registration.Subscriptions.Add(type.Name);
             typeof(ServiceClientTests).GetMethod(nameof(Receive), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
@@ -413,5 +415,38 @@ public class DeviceJobsTests : ServiceClientTests, IClassFixture<RunningService>
         Assert.Empty(unlocked.Statuses);
         await service.StopAsync(CancellationToken.None);
         stop.Cancel();
+    }
+
+    [Fact]
+    public void PrimaryDeviceIsSetOnTheDeviceAndReportedWithItsPath()
+    {
+        Control("attach usb-headset-2");
+        var lite = Next<DeviceAttached>(e => e.Properties.PrimaryConnectionBusDeviceId == "usb-headset-2").Properties.DeviceId;
+
+        client.Send(new SetPrimaryDeviceRequested { DeviceId = lite });
+        Assert.Equal(new CallControlPrimaryDevice { Id = lite, Path = "usb-headset-2" }, Next<NewPrimaryDeviceSet>().Data);
+        client.Send(new GetPrimaryDeviceRequested());
+        Assert.Equal(lite, Next<NewPrimaryDeviceSet>().Data.Id);
+
+        Control("detach usb-headset-2");
+        Next<DeviceDetached>(e => e.Properties.DeviceId == lite);
+    }
+
+    [Fact]
+    public void SoftphonesAreRegisteredAndTheirStatusIsAnsweredOnlyForRegisteredOnes()
+    {
+        const string zoom = "11111111-1111-1111-1111-111111111111";
+        client.Send(new RegisterSoftphones { Softphones = [new() { Id = zoom, DisplayName = "Zoom" }] });
+        Assert.Equal([new SoftphoneData { Id = zoom, DisplayName = "Zoom" }], Next<SoftphonesRegistered>().Softphones);
+
+        // An unknown softphone is only logged, so the next answer is the registered one's.
+        client.Send(new SoftphoneStatus { Id = "22222222-2222-2222-2222-222222222222", Enabled = true });
+        client.Send(new SoftphoneStatus { Id = zoom, Enabled = true, Connected = true });
+        var control = Next<SoftphoneControl>();
+        Assert.Equal((zoom, true), (control.Id, control.Enabled));
+
+        // The status keeps the name the softphone registered with.
+        client.Send(new RegisterSoftphones());
+        Assert.Equal([new SoftphoneData { Id = zoom, DisplayName = "Zoom", Enabled = true, Connected = true }], Next<SoftphonesRegistered>().Softphones);
     }
 }

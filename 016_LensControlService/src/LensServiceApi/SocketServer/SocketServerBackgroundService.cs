@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using LensControlService.Devices;
 using LensControlService.Events;
+using LensControlService.Events.Data;
 using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.Encryption;
 using LensControlService.Interfaces.Version;
@@ -67,6 +68,8 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
             .Where(type => type.IsSubclassOf(typeof(JsonMessage)) && typeof(IEvent).IsAssignableFrom(type) && !type.IsAbstract)
             .ToList();
         ForEachEventMessageType(nameof(SendToSubscribedClients));
+        subscription.RegisterBlocking<RegisteredSoftphonesChanged>(changed => SendToSubscribers(new SoftphonesRegistered { Softphones = changed.Softphones }));
+        subscription.RegisterBlocking<SoftphoneStatusChangeApplied>(applied => SendToSubscribers(new SoftphoneControl { Id = applied.Softphone.Id, Enabled = applied.Softphone.Enabled }));
     }
 
     protected override Task InitializeAsync(CancellationToken gracefulShutdownToken)
@@ -122,6 +125,14 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
         client.RegisterMessageHandler<RegisterClient>(registration => Register(connection, registration));
         client.RegisterMessageHandler<GetDeviceList>(_ => SendDeviceList(connection));
         ForEachEventMessageType(nameof(PublishFromClient), client);
+        client.RegisterMessageHandler<RegisterSoftphones>(registration => subscription.Publish(new SoftphonesRegistrationRequested
+        {
+            Softphones = registration.Softphones.Select(softphone => new SoftphoneData { Id = softphone.Id, DisplayName = softphone.DisplayName }).ToList()
+        }));
+        client.RegisterMessageHandler<SoftphoneStatus>(status => subscription.Publish(new SoftphoneStatusChangeRequested
+        {
+            Softphone = new SoftphoneData { Id = status.Id, Enabled = status.Enabled, Connected = status.Connected }
+        }));
         client.Disconnected += () => Unregister(connection);
         client.Start();
     }
@@ -176,9 +187,14 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
             if (publishedForClients.TryGetValue(message, out _))
                 return;
 
-            foreach (var connection in connections.Values.Where(c => c.Subscriptions.Contains(message.Type)))
-                connection.Send(message);
+            SendToSubscribers(message);
         });
+    }
+
+    private void SendToSubscribers<T>(T message) where T : JsonMessage
+    {
+        foreach (var connection in connections.Values.Where(c => c.Subscriptions.Contains(message.Type)))
+            connection.Send(message);
     }
 
     private void ForEachEventMessageType(string genericMethodName, params object[] arguments)
