@@ -60,6 +60,9 @@ public static class ServiceStart
             .UseDfuExecution()
             .UseDfuValidation()
             .UseDevicePolicies()
+            // Call records, acoustic batches and the acoustic reporting policy (004); the one in-call flag (031).
+            .UseInCallStateEvents()
+            .AddHostedService<CallEventsHandlerBackgroundService>()
             // 024's system information follows the network with the cloud and without it.
             .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>();
 

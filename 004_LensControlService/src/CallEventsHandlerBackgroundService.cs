@@ -6,6 +6,7 @@ using LensControlService.Events.Events.CallControl;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System;

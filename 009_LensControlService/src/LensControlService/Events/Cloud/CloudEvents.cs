@@ -221,26 +221,89 @@ public record MtrSettingValueRead : IEvent
 public record CallConnectionProcessed : IEvent
 {
     public string LensDeviceId { get; init; } = string.Empty;
+    public string CallId { get; init; } = string.Empty;
+    public CallDirection CallDirection { get; init; }
+    public string EventTime { get; init; } = string.Empty;
+    public CallLineType LineType { get; init; }
+    public string Source { get; init; } = string.Empty;
     public string CallStatus { get; init; } = string.Empty;
 }
 
 public record CallCdrInfoProcessed : IEvent
 {
     public string LensDeviceId { get; init; } = string.Empty;
+    public string CallId { get; init; } = string.Empty;
+    public CallDirection CallDirection { get; init; }
+    public string EndTime { get; init; } = string.Empty;
+    public CallLineType LineType { get; init; }
+    public string Source { get; init; } = string.Empty;
     public string Name { get; init; } = string.Empty;
+    public string PluginId { get; init; } = string.Empty;
+    public string SoftphoneVersion { get; init; } = string.Empty;
+    public int CallDurationMs { get; init; }
+    public CallUserAction UserAction { get; init; }
+    public string RelatedDeviceEvent { get; init; } = string.Empty;
 }
 
+/// <summary>
+/// One device's readings of one kind, collected over a batch interval (004 fills it).
+/// </summary>
 public interface IBatchedAcousticEvent<T>
 {
-    string LensDeviceId { get; }
-    IEnumerable<T> BatchedData { get; }
+    string LensDeviceId { get; init; }
+    IEnumerable<T> BatchedData { get; init; }
 }
 
-public record ConversationAnalyticsEventProcessed;
+public record ConversationAnalyticsEventProcessed
+{
+    public string IncidentTime { get; init; } = string.Empty;
+    public int Periodicity { get; init; }
+    public int FarTalk { get; init; }
+    public int NearTalk { get; init; }
+    public int OverTalk { get; init; }
+    public float TxLevelIn { get; init; }
+    public float TxLevelOut { get; init; }
+    public float RxLevelIn { get; init; }
+    public float RxLevelOut { get; init; }
+    public float TxNoiseIn { get; init; }
+    public float TxNoiseOut { get; init; }
+    public float RxNoiseIn { get; init; }
+    public float RxNoiseOut { get; init; }
+    public float TxPeakIn { get; init; }
+    public float TxPeakOut { get; init; }
+    public float RxPeakIn { get; init; }
+    public float RxPeakOut { get; init; }
+    public int TxVolume { get; init; }
+    public int RxVolume { get; init; }
+    public int SideToneVolume { get; init; }
+    public string CallId { get; init; } = string.Empty;
+    public CallLineType LineType { get; init; }
+    public string Type { get; init; } = string.Empty;
+}
 
-public record LinkQualityEventProcessed;
+public record LinkQualityEventProcessed
+{
+    public int Periodicity { get; init; }
+    public int RSSI { get; init; }
+    public int LFOM { get; init; }
+    public int RawLinkQuality { get; init; }
+    public string IncidentTime { get; init; } = string.Empty;
+    public int LinkQualityVersion { get; init; }
+    public string CallId { get; init; } = string.Empty;
+    public string Type { get; init; } = string.Empty;
+}
 
-public record TwaEventProcessed;
+public record TwaEventProcessed
+{
+    public int Periodicity { get; init; }
+    public float AudioLevelBeforeLimiting { get; init; }
+    public float AudioLevelAfterLimiting { get; init; }
+    public int Duration { get; init; }
+    public int DurationThreshold { get; init; }
+    public string IncidentTime { get; init; } = string.Empty;
+    public string CallId { get; init; } = string.Empty;
+    public CallLineType LineType { get; init; }
+}
 
 public record ConversationAnalyticsEventBatch : IEvent, IBatchedAcousticEvent<ConversationAnalyticsEventProcessed>
 {

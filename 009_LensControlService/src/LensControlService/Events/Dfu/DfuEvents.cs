@@ -69,6 +69,10 @@ public record ApplicationSettingsUpdated : LensClientApiMessage, IEvent
     public string CheckInterval { get; init; } = string.Empty;
     public bool DisableSoftwareUpdate { get; init; }
     public int PostponeUpdateTimes { get; init; }
+    /// <summary>
+    /// The application's acoustic event reporting switch (004); null when an update does not carry it.
+    /// </summary>
+    public bool? ReportAcousticEvents { get; init; }
 }
 
 public record SilentUpdateModeChangeRequested : LensClientApiMessage, IEvent
