@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using LensControlService.Devices;
 using LensControlService.Events;
+using LensControlService.Events.Events.CallControl;
 using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.Encryption;
 using LensControlService.Interfaces.Version;
@@ -122,6 +123,7 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
         client.RegisterMessageHandler<RegisterClient>(registration => Register(connection, registration));
         client.RegisterMessageHandler<GetDeviceList>(_ => SendDeviceList(connection));
         ForEachEventMessageType(nameof(PublishFromClient), client);
+        PublishCallMessagesFromClient(client);
         client.Disconnected += () => Unregister(connection);
         client.Start();
     }
@@ -167,6 +169,28 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
     private void PublishFromClient<T>(JsonSocketClient client) where T : JsonMessage, IEvent
     {
         client.RegisterMessageHandler<T>(PublishForClient);
+    }
+
+    /// <summary>
+    /// The call-control tray's call state, as the device library would report it (031, 004).
+    /// </summary>
+    private void PublishCallMessagesFromClient(JsonSocketClient client)
+    {
+        client.RegisterMessageHandler<InCall>(message => subscription.Publish(new SoftphoneInCallUpdated { InCall = message.IsInCall }));
+        client.RegisterMessageHandler<CallEvent>(message => subscription.Publish(new CallStateUpdated
+        {
+            DeviceId = message.CallEventInfo.DeviceId,
+            CallId = message.CallEventInfo.CallId,
+            Name = message.CallEventInfo.Name,
+            Direction = message.CallEventInfo.Direction,
+            EventTime = message.CallEventInfo.EventTime,
+            LineType = message.CallEventInfo.LineType,
+            Source = message.CallEventInfo.Source,
+            PluginId = message.CallEventInfo.PluginId,
+            SoftphoneVersion = message.CallEventInfo.SoftphoneVersion,
+            Duration = message.CallEventInfo.Duration,
+            UserAction = message.CallEventInfo.UserAction
+        }));
     }
 
     private void SendToSubscribedClients<T>() where T : JsonMessage, IEvent
