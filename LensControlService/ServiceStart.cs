@@ -60,8 +60,12 @@ public static class ServiceStart
             .UseDfuExecution()
             .UseDfuValidation()
             .UseDevicePolicies()
+            // Call control: the primary device (012), the tray's softphones (013), call records, acoustic
+            // batches and the acoustic reporting policy (004), the one in-call flag (031).
             .UserCallControlPrimaryDeviceSupport()
             .UseSoftphoneSupport()
+            .UseInCallStateEvents()
+            .AddHostedService<CallEventsHandlerBackgroundService>()
             // 024's system information follows the network with the cloud and without it.
             .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>();
 
