@@ -1,4 +1,4 @@
-using LensControlService.Interfaces.Settings;
+using LensControlService.LensServiceApi.Messages;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
