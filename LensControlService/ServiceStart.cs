@@ -87,7 +87,10 @@ public static class ServiceStart
                 .UseWindowsSystemInformation()
                 .UseWindowsDesktopInstaller()
                 .UseValnenexUpdateServiceHandler()
-                .UseWUSDfuExecution();
+                .UseWUSDfuExecution()
+                // The room system's settings, plugin app and call state (001, 023), Windows-only.
+                .UseMtrSettings()
+                .AddHostedService<Mtr.MtrBackgroundService>();
         }
         else
         {

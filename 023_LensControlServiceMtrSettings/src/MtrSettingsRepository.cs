@@ -177,6 +177,31 @@ namespace LensControlService.MtrSettings
         }
 
         /// <summary>
+        /// Returns the display name of the room app's account, read from the default room user's
+        /// account files (the first file that names one), or an empty string.
+        /// </summary>
+        public string GetMTRUserDisplayName()
+        {
+            try
+            {
+                string accountsPath = Path.Combine(systemDriveLetter, "Users", DefaultMTRUser, mtrAppAccountPath);
+                if (fileSystem.DirectoryExists(accountsPath))
+                {
+                    return fileSystem.GetFiles(accountsPath).Select(ParseMTRUserDisplayName).FirstOrDefault(name => name.Length > 0) ?? string.Empty;
+                }
+            }
+            catch (Exception exception)
+            {
+                if (logger.IsEnabled(LogLevel.Error))
+                {
+                    logger.LogError(exception, "Error GetMTRUserDisplayName()");
+                }
+            }
+
+            return string.Empty;
+        }
+
+        /// <summary>
         /// Returns the DisplayName from an account JSON file. A blank path, a missing file, a JSON
         /// "null", or a parse error all yield an empty string, never null.
         /// </summary>

@@ -95,4 +95,16 @@ namespace LensControlService.Utilities.Impersonation.Enums
         TokenPrimary = 1,
         TokenImpersonation
     }
+
+    public enum WindowState
+    {
+        SW_HIDE = 0
+    }
+
+    [Flags]
+    public enum CreateProcessFlags : uint
+    {
+        CREATE_UNICODE_ENVIRONMENT = 0x00000400,
+        CREATE_NO_WINDOW = 0x08000000
+    }
 }

@@ -1,5 +1,6 @@
 using LensControlService.Utilities.Impersonation;
 using LensControlService.Utilities.Impersonation.Structs;
+using Enums = LensControlService.Utilities.Impersonation.Enums;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -487,7 +488,7 @@ namespace LensControlService.MtrSettings.Monitor
                         }
 
                         var si = new STARTUPINFO();
-                        si.wShowWindow = (ushort)Enums.WindowState.SW_HIDE;
+                        si.wShowWindow = (short)Enums.WindowState.SW_HIDE;
                         // The process is placed on the interactive window station and desktop of
                         // the target session. Without this it would not appear on the user's
                         // desktop.
@@ -525,7 +526,7 @@ namespace LensControlService.MtrSettings.Monitor
                                     // The false value means no handles are inherited.
                                     if (impersonation.CallCreateProcessAsUser(phUserToken, actualPath, commandLine,
                                             ref saProcess, ref saThread, false, dwCreationFlags, pEnv,
-                                            null, ref si, ref pi))
+                                            null, ref si, out pi))
                                     {
                                         result.successfullySpawned = true;
                                         processId = (int)pi.dwProcessId;

@@ -210,7 +210,7 @@ public record DeviceFaceTrackingUpdated : IEvent
 
 public record MtrSettingsRead : IEvent
 {
-    public ImmutableList<Setting> Settings { get; init; } = [];
+    public IImmutableList<Setting> Settings { get; init; } = ImmutableList<Setting>.Empty;
 }
 
 public record MtrSettingValueRead : IEvent
@@ -273,6 +273,16 @@ public record MtrSettingUpdateRequested : IEvent
 {
     public string Name { get; init; } = string.Empty;
     public string Value { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// The outcome of an MtrSettingUpdateRequested; ErrorDesc holds the failure's message.
+/// </summary>
+public record MtrSettingUpdated : IEvent
+{
+    public string Name { get; init; } = string.Empty;
+    public bool Status { get; init; }
+    public string ErrorDesc { get; init; } = string.Empty;
 }
 
 // The tenant's call usage of the last seven days (037 answers each request once).
