@@ -126,14 +126,6 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
         client.RegisterMessageHandler<RegisterClient>(registration => Register(connection, registration));
         client.RegisterMessageHandler<GetDeviceList>(_ => SendDeviceList(connection));
         ForEachEventMessageType(nameof(PublishFromClient), client);
-        client.RegisterMessageHandler<RegisterSoftphones>(registration => subscription.Publish(new SoftphonesRegistrationRequested
-        {
-            Softphones = registration.Softphones.Select(softphone => new SoftphoneData { Id = softphone.Id, DisplayName = softphone.DisplayName }).ToList()
-        }));
-        client.RegisterMessageHandler<SoftphoneStatus>(status => subscription.Publish(new SoftphoneStatusChangeRequested
-        {
-            Softphone = new SoftphoneData { Id = status.Id, Enabled = status.Enabled, Connected = status.Connected }
-        }));
         PublishCallMessagesFromClient(client);
         client.Disconnected += () => Unregister(connection);
         client.Start();
@@ -183,10 +175,19 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
     }
 
     /// <summary>
-    /// The call-control tray's call state, as the device library would report it (031, 004).
+    /// The call-control tray's softphones (013), and its call state as the device library would
+    /// report it (031, 004).
     /// </summary>
     private void PublishCallMessagesFromClient(JsonSocketClient client)
     {
+        client.RegisterMessageHandler<RegisterSoftphones>(registration => subscription.Publish(new SoftphonesRegistrationRequested
+        {
+            Softphones = registration.Softphones.Select(softphone => new SoftphoneData { Id = softphone.Id, DisplayName = softphone.DisplayName }).ToList()
+        }));
+        client.RegisterMessageHandler<SoftphoneStatus>(status => subscription.Publish(new SoftphoneStatusChangeRequested
+        {
+            Softphone = new SoftphoneData { Id = status.Id, Enabled = status.Enabled, Connected = status.Connected }
+        }));
         client.RegisterMessageHandler<InCall>(message => subscription.Publish(new SoftphoneInCallUpdated { InCall = message.IsInCall }));
         client.RegisterMessageHandler<CallEvent>(message => subscription.Publish(new CallStateUpdated
         {
