@@ -2,7 +2,7 @@ using LensControlService.Interfaces.Database;
 using LensControlService.MtrSettings;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.DependencyInjection;
-using MtrHost;
+using WindowsHosts;
 using Xunit;
 
 namespace LensControlService.Tests;

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using LensControlService.Interfaces.Database;
 using Microsoft.Win32;
 
-namespace MtrHost;
+namespace WindowsHosts;
 
 /// <summary>
 /// The keys of HKEY_LOCAL_MACHINE in a JSON file: { "SOFTWARE\\Policies\\...": { "ValueName": value } },
