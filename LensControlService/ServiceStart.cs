@@ -7,7 +7,6 @@ using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using SystemEventMonitor;
 
 namespace LensControlService;
 
@@ -66,8 +65,9 @@ public static class ServiceStart
             .UseSoftphoneSupport()
             .UseInCallStateEvents()
             .AddHostedService<CallEventsHandlerBackgroundService>()
-            // 024's system information follows the network with the cloud and without it.
-            .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>();
+            // Sleep and resume to the bus, and the network changes that 024 and 032 follow (035);
+            // each branch adds its power watcher.
+            .UseSystemEvents();
 
         // One switch between the cloud catalog and the offline one that ships beside the service.
         if (context.Configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
@@ -96,13 +96,17 @@ public static class ServiceStart
                 .UseWUSDfuExecution()
                 // The room system's settings, plugin app and call state (001, 023), Windows-only.
                 .UseMtrSettings()
-                .AddHostedService<Mtr.MtrBackgroundService>();
+                .AddHostedService<Mtr.MtrBackgroundService>()
+                // Power (035) and session (019) events, Windows-only.
+                .UseWindowsSystemEvents()
+                .UseWindowsSessionEvents();
         }
         else
         {
             services.UseMacSystemDatabase()
                 .UseMacSystemInformation()
-                .UseMacDesktopInstaller();
+                .UseMacDesktopInstaller()
+                .UseMacSystemEvents();
         }
     }
 }
