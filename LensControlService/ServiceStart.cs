@@ -94,6 +94,8 @@ public static class ServiceStart
                 .UseWindowsDesktopInstaller()
                 .UseValnenexUpdateServiceHandler()
                 .UseWUSDfuExecution()
+                // Bluetooth pairing requests from the filter driver start the pairing window (030).
+                .UseBluetoothDeviceWatcher()
                 // The room system's settings, plugin app and call state (001, 023), Windows-only.
                 .UseMtrSettings()
                 .AddHostedService<Mtr.MtrBackgroundService>();

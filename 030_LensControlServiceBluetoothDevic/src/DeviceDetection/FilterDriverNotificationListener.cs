@@ -892,6 +892,29 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
             return 0;
         }
 
+        /// <summary>
+        /// Asks the first radio about the address in payload bytes 0-5 (least significant first);
+        /// the device is paired when the radio knows it as authenticated.
+        /// </summary>
+        private bool IsBtDevicePaired(byte[] payload)
+        {
+            var findRadioParams = new Interop.BluetoothFindRadioParams();
+            if (interop.CallBluetoothFindFirstRadio(ref findRadioParams, out nint radioHandle) == IntPtr.Zero)
+            {
+                return false;
+            }
+
+            var deviceInfo = new Interop.BluetoothDeviceInfo();
+            for (int i = 5; i >= 0; i--)
+            {
+                deviceInfo.address = deviceInfo.address << 8 | payload[i];
+            }
+
+            var paired = interop.CallBluetoothGetDeviceInfo(radioHandle, ref deviceInfo) == Interop.ERROR_SUCCESS && deviceInfo.fAuthenticated;
+            CloseHandle(radioHandle);
+            return paired;
+        }
+
         private bool GetDeviceInterfaceList(Guid interfaceClassGuid, out string[] interfacesList)
         {
             Interop.Configret cr = Interop.Configret.CR_SUCCESS;
