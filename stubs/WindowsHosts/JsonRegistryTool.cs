@@ -1,4 +1,4 @@
-// Stand-in for the Windows registry under HKEY_LOCAL_MACHINE, which the room settings (023) read and write through IWindowsRegistryTool; Registry.LocalMachine is null off Windows (README).
+// Stand-in for the Windows registry under HKEY_LOCAL_MACHINE, which the room settings (023) and the pairing driver's filter watchdog (030) read and write through IWindowsRegistryTool; Registry.LocalMachine is null off Windows (README).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LensControlService.Interfaces.Database;
@@ -9,7 +9,8 @@ namespace WindowsHosts;
 /// <summary>
 /// The keys of HKEY_LOCAL_MACHINE in a JSON file: { "SOFTWARE\\Policies\\...": { "ValueName": value } },
 /// key paths matched without case, '/' read as '\'. A JSON number is a DWORD (int), a string a
-/// string. A key that the file does not hold opens as null, as a missing registry key does.
+/// string, an array of strings a REG_MULTI_SZ (string[]). A key that the file does not hold opens as
+/// null, as a missing registry key does. Each write raises ValueChanged.
 /// </summary>
 public class JsonRegistryTool(string keyFile) : IWindowsRegistryTool
 {
@@ -22,6 +23,11 @@ public class JsonRegistryTool(string keyFile) : IWindowsRegistryTool
 
 public class JsonRegistryKey : IRegistryKey
 {
+    /// <summary>
+    /// (key file, key path, value name) of each value written.
+    /// </summary>
+    public static event Action<string, string, string>? ValueChanged;
+
     private readonly string keyFile;
     private readonly string path;
 
@@ -48,6 +54,7 @@ public class JsonRegistryKey : IRegistryKey
         {
             JsonValueKind.Number => value.GetValue<int>(),
             JsonValueKind.String => value.GetValue<string>(),
+            JsonValueKind.Array => value.AsArray().Select(s => s!.GetValue<string>()).ToArray(),
             _ => null
         };
     }
@@ -55,8 +62,10 @@ public class JsonRegistryKey : IRegistryKey
     public void SetValue(string valueName, object value, RegistryValueKind valueKind)
     {
         var keys = Read(keyFile);
-        Find(keys, path)![valueName] = valueKind == RegistryValueKind.DWord ? JsonValue.Create(Convert.ToInt32(value)) : JsonValue.Create(value.ToString());
+        Find(keys, path)![valueName] = value is string[] strings ? new JsonArray([.. strings.Select(s => JsonValue.Create(s))])
+            : valueKind == RegistryValueKind.DWord ? JsonValue.Create(Convert.ToInt32(value)) : JsonValue.Create(value.ToString());
         File.WriteAllText(keyFile, keys.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        ValueChanged?.Invoke(keyFile, path, valueName);
     }
 
     /// <summary>
