@@ -64,7 +64,9 @@ public class JsonRegistryKey : IRegistryKey
         var keys = Read(keyFile);
         Find(keys, path)![valueName] = value is string[] strings ? new JsonArray([.. strings.Select(s => JsonValue.Create(s))])
             : valueKind == RegistryValueKind.DWord ? JsonValue.Create(Convert.ToInt32(value)) : JsonValue.Create(value.ToString());
-        File.WriteAllText(keyFile, keys.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        // Written beside and moved over the file, so that a reader never sees it half written.
+        File.WriteAllText(keyFile + ".new", keys.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(keyFile + ".new", keyFile, true);
         ValueChanged?.Invoke(keyFile, path, valueName);
     }
 
