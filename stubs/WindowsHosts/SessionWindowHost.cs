@@ -15,6 +15,11 @@ public class SessionWindowHost : ISessionWindow
     public event EventHandler SessionUnlock = delegate { };
     private volatile bool open;
 
+    /// <summary>
+    /// Whether the window exists, between StartWindow and ShutdownWindow.
+    /// </summary>
+    public bool Open => open;
+
     public void StartWindow() => open = true;
 
     public void ShutdownWindow() => open = false;

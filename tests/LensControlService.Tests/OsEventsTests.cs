@@ -25,6 +25,8 @@ public class OsEventsTests
         using var stop = new CancellationTokenSource();
         events.Start(stop.Token);
         await host.StartAsync();
+        // The service opens the window as it starts to run, after the host's start.
+        Assert.True(SpinWait.SpinUntil(() => window.Open, TimeSpan.FromSeconds(15)));
 
         window.Lock();
         Assert.Equal(SessionEventType.SessionLock, events.Next<SessionEvent>().SessionEventType);
