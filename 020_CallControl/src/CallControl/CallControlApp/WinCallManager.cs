@@ -7,7 +7,7 @@ namespace CallControl.CallControlApp
 	/// Chooses the call-control route by headset connection type: Bluetooth headsets go through the
 	/// Win32 VOIP provider and USB headsets go through CCSDK.
 	/// </summary>
-	public class WinCallManager : CallManager.CallManager
+	public class WinCallManager : CallManager
 	{
 		//Implies which interacts with Win32 apis
 		private readonly ICallControlProvider voipCallControlProvider;

@@ -2,7 +2,7 @@ using CallControl.CallControlApp;
 using LensControlService.Events;
 using System;
 
-namespace CallControlApp.Events
+namespace CallControl.Events
 {
     public class ActiveDeviceSelected : IEvent
     {
