@@ -73,6 +73,7 @@ public enum DFUWarning
     DFUTransferNotAllowedSameFileAlreadyOnDevice
 }
 
+#if NET // IReadOnlySet is not in .NET Framework; only the service (net10.0) reads these.
 /// <summary>
 /// The warnings under which a firmware update must not start on its own.
 /// </summary>
@@ -95,3 +96,4 @@ public static class DFUWarningUtilities
         DFUWarning.Device_Not_Supported
     };
 }
+#endif

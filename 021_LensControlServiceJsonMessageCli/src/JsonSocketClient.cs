@@ -222,11 +222,13 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
 
     public void ImportOutgoingPublicKeyForClient(string publicKey)
     {
+#if NET // .NET Framework reads no PEM; the tray (net48) is never given a key, so it sends in plain text.
         if (!string.IsNullOrEmpty(publicKey))
         {
             rsaOutgoing = RSA.Create(2048);
             rsaOutgoing.ImportFromPem(publicKey);
         }
+#endif
     }
 
     public void ClearPublicKeyForClient()

@@ -13,10 +13,12 @@ public class EncryptionService : IEncryptionService, IDisposable
 {
     private readonly RSA rsa = RSA.Create(2048);
 
+#if NET // .NET Framework writes no PEM; the tray (net48) never hands its key to a peer.
     /// <summary>
     /// This instance's public key in PEM, for a peer to import.
     /// </summary>
     public string PublicKey => rsa.ExportSubjectPublicKeyInfoPem();
+#endif
 
     public string HybridEncryptString(string plainText, RSA peerPublicKey)
     {
