@@ -437,7 +437,7 @@ public class DeviceJobsTests : ServiceClientTests, IClassFixture<RunningService>
     {
         const string zoom = "11111111-1111-1111-1111-111111111111";
         client.Send(new RegisterSoftphones { Softphones = [new() { Id = zoom, DisplayName = "Zoom" }] });
-        Assert.Equal([new SoftphoneData { Id = zoom, DisplayName = "Zoom" }], Next<SoftphonesRegistered>().Softphones);
+        Assert.Equal([new SoftphoneData { Id = zoom, DisplayName = "Zoom", Enabled = true }], Next<SoftphonesRegistered>().Softphones);
 
         // An unknown softphone is only logged, so the next answer is the registered one's.
         client.Send(new SoftphoneStatus { Id = "22222222-2222-2222-2222-222222222222", Enabled = true });

@@ -180,9 +180,11 @@ public class SocketServerBackgroundService : EventHandlingBackgroundService
     /// </summary>
     private void PublishCallMessagesFromClient(JsonSocketClient client)
     {
+        // A softphone registers enabled, as the tray starts each plugin; SoftphonesRegistered goes
+        // back to the tray, which applies each Enabled, and the statuses that follow update it.
         client.RegisterMessageHandler<RegisterSoftphones>(registration => subscription.Publish(new SoftphonesRegistrationRequested
         {
-            Softphones = registration.Softphones.Select(softphone => new SoftphoneData { Id = softphone.Id, DisplayName = softphone.DisplayName }).ToList()
+            Softphones = registration.Softphones.Select(softphone => new SoftphoneData { Id = softphone.Id, DisplayName = softphone.DisplayName, Enabled = true }).ToList()
         }));
         client.RegisterMessageHandler<SoftphoneStatus>(status => subscription.Publish(new SoftphoneStatusChangeRequested
         {
