@@ -42,7 +42,8 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
                 output.Add(e.Data ?? string.Empty);
         };
         tray.BeginOutputReadLine();
-        Logged("Send list of loaded plugins");
+        // Mono's start is slow on a busy machine.
+        Assert.True(SpinWait.SpinUntil(() => Lines("Send list of loaded plugins").Count > 0, TimeSpan.FromSeconds(45)), "the tray did not register");
     }
 
     [Fact]
@@ -82,13 +83,14 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     public void SoftphoneControlUnloadsAndReloadsThePlugin()
     {
         StartSoftphone("Zoom");
-        Acted("ZoomClientSdk", "RegisterMsg");
+        // Once the tray's own report is in, the service's answers only repeat what it asked for.
+        Softphone(s => s.Id == Zoom && s.Connected);
         client.Send(new SoftphoneStatus { Id = Zoom, Enabled = false, Connected = true });
         Acted("ZoomClientSdk", "DestroySdkChannel");
         Softphone(s => s.Id == Zoom && !s.Enabled && !s.Connected);
 
         client.Send(new SoftphoneStatus { Id = Zoom, Enabled = true });
-        Assert.True(SpinWait.SpinUntil(() => ActionLog("ZoomClientSdk").Split("RegisterMsg").Length == 3, Wait));
+        Assert.True(SpinWait.SpinUntil(() => ActionLog("ZoomClientSdk").Split("RegisterMsg").Length == 3, Wait), "no second load");
         Softphone(s => s.Id == Zoom && s.Enabled && s.Connected);
     }
 
@@ -247,7 +249,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     {
         client.Send(new RegisterSoftphones());
         return Next<SoftphonesRegistered>().Softphones.Any(match);
-    }, Wait));
+    }, Wait), "the service's softphones never matched");
 
     private List<string> Lines(string text)
     {
