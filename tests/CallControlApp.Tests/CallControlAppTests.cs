@@ -179,6 +179,8 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     {
         StartSoftphone("ms-teams");
         Acted("CallControlSDK", "ConnectHeadset SI2H0001 -> True");
+        // The plugin opens the meeting app's channel once the headset is connected.
+        Logged("Teams device activated");
         Tell("CallControlSDK", "internal IncomingCall");
         Acted("CallControlSDK", "SetCallState Ringing");
         // The meeting app's channel has no answer command, so the headset's answer stops there.
@@ -202,6 +204,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         Logged("by path: bt-headset-1");
         // The Bluetooth address matches before the name is tried.
         Assert.Empty(Lines("Falling back to matching by name"));
+        Logged("SetZoomActiveDevice() Device activated");
 
         Tell("ZoomClientSdk", "RING_ON");
         Acted("WindowsCalls", "RequestNewAppInitiatedCall");
