@@ -33,8 +33,7 @@ public class FailedPairing : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        // Handlers are added on every initialization, but Dispose removes only OnUpdated. A
-        // ServiceDisconnected handler stays attached after the page is gone.
+        // Handlers are added on every initialization and removed in Dispose.
         DataModel!.OnUpdated += OnModelUpdated;
         DataModel!.ServiceDisconnected += OnServiceDisconnected;
         if (FirstTry == "true")
@@ -127,6 +126,7 @@ public class FailedPairing : ComponentBase, IDisposable
     public void Dispose()
     {
         DataModel!.OnUpdated -= OnModelUpdated;
+        DataModel!.ServiceDisconnected -= OnServiceDisconnected;
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)

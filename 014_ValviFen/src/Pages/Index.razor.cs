@@ -16,7 +16,7 @@ public class IndexBase : ComponentBase, IDisposable
 
     protected override void OnInitialized()
     {
-        // Only OnUpdated is removed in Dispose; ServiceDisconnected stays subscribed.
+        // Both are removed in Dispose, so a page the server prerendered and disposed is not told.
         DataModel!.OnUpdated += OnModelUpdated;
         DataModel!.ServiceDisconnected += OnServiceDisconnected;
     }
@@ -37,5 +37,6 @@ public class IndexBase : ComponentBase, IDisposable
     public void Dispose()
     {
         DataModel!.OnUpdated -= OnModelUpdated;
+        DataModel!.ServiceDisconnected -= OnServiceDisconnected;
     }
 }

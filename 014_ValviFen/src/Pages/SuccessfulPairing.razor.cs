@@ -62,9 +62,8 @@ public class SuccessfulPairing : ComponentBase, IDisposable
 
     public void Dispose()
     {
-        // Only OnUpdated is removed; the ServiceDisconnected handler from OnInitialized stays
-        // attached.
         DataModel!.OnUpdated -= OnModelUpdated;
+        DataModel!.ServiceDisconnected -= OnServiceDisconnected;
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
