@@ -12,8 +12,8 @@ using ValviFen.Shared;
 using ValviFen.StandIns;
 using Xunit;
 
-// The page tests change the process's current directory and PATH, so the tests run one after
-// another.
+// The page tests change the process's current directory and PATH, and build the device pictures
+// table that another test swaps, so the tests run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValviFen.Tests;
