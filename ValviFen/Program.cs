@@ -60,5 +60,13 @@ catch (Exception ex)
 app.MapStaticAssets();
 app.UseAntiforgery();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
-app.Run();
+try
+{
+    app.Run();
+}
+catch (OperationCanceledException)
+{
+    // The service went, or the registration timed out, before the web server had started: the
+    // app stopped before it ran, with the exit code already set.
+}
 return Environment.ExitCode;
