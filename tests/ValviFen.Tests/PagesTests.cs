@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using LensControlService.Tests;
 using ValviFen.Data;
 using ValviFen.Pages;
 using ValviFen.Resources;
@@ -143,31 +144,5 @@ public sealed class PagesTests : IDisposable
         public List<int> Codes { get; } = [];
 
         public void Exit(int exitCode) => Codes.Add(exitCode);
-    }
-}
-
-/// <summary>
-/// The log lines, formatted.
-/// </summary>
-public sealed class LogLines : ILoggerProvider, ILogger
-{
-    private readonly List<string> lines = [];
-
-    public string[] Lines { get { lock (lines) return [.. lines]; } }
-
-    public ILogger CreateLogger(string categoryName) => this;
-
-    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-    public bool IsEnabled(LogLevel logLevel) => true;
-
-    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-    {
-        lock (lines)
-            lines.Add(formatter(state, exception));
-    }
-
-    public void Dispose()
-    {
     }
 }

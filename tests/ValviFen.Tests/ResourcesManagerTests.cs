@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Resources;
+using LensControlService.Tests;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Logging;
 using ValviFen.Resources;
