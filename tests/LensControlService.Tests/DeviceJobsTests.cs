@@ -1,23 +1,14 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Cloud;
 using LensControlService.Devices;
-using LensControlService.Database;
 using LensControlService.Events;
 using LensControlService.Events.Data;
-using LensControlService.Events.Devices.Settings;
-using LensControlService.Interfaces.Configuration;
-using LensControlService.JsonMessageClient;
-using LensControlService.LensServiceApi.Encryption;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
 using LensControlService.ValnenexDeviceApi;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace LensControlService.Tests;
