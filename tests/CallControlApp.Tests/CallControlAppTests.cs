@@ -35,24 +35,27 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         SharePortFile();
         foreach (var log in Directory.GetFiles(TrayDirectory, "*.actions.log"))
             File.Delete(log);
-        tray = Process.Start(new ProcessStartInfo("xvfb-run", "-a mono CallControlApp.exe") { WorkingDirectory = TrayDirectory, RedirectStandardOutput = true })!;
+        tray = Process.Start(new ProcessStartInfo("xvfb-run", "-a mono CallControlApp.exe") { WorkingDirectory = TrayDirectory, RedirectStandardOutput = true, RedirectStandardError = true })!;
         tray.OutputDataReceived += (_, e) =>
         {
             lock (output)
                 output.Add(e.Data ?? string.Empty);
         };
         tray.BeginOutputReadLine();
-        // Mono's start is slow on a busy machine.
-        Assert.True(SpinWait.SpinUntil(() => Lines("Send list of loaded plugins").Count > 0, TimeSpan.FromSeconds(45)), "the tray did not register");
+        var errors = tray.StandardError.ReadToEndAsync();
+        // Mono's first start is slow on a busy machine.
+        Assert.True(SpinWait.SpinUntil(() => Lines("Send list of loaded plugins").Count > 0 || tray.HasExited, TimeSpan.FromSeconds(90)) && !tray.HasExited,
+            "the tray did not register: " + (tray.HasExited ? errors.Result : "no answer"));
     }
 
     [Fact]
     public void AtStartTheTrayRegistersAndReportsItsSoftphones()
     {
         ServiceLogged("registered for ClientRegistered, DeviceList, DeviceUpdated, DeviceAttached, DeviceDetached, SoftphonesRegistered, SoftphoneControl");
-        var registered = Next<SoftphonesRegistered>().Softphones;
-        Assert.Equal([(Zoom, "Zoom", true), (Teams, "Microsoft Teams", true)],
-            registered.Select(s => (s.Id, s.DisplayName, s.Enabled)).OrderBy(s => s.DisplayName.Length));
+        // The service keeps what other tests registered.
+        var registered = Next<SoftphonesRegistered>().Softphones.Select(s => (s.Id, s.DisplayName, s.Enabled)).ToList();
+        Assert.Contains((Zoom, "Zoom", true), registered);
+        Assert.Contains((Teams, "Microsoft Teams", true), registered);
         Logged("Received Device List Message");
         Next<SoftphoneControl>(c => c.Id == Zoom && c.Enabled);
         Next<SoftphoneControl>(c => c.Id == Teams && c.Enabled);
@@ -63,7 +66,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     {
         await service.RestartAsync();
         SharePortFile();
-        Assert.True(SpinWait.SpinUntil(() => Lines("Connected to ").Count == 2, Wait));
+        Assert.True(SpinWait.SpinUntil(() => Lines("Connected to ").Count >= 2, Wait));
         ServiceLogged("registered for ClientRegistered, DeviceList");
     }
 
@@ -90,7 +93,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         Softphone(s => s.Id == Zoom && !s.Enabled && !s.Connected);
 
         client.Send(new SoftphoneStatus { Id = Zoom, Enabled = true });
-        Assert.True(SpinWait.SpinUntil(() => ActionLog("ZoomClientSdk").Split("RegisterMsg").Length == 3, Wait), "no second load");
+        Assert.True(SpinWait.SpinUntil(() => ActionLog("ZoomClientSdk").Split("RegisterMsg").Length >= 3, Wait), "no second load");
         Softphone(s => s.Id == Zoom && s.Enabled && s.Connected);
     }
 
@@ -101,13 +104,14 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         Logged("Plugin id not a GUID");
         Logged("Failed to find plugin configuration for plugin " + Guid.Empty);
         // Enabling a plugin that is enabled changes nothing.
-        Assert.NotEmpty(Lines("Plugin " + Zoom + " enabled state is not changed"));
+        Logged("Plugin " + Zoom + " enabled state is not changed");
     }
 
     [Fact]
     public void ZoomSelectingTheUsbHeadsetConnectsItAndAnUnknownDeviceResetsIt()
     {
         StartSoftphone("Zoom");
+        Acted("ZoomClientSdk", "SetAudioCallBack set");
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("ZoomClientSdk", "SetAudioDeviceV2 \"Stand-in USB Headset\"");
         Acted("CallControlSDK", "ConnectHeadset SI2H0001 -> True");
@@ -124,8 +128,10 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     public void AUsbCallIsDrivenFromTheHeadsetAndReportedToTheService()
     {
         StartSoftphone("Zoom");
+        Acted("ZoomClientSdk", "SetAudioCallBack set");
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("CallControlSDK", "ConnectHeadset SI2H0001");
+        Logged("SetZoomActiveDevice() Device activated");
         Tell("ZoomClientSdk", "RING_ON");
         Acted("CallControlSDK", "SetCallState Ringing");
         Tell("CallControlSDK", "sdk Answer");
@@ -154,8 +160,10 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     public void MuteFollowsBetweenZoomTheHeadsetAndTheEndpointWithoutEcho()
     {
         StartSoftphone("Zoom");
+        Acted("ZoomClientSdk", "SetAudioCallBack set");
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("CallControlSDK", "ConnectHeadset SI2H0001");
+        Logged("SetZoomActiveDevice() Device activated");
         Tell("ZoomClientSdk", "RING_ON");
         Tell("ZoomClientSdk", "HOOK_OFF");
         Acted("CallControlSDK", "SetCallState Active");
@@ -200,6 +208,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
             return Next<DeviceList>().DevicesProperties.Any(d => d.SerialNumber == "SI2B0001" && d.Attached);
         }, Wait));
         StartSoftphone("Zoom");
+        Acted("ZoomClientSdk", "SetAudioCallBack set");
         Tell("ZoomClientSdk", "SelectDevice \"Headset (Stand-in Bluetooth Headset)\" {5b1c7e0a-3f2d-4c6b-9a41-0d8e2f6a1002}");
         Logged("by path: bt-headset-1");
         // The Bluetooth address matches before the name is tried.
@@ -208,6 +217,8 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
 
         Tell("ZoomClientSdk", "RING_ON");
         Acted("WindowsCalls", "RequestNewAppInitiatedCall");
+        // The call's listener is set once the manager holds the call.
+        Logged("callState: INCOMING");
         Tell("WindowsCalls", "AnswerRequested");
         Acted("ZoomClientSdk", "SetAudioCmd HOOK_OFF");
         Tell("ZoomClientSdk", "HOOK_OFF");

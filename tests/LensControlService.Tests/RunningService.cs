@@ -141,7 +141,7 @@ public abstract class ServiceClientTests : IDisposable
 
         client.Connected += () => client.Send(registration, registerClient: true);
         client.Start();
-        registered.Task.Wait(Wait);
+        Assert.True(registered.Task.Wait(Wait), "the service did not register " + registration.Name);
     }
 
     private void Receive<T>() where T : JsonMessage => client.RegisterMessageHandler<T>(message =>

@@ -94,7 +94,12 @@ namespace CallControl.CallControlApp
 		private static bool IsAppAlreadyRunning()
 		{
 			var thisProcessName = Process.GetCurrentProcess().ProcessName;
-			return Process.GetProcesses().Count(p => p.ProcessName == thisProcessName) > 1;
+			return Process.GetProcesses().Count(p =>
+			{
+				// A process that has ended since the list was taken is not this app.
+				try { return p.ProcessName == thisProcessName; }
+				catch (InvalidOperationException) { return false; }
+			}) > 1;
 		}
 
 		//In Debug working dir is projectpath/bin/Debug
