@@ -20,6 +20,8 @@ builder.Configuration["Constants:ServiceProgramDataPath"] ??= HpPairConstants.Ge
 builder.Services.Configure<ConstantsOptions>(builder.Configuration.GetSection("Constants"));
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddLocalization();
+// The window ends soon after Exit, and doesn't wait for the open page's circuit.
+builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
 
 builder.Services.AddSingleton<IFileSystem, FileSystem>();
 builder.Services.AddSingleton<IEnvironment, ApplicationEnvironment>();

@@ -4,8 +4,8 @@ using Microsoft.AspNetCore.Components.Web;
 namespace ValviFen;
 
 /// <summary>
-/// The window's document: its styles, the routes rendered on the server interactively, and the
-/// script that connects them.
+/// The window's document: its styles, the routes rendered on the server interactively (live, as the
+/// window's web view renders them, not prerendered), and the script that connects them.
 /// </summary>
 public class App : ComponentBase
 {
@@ -17,7 +17,7 @@ public class App : ComponentBase
         builder.AddMarkupContent(3, "<head><meta charset=\"utf-8\" /><meta name=\"viewport\" content=\"width=device-width, initial-scale=1.0\" /><base href=\"/\" /><title>ValviFen</title><link rel=\"stylesheet\" href=\"css/app.css\" /></head>");
         builder.OpenElement(4, "body");
         builder.OpenComponent<Routes>(5);
-        builder.AddComponentRenderMode(RenderMode.InteractiveServer);
+        builder.AddComponentRenderMode(new InteractiveServerRenderMode(prerender: false));
         builder.CloseComponent();
         builder.AddMarkupContent(6, "<script src=\"_framework/blazor.web.js\"></script>");
         builder.CloseElement();

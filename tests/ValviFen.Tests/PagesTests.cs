@@ -68,6 +68,20 @@ public sealed class PagesTests : IDisposable
 
     private static bool StandInStarted(string name) => File.Exists(StandInLog) && File.ReadAllLines(StandInLog).Any(l => l.StartsWith(name));
 
+    [Fact]
+    public void TheFirstPageShowsTheDevicesPictureAndConnectOrTheNoticeWithoutADevice()
+    {
+        // As the window's start sets the device from its arguments.
+        Model.Device.MacAddress = InRange;
+        Model.Device.PathToImage = context.Services.GetRequiredService<IResourcesManager>().GetDeviceImageFilePath("44072");
+        var first = context.Render<Pages.Index>();
+
+        Assert.Equal("images/Devices/standin-usb-headset.png", first.Find("[data-test=deviceImageWithButtons-img-deviceImage]").GetAttribute("src"));
+        Assert.Equal("Connect", first.Find("[data-test=deviceImageWithButtons-button-connect]").TextContent);
+        Model.Device.MacAddress = string.Empty;
+        Assert.Contains("No device is attached", context.Render<Pages.Index>().Markup);
+    }
+
     [Theory]
     [InlineData(InRange, null, "SuccessfulPairing")]
     [InlineData("dd:ee:ff:12:34:99", null, "FailedPairing/true")]

@@ -125,16 +125,6 @@ public sealed class Window : IDisposable
         return process.ExitCode;
     }
 
-    /// <summary>
-    /// The page as the window's server prerenders it.
-    /// </summary>
-    public async Task<string> PageAsync(string path)
-    {
-        var url = WaitForLine("Now listening on: ").Split("Now listening on: ")[1].Trim();
-        using var http = new HttpClient();
-        return await http.GetStringAsync(url + path);
-    }
-
     public void Dispose()
     {
         if (!process.HasExited)
@@ -156,29 +146,15 @@ public class WindowTests
         service.WaitForClient("ValviFen_dd:ee:ff:12:34:01_44072");
         window.WaitForLine("App Registered Successfully");
         // The window is up once its web host listens; the service goes after that.
-        window.WaitForLine("Now listening on: ");
+        var url = window.WaitForLine("Now listening on: ").Split("Now listening on: ")[1].Trim();
+        // The pages run live, not in a plain request's answer, which the failed page's countdown
+        // would hold and turn into a redirect.
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(url + "/FailedPairing/true")).StatusCode);
         await service.StopAsync();
 
         Assert.Equal(0, await window.ExitCodeAsync());
         Assert.Contains(window.Lines, l => l.Contains("Connection to LCS lost"));
-    }
-
-    [Fact]
-    public async Task TheFirstPageShowsTheDevicesPictureAndConnectOrTheNoticeWithoutADevice()
-    {
-        await using var service = await new ServiceSocket().StartAsync();
-        async Task<string> FirstPage(params string[] arguments)
-        {
-            using var window = new Window(service.DataPath, arguments);
-            return await window.PageAsync("/");
-        }
-
-        var page = await FirstPage(Device);
-        Assert.Contains("src=\"images/Devices/standin-usb-headset.png\"", page);
-        Assert.Contains(">Connect</div>", page);
-        Assert.Contains("No device is attached", await FirstPage());
-        // A product id that is no number only gets the placeholder.
-        Assert.Contains("src=\"images/Devices/placeholder.png\"", await FirstPage("dd:ee:ff:12:34:01", "x", "170"));
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class IndexBase : ComponentBase, IDisposable
 
     protected override void OnInitialized()
     {
-        // Both are removed in Dispose, so a page the server prerendered and disposed is not told.
+        // Both are removed in Dispose, so a page that is gone is not told.
         DataModel!.OnUpdated += OnModelUpdated;
         DataModel!.ServiceDisconnected += OnServiceDisconnected;
     }
