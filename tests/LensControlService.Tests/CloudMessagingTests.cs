@@ -195,8 +195,8 @@ public class CloudMessagingTests(CloudMessagingService service) : IClassFixture<
         static string Part(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         string forged = Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + Part("{\"sub\":\"mallory\",\"tid\":\"t\",\"exp\":4102444800}") + ".c2lnbmF0dXJl";
         service.Publish(new RegisterEndUserApplicationRequested { JWT = forged, ApplicationId = CloudMessagingService.ApplicationId, ProxyAgentVersion = "1.0.0" });
-        var error = service.Next<ErrorOccurred>();
-        Assert.True(error.Code == ErrorCode.RegisterRoomFailed, error.ToString());
+        // Other parts' errors, such as a device's firmware lookup, may come first.
+        service.Next<ErrorOccurred>(e => e.Code == ErrorCode.RegisterRoomFailed);
         await service.RegisterAsync();
     }
 
