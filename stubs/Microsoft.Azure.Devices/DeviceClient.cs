@@ -67,23 +67,24 @@ public sealed class DeviceClient : IAsyncDisposable, IDisposable
     }
 
     /// <summary>
-    /// Long-polls for a cloud-to-device message: the hub holds the request up to 20 s. Null when
-    /// nothing was queued in that time.
+    /// Waits for a cloud-to-device message, long-polling the hub (which holds each request up to
+    /// 20 s) again and again until one comes or the token is cancelled.
     /// </summary>
     public async Task<Message?> ReceiveAsync(CancellationToken cancellationToken)
     {
-        using var response = await SendAsync(HttpMethod.Get, "/messages/devicebound", null, cancellationToken).ConfigureAwait(false);
-        if (response.StatusCode == HttpStatusCode.NoContent)
+        while (true)
         {
-            return null;
+            using var response = await SendAsync(HttpMethod.Get, "/messages/devicebound", null, cancellationToken).ConfigureAwait(false);
+            if (response.StatusCode != HttpStatusCode.NoContent)
+            {
+                return new Message(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    LockToken = Header(response, "ETag")?.Trim('"'),
+                    MessageId = Header(response, "iothub-messageid"),
+                    ContentType = response.Content.Headers.ContentType?.MediaType,
+                };
+            }
         }
-
-        return new Message(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
-        {
-            LockToken = Header(response, "ETag")?.Trim('"'),
-            MessageId = Header(response, "iothub-messageid"),
-            ContentType = response.Content.Headers.ContentType?.MediaType,
-        };
     }
 
     /// <summary>Deletes the received message from the hub by its lock token.</summary>

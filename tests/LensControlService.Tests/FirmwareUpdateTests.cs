@@ -183,6 +183,7 @@ public class FailingUpdateTests : ServiceClientTests, IClassFixture<RunningFaili
         client.Send(new SoftwareUpdateExecutionRequested { Component = "lens-desktop-mac", TargetVersion = "2.0.0" });
         var failure = Next<SoftwareUpdateExecutionStatusChanged>(e => e.Status == SoftwareUpdateStatus.Failure);
         Assert.Equal(SoftwareUpdateErrorReason.InstallError, failure.SoftwareUpdateErrorReason);
+        Assert.False(Next<LensDesktopUpdateStatusEvent>().Success);
     }
 }
 

@@ -996,20 +996,20 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
 
     /// <summary>
     /// This is async void because the event bus registration takes it as a handler, so callers go
-    /// on without waiting. Its success event is published after ExecuteUpdateIfNewer returns, even
-    /// when that returned false without installing anything.
+    /// on without waiting. Its status event carries what ExecuteUpdateIfNewer returned: false when
+    /// nothing was installed.
     /// </summary>
     private async void HandleSoftwareUpdateExecutionAsync(SoftwareUpdateExecutionRequested request)
     {
         try
         {
-            await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, isSilentUpdate: false, publishStatusEvents: false);
+            var success = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, isSilentUpdate: false, publishStatusEvents: false);
             
             var updateStatusEvent = new LensDesktopUpdateStatusEvent
             {
                 UpdateInProgress = false,
                 Version = request.TargetVersion,
-                Success = true
+                Success = success
             };
 
             subscription.Publish(updateStatusEvent);
@@ -1423,26 +1423,26 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
             }
             
             // Execute the update
-            await softwareUpdateHandler.ExecuteSoftwareUpdateAsync(
+            var installed = await softwareUpdateHandler.ExecuteSoftwareUpdateAsync(
                 componentId, 
                 targetVersion, 
                 TimeoutInMinutesForDownload, 
                 gracefulShutdownToken);
                 
-            // Publish success event if requested
+            // Publish the result event if requested
             if (publishStatusEvents)
             {
                 var updateStatusEvent = new LensDesktopUpdateStatusEvent
                 {
                     UpdateInProgress = false,
                     Version = targetVersion,
-                    Success = true
+                    Success = installed
                 };
                 
                 subscription.Publish(updateStatusEvent);
             }
                 
-            return true; // Return true to indicate the update was processed
+            return installed; // Return whether the update was installed
         }
         catch (Exception ex)
         {

@@ -66,7 +66,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     /// <param name="version">Version to install</param>
     /// <param name="timeoutInMinutesForDownload">Timeout duration in minutes for download</param>
     /// <param name="gracefulShutdownToken">The token to handle graceful service shutdown</param>
-    public async Task ExecuteSoftwareUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken = default)
+    public async Task<bool> ExecuteSoftwareUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken = default)
     {
         string updateKey = GetUpdateKey(component, version);
 
@@ -80,7 +80,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
                 logger.LogWarning("Update for {Component} to version {Version} has been disabled after {MaxAttempts} failed attempts", component, version, maxFailedAttempts);
 
             PublishErrorStatus(errorReason: SoftwareUpdateErrorReason.MaxFailedAttemptsReached);
-            return;
+            return false;
         }
 
         // Use a lock to prevent concurrent update attempts
@@ -105,13 +105,12 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         if (!updateStarted)
         {
             // Wait for the previous update to finish, then retry
-            await WaitAndRetryUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken);
-            return;
+            return await WaitAndRetryUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken);
         }
 
         try
         {
-            await ExecuteUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken, updateKey);
+            return await ExecuteUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken, updateKey);
         }
         finally
         {
@@ -122,7 +121,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     /// <summary>
     /// Waits for the current update to complete and then attempts a new update
     /// </summary>
-    private async Task WaitAndRetryUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken)
+    private async Task<bool> WaitAndRetryUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken)
     {
         string updateKey = GetUpdateKey(component, version);
 
@@ -130,19 +129,19 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         if (HasExceededMaxFailedAttempts(updateKey))
         {
             LogAndReportMaxAttemptsExceeded(component, version);
-            return;
+            return false;
         }
 
         // Try to acquire the update lock with exponential backoff
         if (!await TryAcquireUpdateLockWithRetryAsync(component, version, gracefulShutdownToken))
-            return;
+            return false;
 
         try
         {
             if (logger.IsEnabled(LogLevel.Information))
                 logger.LogInformation("Previous update completed, now executing update for {Component} to version {Version}", component, version);
 
-            await ExecuteUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken, updateKey);
+            return await ExecuteUpdateAsync(component, version, timeoutInMinutesForDownload, gracefulShutdownToken, updateKey);
         }
         finally
         {
@@ -203,7 +202,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     /// <summary>
     /// Executes the actual software update logic
     /// </summary>
-    private async Task ExecuteUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken, string updateKey)
+    private async Task<bool> ExecuteUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken, string updateKey)
     {
         // Initialize update state
         PrepareForDownload(component, version, timeoutInMinutesForDownload, gracefulShutdownToken);
@@ -218,7 +217,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
 
             PublishErrorStatus(errorReason: SoftwareUpdateErrorReason.DownloadUrlNotFound);
             RecordFailedAttempt(updateKey);
-            return;
+            return false;
         }
 
         // We have the URL, try to download and install
@@ -240,6 +239,8 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         {
             logger.LogWarning("Update failed for {Component} to version {Version}", component, version);
         }
+
+        return success;
     }
 
     private void ReleaseUpdateLock()
@@ -414,7 +415,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     /// <param name="url">URL to download from</param>
     /// <param name="cancellationToken">Token to cancel the download</param>
     /// <param name="updateKey">Unique key identifying this update</param>
-    /// <returns>True if download was successful, false otherwise</returns>
+    /// <returns>True if the download was successful and its installer succeeded, false otherwise</returns>
     private async Task<bool> DownloadInstallerAsync(string url, CancellationToken cancellationToken, string updateKey)
     {
         if (logger.IsEnabled(LogLevel.Information))
@@ -424,7 +425,8 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
 
         Action cancelHandler = () => DownloadCancelHandler(updateKey);
         Action<string> failHandler = errorMessage => DownloadFailHandler(errorMessage, updateKey);
-        Action<string> successHandler = path => DownloadSuccessHandler(path, updateKey);
+        var installed = false;
+        Action<string> successHandler = path => installed = DownloadSuccessHandler(path, updateKey);
 
         try
         {
@@ -435,7 +437,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
             webFileDownloader.Succeeded += successHandler;
 
             await webFileDownloader.DownloadAsync(url, dfuProgramDataPath, cancellationToken);
-            return true;
+            return installed;
         }
         catch (Exception ex)
         {
