@@ -110,8 +110,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     [Fact]
     public void ZoomSelectingTheUsbHeadsetConnectsItAndAnUnknownDeviceResetsIt()
     {
-        StartSoftphone("Zoom");
-        Acted("ZoomClientSdk", "SetAudioCallBack set");
+        StartZoom();
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("ZoomClientSdk", "SetAudioDeviceV2 \"Stand-in USB Headset\"");
         Acted("CallControlSDK", "ConnectHeadset SI2H0001 -> True");
@@ -127,8 +126,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     [Fact]
     public void AUsbCallIsDrivenFromTheHeadsetAndReportedToTheService()
     {
-        StartSoftphone("Zoom");
-        Acted("ZoomClientSdk", "SetAudioCallBack set");
+        StartZoom();
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("CallControlSDK", "ConnectHeadset SI2H0001");
         Logged("SetZoomActiveDevice() Device activated");
@@ -159,8 +157,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
     [Fact]
     public void MuteFollowsBetweenZoomTheHeadsetAndTheEndpointWithoutEcho()
     {
-        StartSoftphone("Zoom");
-        Acted("ZoomClientSdk", "SetAudioCallBack set");
+        StartZoom();
         Tell("ZoomClientSdk", SelectUsbHeadset);
         Acted("CallControlSDK", "ConnectHeadset SI2H0001");
         Logged("SetZoomActiveDevice() Device activated");
@@ -207,8 +204,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
             client.Send(new GetDeviceList());
             return Next<DeviceList>().DevicesProperties.Any(d => d.SerialNumber == "SI2B0001" && d.Attached);
         }, Wait));
-        StartSoftphone("Zoom");
-        Acted("ZoomClientSdk", "SetAudioCallBack set");
+        StartZoom();
         Tell("ZoomClientSdk", "SelectDevice \"Headset (Stand-in Bluetooth Headset)\" {5b1c7e0a-3f2d-4c6b-9a41-0d8e2f6a1002}");
         Logged("by path: bt-headset-1");
         // The Bluetooth address matches before the name is tried.
@@ -254,6 +250,16 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         var softphone = Process.Start(path, "600");
         softphones.Add(softphone);
         return softphone;
+    }
+
+    /// <summary>
+    /// The Zoom process, once its plugin has given the Zoom stand-in its callback: the stand-in
+    /// drops the control lines it reads before that.
+    /// </summary>
+    private void StartZoom()
+    {
+        StartSoftphone("Zoom");
+        Acted("ZoomClientSdk", "SetAudioCallBack set");
     }
 
     /// <summary>
