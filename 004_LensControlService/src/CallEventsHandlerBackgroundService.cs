@@ -249,6 +249,8 @@ namespace LensControlService
         /// </summary>
         private void SendBatchedEventsAndClear<T, T2>(Dictionary<string, List<T2>> batchedData) where T : IBatchedAcousticEvent<T2>, IEvent, new()
         {
+            lock (batchedData)
+            {
             foreach (KeyValuePair<string, List<T2>> pair in batchedData)
             {
                 subscription.Publish(new T()
@@ -258,6 +260,7 @@ namespace LensControlService
                 });
             }
             batchedData.Clear();
+            }
         }
 
         private void HandleDeviceAttached(DeviceAttached deviceAttached)
@@ -359,6 +362,8 @@ namespace LensControlService
             if (TryGetLensDeviceIdFromDictionaryByPath(acousticIncidentOccurred.DevicePath, nameof(AcousticIncidentOccurred), out string? lensDeviceId))
             {
                 // Creates the device list on the first event since the last flush.
+                lock (acousticIncidentBatch)
+                {
                 if (!acousticIncidentBatch.TryGetValue(lensDeviceId, out _))
                 {
                     acousticIncidentBatch[lensDeviceId] = new();
@@ -375,6 +380,7 @@ namespace LensControlService
                     IncidentTime = acousticIncidentOccurred.EventTime,
                     CallId = acousticIncidentOccurred.CallId,
                 });
+                }
             }
         }
 
@@ -382,6 +388,8 @@ namespace LensControlService
         {
             if (TryGetLensDeviceIdFromDictionaryByPath(conversationAnalyticsEventOccurred.DevicePath, nameof(ConversationAnalyticsEventOccurred), out string? lensDeviceId))
             {
+                lock (conversationAnalyticsBatch)
+                {
                 if (!conversationAnalyticsBatch.TryGetValue(lensDeviceId, out _))
                 {
                     conversationAnalyticsBatch[lensDeviceId] = new();
@@ -412,6 +420,7 @@ namespace LensControlService
                     LineType = conversationAnalyticsEventOccurred.LineType,
                     Type = conversationAnalyticsEventOccurred.Type
                 });
+                }
             }
         }
 
@@ -419,6 +428,8 @@ namespace LensControlService
         {
             if (TryGetLensDeviceIdFromDictionaryByPath(linkQualityEventOccurred.DevicePath, nameof(LinkQualityEventOccurred), out string? lensDeviceId))
             {
+                lock (linkQualityBatch)
+                {
                 if (!linkQualityBatch.TryGetValue(lensDeviceId, out _))
                 {
                     linkQualityBatch[lensDeviceId] = new();
@@ -434,6 +445,7 @@ namespace LensControlService
                     CallId = linkQualityEventOccurred.CallId,
                     Type = linkQualityEventOccurred.Type,
                 });
+                }
             }
         }
 
@@ -444,6 +456,8 @@ namespace LensControlService
         {
             if (TryGetLensDeviceIdFromDictionaryByPath(twaEvent.DevicePath, nameof(TwaEventOccurred), out string? lensDeviceId))
             {
+                lock (twaEventBatch)
+                {
                 if (!twaEventBatch.TryGetValue(lensDeviceId, out _))
                 {
                     twaEventBatch[lensDeviceId] = new();
@@ -459,6 +473,7 @@ namespace LensControlService
                     CallId = twaEvent.CallId,
                     LineType = twaEvent.LineType
                 });
+                }
             }
         }
 
