@@ -463,10 +463,9 @@ public class DfuMetadataWUSFilesWatcherBackgroundService : BackgroundService
     {
         if (dateTimeDictionary.TryGetValue(fullPath, out var lastOnChangedCalledTime))
         {
-            // This holds for any recorded time not more than five seconds in the future, so after
-            // the first event for a path every later event for it is skipped; only the stored
-            // write time is refreshed.
-            if (lastOnChangedCalledTime < DateTime.Now + TimeSpan.FromSeconds(5))
+            // This holds when the recorded write time is within the last five seconds, so repeated
+            // events for one write are skipped; only the stored write time is refreshed.
+            if (lastOnChangedCalledTime > DateTime.Now - TimeSpan.FromSeconds(5))
             {
                 dateTimeDictionary[fullPath] = fileSystem.GetLastWriteTime(fullPath);
                 return false;
