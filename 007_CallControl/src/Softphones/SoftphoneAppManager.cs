@@ -62,15 +62,17 @@ namespace CallControl.Softphones
             this.callManager = callManager;
             this.pluginLoader = pluginLoader;
             this.softphoneProcessWatcher = softphoneProcessWatcher;
+            lock (supportedPluginsStatesLock) {
+                foreach (PluginInfo p in PluginsConfiguration.PluginInfoList) {
+                    // Every configured plugin starts enabled with its app not running and not
+                    // connected, so a plugin only loads once its process is reported started.
+                    supportedPluginsStates.Add(new() { Guid = p.Guid, PluginId = p.PluginId, Name = p.Name, IsEnabled = true, IsSoftphoneProcessRunning = false, IsConnectedToSoftphoneProcess = false});
+                }
+            }
             this.softphoneProcessWatcher.SoftphoneProcessStarted += OnSoftphoneProcessStarted;
             this.softphoneProcessWatcher.SoftphoneProcessStopped += OnSoftphoneProcessStopped;
             this.subscription = eventBus.Subscribe(nameof(SoftphoneAppManager));
             this.callManager.RegisterSoftphoneRequestListener(this);
-            foreach (PluginInfo p in PluginsConfiguration.PluginInfoList) {
-                // Every configured plugin starts enabled with its app not running and not
-                // connected, so a plugin only loads once its process is reported started.
-                supportedPluginsStates.Add(new() { Guid = p.Guid, PluginId = p.PluginId, Name = p.Name, IsEnabled = true, IsSoftphoneProcessRunning = false, IsConnectedToSoftphoneProcess = false});
-            }
         }
 
         public bool SetActiveDevice(IDevice dev, Guid pluginGuid)
