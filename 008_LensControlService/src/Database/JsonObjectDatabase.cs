@@ -29,8 +29,7 @@ public class JsonObjectDatabase : IObjectDatabase
     {
         lock (fileWriteLock)
         {
-            // An empty directory falls back to the program data path for saves only. Reads use an
-            // empty directory as given, which resolves fileName relative to the current directory.
+            // An empty directory falls back to the program data path for saves and reads.
             if (string.IsNullOrWhiteSpace(directory))
                 directory = programDataPath;
             if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
@@ -69,6 +68,8 @@ public class JsonObjectDatabase : IObjectDatabase
     /// </summary>
     public T Read<T>(string fileName, string directory = "") where T : new()
     {
+        if (string.IsNullOrWhiteSpace(directory))
+            directory = programDataPath;
         var filePath = Path.Combine(directory, fileName);
         if (!File.Exists(filePath))
             return new T();
@@ -97,6 +98,8 @@ public class JsonObjectDatabase : IObjectDatabase
     /// </summary>
     public async Task<T> ReadAsync<T>(string fileName, CancellationToken cancellationToken, string directory = "") where T : new()
     {
+        if (string.IsNullOrWhiteSpace(directory))
+            directory = programDataPath;
         var filePath = Path.Combine(directory, fileName);
 
         if (!File.Exists(filePath))
