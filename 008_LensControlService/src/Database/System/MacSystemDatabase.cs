@@ -34,7 +34,7 @@ public class MacSystemDatabase : ISystemDatabase
 
         if (logger.IsEnabled(LogLevel.Information))
         {
-            logger.LogInformation($"Loaded registry plist data: {String.Join(',', this.registryPlistData)}");
+            logger.LogInformation($"Loaded registry plist data: {String.Join(',', this.registryPlistData.Select(kvp => kvp.Key == "Tenant Token" ? new KeyValuePair<string, string>(kvp.Key, "***") : kvp))}");
         }
     }
 
