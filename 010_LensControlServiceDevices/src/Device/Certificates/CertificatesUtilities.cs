@@ -77,15 +77,22 @@ public class CertificatesUtilities : ICertificatesUtilities
     /// </summary>
     public bool IsEncryptedCertPasswordCorrect(string path, string password)
     {
+        var certCollection = new X509Certificate2Collection();
         try
         {
-            var certCollection = new X509Certificate2Collection();
-            certCollection.Import(this.ReadCertificateContentAsBytes(path), password, X509KeyStorageFlags.PersistKeySet);
+            certCollection.Import(this.ReadCertificateContentAsBytes(path), password, X509KeyStorageFlags.DefaultKeySet);
             return certCollection.Count > 0;
         }
         catch
         {
             return false;
+        }
+        finally
+        {
+            foreach (var cert in certCollection)
+            {
+                cert.Dispose();
+            }
         }
     }
 }
