@@ -9,6 +9,8 @@ internal class HistoricalDevice : IDevice
 {
     private readonly bool includeAllDevices;
 
+    private readonly DeviceState storedState;
+
     /// <summary>
     /// Initializes a new instance of the <see cref="HistoricalDevice"/> class.
     /// </summary>
@@ -17,11 +19,12 @@ internal class HistoricalDevice : IDevice
     public HistoricalDevice(DeviceData deviceData, bool includeAllDevices)
     {
         this.includeAllDevices = includeAllDevices;
+        this.storedState = deviceData.State;
 
         this.DeviceId = deviceData.DeviceId;
         // A copy of the data is taken with State forced to Historical and Attached forced to
-        // false, whatever the stored state was. So Active here depends only on the device id not
-        // being blank.
+        // false, whatever the stored state was. Active reads the stored state, kept before the
+        // copy is taken.
         this.Properties = deviceData with
                           {
                               State = DeviceState.Historical,
@@ -36,8 +39,8 @@ internal class HistoricalDevice : IDevice
     public DeviceData Properties { get; }
 
     /// <inheritdoc/>
-    public bool Active => this.Properties.State != DeviceState.Detaching &&
-                          (this.includeAllDevices || this.Properties.State != DeviceState.Removed) &&
-                          this.Properties.State != DeviceState.ConnectedBlocked &&
+    public bool Active => this.storedState != DeviceState.Detaching &&
+                          (this.includeAllDevices || this.storedState != DeviceState.Removed) &&
+                          this.storedState != DeviceState.ConnectedBlocked &&
                           !string.IsNullOrWhiteSpace(this.Properties.DeviceId);
 }
