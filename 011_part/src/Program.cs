@@ -60,8 +60,8 @@ class Program
 
             try
             {
-                // Counts consecutive checks across the whole run, never reset after a successful
-                // start; the fifth missing check ends the helper, roughly four seconds after the
+                // Counts consecutive missing checks and is reset once the file is found again;
+                // the fifth missing check ends the helper, roughly four seconds after the
                 // first.
                 var retriesWhenNotExisting = 5;
                 while (true)
@@ -80,6 +80,8 @@ class Program
                             await Task.Delay(TimeSpan.FromSeconds(1));
                             continue;
                         }
+
+                        retriesWhenNotExisting = 5;
 
                         // Matches by process name only, so any program with the same name, even
                         // from another path, is killed before the new start.

@@ -38,10 +38,23 @@ public class WatchdogTests
     public async Task RestartsTheProgramAfterItExits()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
-        using var watchdog = StartWatchdog(WriteProgram(directory, "restarted-program"));
+        var programPath = WriteProgram(directory, "restarted-program");
+        using var watchdog = StartWatchdog(programPath);
         try
         {
             Assert.True(await WaitForStartsAsync(directory, 2));
+            Assert.False(watchdog.HasExited);
+
+            // The program file is briefly away three times, two or three checks each time: the
+            // watchdog counts only the checks in a row, so it goes on restarting the program.
+            for (var away = 1; away <= 3; away++)
+            {
+                File.Move(programPath, programPath + ".away");
+                var starts = File.ReadAllLines(Path.Combine(directory, "starts")).Length;
+                await Task.Delay(TimeSpan.FromSeconds(3.5));
+                File.Move(programPath + ".away", programPath);
+                Assert.True(await WaitForStartsAsync(directory, starts + 1));
+            }
             Assert.False(watchdog.HasExited);
         }
         finally
