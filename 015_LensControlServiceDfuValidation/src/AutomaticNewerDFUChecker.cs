@@ -877,6 +877,7 @@ public class AutomaticNewerDFUChecker : EventHandlingBackgroundService
                     var resultDfuChecks = await this.CheckDfuRequirements(refreshedData.DeviceData, statuses);
                     if (!resultDfuChecks)
                     {
+                        this.DeviceDataAndNextTimeForAutomaticDFUCheckPairs.TryRemove(refreshedData.DeviceData.DeviceId, out _);
                         break;
                     }
                 }
