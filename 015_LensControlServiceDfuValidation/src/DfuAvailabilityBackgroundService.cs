@@ -1137,7 +1137,7 @@ namespace LensControlService.DfuValidation
                 subscription.Publish(new DeviceDFUStatusResponse()
                 {
                     DeviceId = currentDeviceData.DeviceId,
-                    Version = string.IsNullOrWhiteSpace(newerFirmware.Version) ? deviceFirmwareVersion : newerFirmware.Version,
+                    Version = string.IsNullOrWhiteSpace(newerFirmware?.Version) ? deviceFirmwareVersion : newerFirmware.Version,
                     Statuses = statuses.ToImmutableList()
                 });
 
