@@ -178,10 +178,9 @@ namespace LensControlService.DfuValidation
             bool battery_ready = isCharging || TemporaryBatteryHelper.IsSufficientLevel(batteryLevel);
             if (batteryDataCollection.TryGetValue(deviceId, out var batteryValue))
             {
-                // The change test looks at the level only, not charging; a charging device at 30%
-                // first stored as ready becomes not ready in the map only after a reading of 49 or
-                // below.
-                if (TemporaryBatteryHelper.HasBatteryReadinessChanged(batteryLevel, batteryValue, deviceId))
+                // The change test compares the stored readiness with the new one, charging
+                // included.
+                if (battery_ready != batteryValue)
                 {
                     batteryDataCollection[deviceId] = battery_ready;
                     subscription.Publish(new DfuBatterySufficiencyChanged()
