@@ -26,7 +26,7 @@ namespace LensControlService.Utilities.Json
 
         public override object? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            return JsonSerializer.Deserialize<object>(ref reader, options);
+            return JsonSerializer.Deserialize<object>(ref reader);
         }
 
         public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options)
