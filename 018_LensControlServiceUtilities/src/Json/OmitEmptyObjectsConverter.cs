@@ -12,7 +12,21 @@ namespace LensControlService.Utilities.Json
     {
         public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            return JsonSerializer.Deserialize<T>(ref reader, options)!;
+            using JsonDocument doc = JsonDocument.ParseValue(ref reader);
+            T result = new T();
+            foreach (PropertyInfo prop in typeof(T).GetProperties())
+            {
+                if (!prop.CanWrite || prop.GetIndexParameters().Length > 0)
+                {
+                    continue;
+                }
+                string propertyName = prop.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name ?? options.PropertyNamingPolicy?.ConvertName(prop.Name) ?? prop.Name;
+                if (doc.RootElement.TryGetProperty(propertyName, out JsonElement element))
+                {
+                    prop.SetValue(result, element.Deserialize(prop.PropertyType, options));
+                }
+            }
+            return result;
         }
 
         public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
@@ -36,10 +50,15 @@ namespace LensControlService.Utilities.Json
         {
             foreach (PropertyInfo prop in obj.GetType().GetProperties())
             {
+                if (prop.GetIndexParameters().Length > 0)
+                {
+                    continue;
+                }
                 object? propVal = prop.GetValue(obj);
                 // A value-type member equal to its default, for example 0 or false, counts as
-                // empty; a string or int property has no public instance properties it could use,
-                // so it always counts as empty and is left out.
+                // empty; an int property has no public instance properties it could use,
+                // so it always counts as empty and is left out; a string counts as empty only
+                // when its length is 0.
                 if (propVal != null && !Equals(propVal, prop.PropertyType.IsValueType ? Activator.CreateInstance(prop.PropertyType) : null))
                 {
                     return false;
