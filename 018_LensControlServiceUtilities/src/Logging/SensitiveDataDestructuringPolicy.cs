@@ -70,14 +70,13 @@ namespace LensControlService.Utilities.Logging
         {
             if (propertyInfo.Name == "Value")
             {
-                // First throws if the declaring type has no "Name" property, so a "Value" property
-                // is only valid next to a sibling "Name".
-                var nameProperty = propertyInfo.DeclaringType!.GetTypeInfo().DeclaredProperties.First(x => x.Name == "Name");
-                var nameValue = nameProperty.GetValue(value);
+                // If the declaring type has no "Name" property, the "Value" is logged as given.
+                var nameProperty = propertyInfo.DeclaringType!.GetTypeInfo().DeclaredProperties.FirstOrDefault(x => x.Name == "Name");
+                var nameValue = nameProperty?.GetValue(value);
 
-                // This match is case-sensitive, unlike IsTextSensitive, which is why the list
-                // holds both "token" and "Token".
-                if (((IEnumerable<object>)SensitiveDataProperties.PropertiesToMask).Contains(nameValue))
+                // This match ignores case but, unlike IsTextSensitive, does not split the name
+                // into parts.
+                if (nameValue is string nameText && SensitiveDataProperties.PropertiesToMask.Contains(nameText, StringComparer.OrdinalIgnoreCase))
                 {
                     logEventProperties.Add(new LogEventProperty(propertyInfo.Name, propertyValueFactory.CreatePropertyValue(SensitiveDataProperties.Mask)));
                 }
