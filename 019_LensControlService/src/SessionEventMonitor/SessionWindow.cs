@@ -58,8 +58,17 @@ namespace SessionEventMonitor
         [DllImport("user32.dll")]
         private static extern IntPtr DispatchMessage(ref MSG lpMsg);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern ushort RegisterClass(ref WNDCLASS lpWndClass);
+
+        [DllImport("user32.dll")]
+        private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern void PostQuitMessage(int nExitCode);
+
+        private const int WM_DESTROY = 0x0002;
+        private const int WM_CLOSE = 0x0010;
 
         // Window message constants
         private const int WM_WTSSESSION_CHANGE = 0x02B1;
@@ -131,14 +140,14 @@ namespace SessionEventMonitor
             windowThread.Start();
         }
         /// <summary>
-        /// Destroys the window from the calling thread and clears the handle; a second call does
+        /// Asks the window thread to close the window and clears the handle; a second call does
         /// nothing because the handle is already zero.
         /// </summary>
         public void ShutdownWindow()
         {
             if (windowHandle != IntPtr.Zero)
             {
-                DestroyWindow(windowHandle);
+                PostMessage(windowHandle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                 windowHandle = IntPtr.Zero;
             }
         }
@@ -182,7 +191,7 @@ namespace SessionEventMonitor
                 DispatchMessage(ref msg);
             }
 
-            // Reached only after the loop ends, so unregistration uses the handle the loop served.
+            // Reached only after the loop ends; WM_DESTROY has normally unregistered already.
             WTSUnRegisterSessionNotification(windowHandle);
             logger.LogInformation("Hidden window closed.");
         }
@@ -197,6 +206,11 @@ namespace SessionEventMonitor
             {
                 int reason = wParam.ToInt32();
                 HandleSessionChange(reason);
+            }
+            else if (msg == WM_DESTROY)
+            {
+                WTSUnRegisterSessionNotification(hwnd);
+                PostQuitMessage(0);
             }
             return DefWindowProc(hwnd, msg, wParam, lParam);
         }
