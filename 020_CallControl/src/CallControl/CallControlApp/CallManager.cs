@@ -423,7 +423,7 @@ public abstract class CallManager : ICallManager, ICallEventHandler, ICallStateC
             if (callId == Guid.Empty)
                 callId = this.callPair.currentCall.Id;
 
-            // SetCallEnded always ends the current call, whatever id is passed.
+            // SetCallEnded ends the call with this id, or the current call if the id is unknown.
             SetCallEnded(callId); // remove current call
         }
 
@@ -484,13 +484,13 @@ public abstract class CallManager : ICallManager, ICallEventHandler, ICallStateC
             if (this.logger.IsEnabled(LogLevel.Information))
                 this.logger.LogInformation("CallManager::SetCallEnded: {@callId}.", callId);
 
-            // The current call is ended regardless of callId, so OnActiveDeviceReset and
-            // OnPluginEndAllCalls end current calls in turn, one per id in their lists, even if
-            // those calls belong to another plugin.
-            if (this.callPair.currentCall != null)
+            // The call with callId is ended; if no call has that id, the current call is ended.
+            if (!this.callMap.TryGetValue(callId, out var call))
+                call = this.callPair.currentCall;
+            if (call != null)
             {
-                this.callPair.currentCall.SetCallEnded();
-                RemoveCall(this.callPair.currentCall);
+                call.SetCallEnded();
+                RemoveCall(call);
             }
             else
             {
@@ -957,8 +957,8 @@ public abstract class CallManager : ICallManager, ICallEventHandler, ICallStateC
         {
             lock (this.lockObject)
             {
-                // Ending calls here has the same effect as device reset: each id ends whichever
-                // call is current at that moment.
+                // Ending calls here has the same effect as device reset: each id ends the call
+                // with that id.
                 var ongoingPluginCalls = GetAllCallIdsForPlugin(pluginId);
                 foreach (var callid in ongoingPluginCalls)
                 {
