@@ -59,6 +59,7 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
     private Task reconnectionTask = Task.CompletedTask;
     private Task messagesTask = Task.CompletedTask;
     private Stream stream = Stream.Null;
+    private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
 
     private bool isConnected = false;
     public bool IsConnected
@@ -326,6 +327,7 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
             throw new InvalidDataException("Tcp client is not initialized");
 
         stream = tcpClient.GetStream();
+        utf8Decoder.Reset();
         IsConnected = true;
 
         messagesTask = Task.Run(async () =>
@@ -377,9 +379,11 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
         // last piece is a partial frame kept for the next read.
         var bufferEndsWithSplit = buffer[readBytes - 1] == MessageDelimiterByte;
 
-        // Decoding each chunk on its own can split a multi-byte UTF-8 character at a chunk
-        // boundary.
-        var dataString = Encoding.UTF8.GetString(buffer, 0, readBytes);
+        // The decoder keeps the bytes of a multi-byte UTF-8 character split at a chunk boundary
+        // until the next read completes it.
+        var charBuffer = new char[utf8Decoder.GetCharCount(buffer, 0, readBytes)];
+        var charCount = utf8Decoder.GetChars(buffer, 0, readBytes, charBuffer, 0);
+        var dataString = new string(charBuffer, 0, charCount);
         if (!string.IsNullOrWhiteSpace(leftovers))
         {
             dataString = leftovers + dataString;

@@ -176,5 +176,11 @@ public sealed class SocketServerTests : IAsyncLifetime
         Assert.Contains("\"type\":\"ClientRegistered\"", reply);
         Assert.Contains("\"name\":\"raw\"", reply);
         Assert.EndsWith("\u0001", reply);
+
+        // Longer than the service's buffer, with characters of several bytes sent unescaped, so
+        // some of them straddle its reads.
+        var longText = string.Concat(Enumerable.Repeat("Grüße € ", 2000));
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"type\":\"Notice\",\"text\":\"" + longText + "\"}\u0001"));
+        await BusEvent<Notice>(n => n.Text == longText);
     }
 }
