@@ -19,10 +19,9 @@ public class DeviceSettingsPolicyProcessor
     private readonly ILogger<DeviceSettingsPolicyProcessor> logger;
     private readonly ISubscription subscription;
     /// <summary>
-    /// Keyed by lens device ID. The caller's casing is stored as given, and lookups try only the
-    /// lower- and upper-case forms.
+    /// Keyed by lens device ID. The caller's casing is stored as given, and lookups ignore case.
     /// </summary>
-    private readonly ConcurrentDictionary<string, string> lensDeviceIdToDeviceIdMapping = new ConcurrentDictionary<string, string>();
+    private readonly ConcurrentDictionary<string, string> lensDeviceIdToDeviceIdMapping = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private readonly int delayTimeinMs = 10000;
 
     private readonly IKeyValueDatabase keyDatabase;
@@ -413,8 +412,7 @@ public class DeviceSettingsPolicyProcessor
             foreach (string lensDeviceId in lensDeviceIds)
             {
                 var deviceId = string.Empty;
-                // Tries only the lower- and upper-case forms of the ID. An ID stored with mixed
-                // casing is never matched, and that device is skipped silently.
+                // The mapping ignores case, so an ID stored with any casing is matched.
                 if (this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out deviceId) ||
                     this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId))
                 {
