@@ -594,9 +594,12 @@ namespace LensControlService.MtrSettings.Monitor
 
                             if (waitForProcResult)
                             {
-                                // uint.MaxValue as the timeout means INFINITE, so this blocks
-                                // until the child exits. A return of uint.MaxValue is WAIT_FAILED.
-                                if (uint.MaxValue == wtsMethods.CallWaitForSingleObject(pi.hProcess, uint.MaxValue))
+                                // Without a time limit, uint.MaxValue as the timeout means INFINITE,
+                                // so this blocks until the child exits. A return of uint.MaxValue is WAIT_FAILED.
+                                uint waitMilliseconds = timeInSecondsToWaitFor.HasValue
+                                    ? (uint)Math.Min((ulong)timeInSecondsToWaitFor.Value * 1000, uint.MaxValue)
+                                    : uint.MaxValue;
+                                if (uint.MaxValue == wtsMethods.CallWaitForSingleObject(pi.hProcess, waitMilliseconds))
                                 {
                                     int lastError = Marshal.GetLastWin32Error();
                                     if (logger.IsEnabled(LogLevel.Information))
