@@ -145,9 +145,9 @@ namespace LensControlService.MtrSettings
                 logger.LogInformation("AppSettingsChanged(): {app}", settingName);
             }
 
-            // Unlike SessionStarted, this does not check IsHpccInstalled, so it acts even when the
+            // Like SessionStarted, this checks IsHpccInstalled, so it does nothing when the
             // service is installed.
-            if (settingName == MtrSettingsConstants.SettingCameraControl)
+            if (settingName == MtrSettingsConstants.SettingCameraControl && !IsHpccInstalled())
             {
                 StartStopHpccApp();
             }
