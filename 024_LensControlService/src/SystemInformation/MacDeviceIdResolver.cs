@@ -70,9 +70,10 @@ public class MacDeviceIdResolver : IDeviceIdResolver
                     logger.LogInformation("Generated DeviceId [" + deviceId + "] client application");
                 }
             }
-            // Surrounding double quotes are removed in the stored copy only; the cached and
-            // returned value keeps them.
-            database.Save("DeviceId", deviceId.Trim('\"'));
+            // Surrounding double quotes are removed before the value is cached, stored and
+            // returned.
+            deviceId = deviceId.Trim('\"');
+            database.Save("DeviceId", deviceId);
             
             return deviceId;
         }
