@@ -3,6 +3,7 @@ using LensControlService.Utilities.Wrappers.Process;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -218,7 +219,7 @@ namespace LensControlService.SystemInformation
                 // The unescaped dot matches any character, so "2.4 GHz" gives 2.4. A speed without
                 // a fractional part does not match and gives 0.
                 var cpuSpeedOutput = Regex.Match(output, "\\d+.\\d+");
-                return Convert.ToDouble(cpuSpeedOutput.Success ? cpuSpeedOutput.Value : ZERO);
+                return Convert.ToDouble(cpuSpeedOutput.Success ? cpuSpeedOutput.Value.Replace(',', '.') : ZERO, CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {
