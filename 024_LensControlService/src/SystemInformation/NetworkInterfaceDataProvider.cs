@@ -34,9 +34,9 @@ namespace LensControlService.SystemInformation
             var physicalInterfaceDataRecords = physicalInterfaces.Select(networkInterface =>
             {
                 IPInterfaceProperties properties = networkInterface.GetIPProperties();
-                // Only the first gateway is reported, whatever its address family, even though the
-                // field is labelled IPv4.
-                var ipv4gateway = properties.GatewayAddresses.FirstOrDefault()?.Address;
+                // Only the first IPv4 gateway is reported.
+                var ipv4gateway = properties.GatewayAddresses
+                    .FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork)?.Address;
                 var ipv4 = network.GetIpV4Address(properties.UnicastAddresses);
                 var ipv6 = network.GetIpV6Address(properties.UnicastAddresses);
 
