@@ -48,7 +48,7 @@ namespace LensControlService.SystemInformation
 
         public string GetInformationUUID()
         {
-            return GetMoStringValue(ComputerSystemProduct, UUID);
+            return GetMoStringValue(ComputerSystemProduct, UUID) ?? string.Empty;
         }
 
         public string GetOSArchitecture()
@@ -75,9 +75,32 @@ namespace LensControlService.SystemInformation
 
         public string GetInstalledRamGb()
         {
-            // Only the first memory module with a Capacity is read, so with several modules this
-            // is the size of one of them.
-            return Units.BytesToHumanReadableGibibytes(Convert.ToDouble(GetMoStringValue(PhysicalMemoryClass, Capacity) ?? ZERO));
+            // The Capacity of every memory module is added up, so this is the total installed RAM.
+            return Units.BytesToHumanReadableGibibytes(SumMoValues(PhysicalMemoryClass, Capacity));
+        }
+
+        private double SumMoValues(string moClass, string value)
+        {
+            double total = 0;
+            try
+            {
+                using var search = new ManagementObjectSearcher("select " + value + " from " + moClass);
+                foreach (var mo in search.Get())
+                {
+                    if (mo[value] != null)
+                    {
+                        total += Convert.ToDouble(mo[value]);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                if (logger.IsEnabled(LogLevel.Warning))
+                {
+                    logger.LogWarning(e, "Failed to get " + value + " from " + moClass);
+                }
+            }
+            return total;
         }
 
         public string GetUsableRamGb()
