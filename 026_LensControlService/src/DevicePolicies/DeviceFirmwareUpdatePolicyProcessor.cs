@@ -129,13 +129,13 @@ internal class DeviceFirmwareUpdatePolicyProcessor
 
         foreach (var lensDeviceId in lensDeviceIds)
         {
-            // The application id matches when it appears in lower case anywhere in the list. Every
-            // Lens id in the list then resolves to appDeviceId, including ids that are not mapped.
+            // A Lens id that equals the application id in lower case resolves to appDeviceId,
+            // even when it is not mapped.
             if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out string deviceId) ||
                 lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId) ||
-                lensDeviceIds.Contains(appDeviceId.ToLower()))
+                lensDeviceId == appDeviceId.ToLower())
             {
-                if (lensDeviceIds.Contains(appDeviceId.ToLower()))
+                if (lensDeviceId == appDeviceId.ToLower())
                 {
                     deviceId = appDeviceId;
                 }
