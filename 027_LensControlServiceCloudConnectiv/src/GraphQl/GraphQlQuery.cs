@@ -457,7 +457,8 @@ namespace LensControlService.CloudConnectivity.GraphQl
 
                 if (finalResult == null)
                 {
-                    finalResult = result;
+                    // Work on a copy so the cached first page is never changed by the appends below.
+                    finalResult = JsonSerializer.Deserialize<FirmwareResponse>(JsonSerializer.Serialize(result, DefaultJsonOptions.Deserialize), DefaultJsonOptions.Deserialize);
                 }
                 else
                 {
