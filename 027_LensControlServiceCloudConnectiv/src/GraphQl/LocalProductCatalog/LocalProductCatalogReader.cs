@@ -70,10 +70,16 @@ public class LocalProductCatalogReader : ILocalProductCatalogReader
 							break;
 						case LocalProductCatalogFileNames.RulesJson:
 							string rulesJsonString = fileSystem.ReadAllText(pidFolderChild);
-							// A malformed rules.json throws JsonException here, which aborts the
-							// whole scan, not just this folder.
-							RulesJson rulesJson = JsonSerializer.Deserialize<RulesJson>(rulesJsonString, DefaultJsonOptions.Deserialize);
-							localProductCatalogEntry.Rules = rulesJson;
+							// A malformed rules.json leaves Rules unset, so only this folder is skipped.
+							try
+							{
+								RulesJson rulesJson = JsonSerializer.Deserialize<RulesJson>(rulesJsonString, DefaultJsonOptions.Deserialize);
+								localProductCatalogEntry.Rules = rulesJson;
+							}
+							catch (JsonException ex)
+							{
+								logger.LogWarning(ex, "Could not parse rules file " + pidFolderChild);
+							}
 							break;
 					}
 				}
