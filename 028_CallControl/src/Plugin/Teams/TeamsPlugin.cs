@@ -585,6 +585,10 @@ namespace CallControl.Plugin.Teams
                         listener.OnPluginEndAllCalls(pluginGuid);
                     });
                 }
+                else
+                {
+                    teamsCallState.Ringing = false;
+                }
             }
         }
 
