@@ -543,8 +543,8 @@ namespace CallControl.Plugin.Zoom
                 logger.LogInformation("Started ZoomEvents processing loop.");
             }
 
-            // The loop only ends on cancellation or on a handler exception; an exception stops all
-            // further event processing for this channel, while cancellation exits quietly.
+            // The loop only ends on cancellation; a handler exception is logged and processing
+            // moves on to the next event, while cancellation exits quietly.
             do
             {
                 try
@@ -669,8 +669,8 @@ namespace CallControl.Plugin.Zoom
                 }
                 catch (Exception ex)
                 {
-                    logger?.LogError("ZoomEventsProcessingLoop(): event handler for Zoom event failed: {@ex}. Stopping processing queue.", ex);
-                    break;
+                    logger?.LogError("ZoomEventsProcessingLoop(): event handler for Zoom event failed: {@ex}. Continuing with next event.", ex);
+                    continue;
                 }
                 finally
                 {
@@ -797,12 +797,26 @@ namespace CallControl.Plugin.Zoom
         /// </summary>
         private async void OnZoomEventMute(AudioResponseData audioData)
         {
-            await System.Threading.Tasks.Task.Run(() => ZoomMuteEventHandler(true));
+            try
+            {
+                await System.Threading.Tasks.Task.Run(() => ZoomMuteEventHandler(true));
+            }
+            catch (Exception ex)
+            {
+                logger?.LogError("OnZoomEventMute() exception {@ex}", ex);
+            }
         }
 
         private async void OnZoomEventUnMute(AudioResponseData audioData)
         {
-            await System.Threading.Tasks.Task.Run(() => ZoomMuteEventHandler(false));
+            try
+            {
+                await System.Threading.Tasks.Task.Run(() => ZoomMuteEventHandler(false));
+            }
+            catch (Exception ex)
+            {
+                logger?.LogError("OnZoomEventUnMute() exception {@ex}", ex);
+            }
         }
 
         private void OnZoomEventRingON(AudioResponseData audioData)
