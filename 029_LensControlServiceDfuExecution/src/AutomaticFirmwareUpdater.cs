@@ -92,16 +92,14 @@ public class AutomaticFirmwareUpdater : IDisposable
 
         try
         {
-            // A missing or malformed value throws FormatException and the remaining settings keep
-            // their defaults; Parse of a missing key throws ArgumentNullException, which this
-            // catch does not handle.
+            // A missing or malformed value throws and the remaining settings keep their defaults.
             StartTime = TimeSpan.Parse(configuration["AutomaticUpdateWindow:StartTime"]);
             EndTime = TimeSpan.Parse(configuration["AutomaticUpdateWindow:EndTime"]);
             CheckInterval = TimeSpan.Parse(configuration["AutomaticUpdateWindow:CheckInterval"]);
             WindowEnabled = configuration.GetValue("AutomaticUpdateWindow:Enabled", true);
             DisableUpdate = configuration.GetValue("AutomaticUpdateWindow:DisableUpdate", false);
         }
-        catch (FormatException ex)
+        catch (Exception ex) when (ex is FormatException or ArgumentNullException)
         {
             if(logger.IsEnabled(LogLevel.Error))
                 logger.LogError(ex, "Invalid format for AutomaticFirmwareUpdater time window defaults. Window will not work unless those settings are properly overwritten from database.");
@@ -181,8 +179,11 @@ public class AutomaticFirmwareUpdater : IDisposable
         // Without a known current version there is nothing to compare against; a null
         // FirmwareVersion passes this check, since the Length test is only made when it is not
         // null.
-        if (deviceFirmwareVersions.Count == 0 || !deviceFirmwareVersions.ContainsKey(scheduleDfuRequested.DeviceId)
-            || scheduleDfuRequested.FirmwareVersion?.Length == 0)
+        bool hasFirmwareVersion;
+        string? storedFirmwareVersion;
+        lock (deviceFirmwareVersions)
+            hasFirmwareVersion = deviceFirmwareVersions.TryGetValue(scheduleDfuRequested.DeviceId, out storedFirmwareVersion);
+        if (!hasFirmwareVersion || scheduleDfuRequested.FirmwareVersion?.Length == 0)
         {
             if(logger.IsEnabled(LogLevel.Debug))
                 logger.LogDebug("TryScheduleDeviceForFirmwareUpdate: Firmware version is not available for device " +
@@ -193,7 +194,7 @@ public class AutomaticFirmwareUpdater : IDisposable
         // Drops any earlier request for this same device and product, so a device holds at most
         // one pending request at a time.
         RemovePreviousPolicyForDevice(deviceData);
-        string currentFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(deviceFirmwareVersions[scheduleDfuRequested.DeviceId]);
+        string currentFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(storedFirmwareVersion);
         string requestedVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(scheduleDfuRequested.FirmwareVersion);
         if (VersionsHelper.Compare(requestedVersion, currentFirmwareVersion) != 0)
         {
@@ -218,13 +219,16 @@ public class AutomaticFirmwareUpdater : IDisposable
 
     public void AddOrUpdateDeviceFirmwareVersion(string deviceId, DeviceData deviceData)
     {
-        if (deviceFirmwareVersions.ContainsKey(deviceId))
+        lock (deviceFirmwareVersions)
         {
-            deviceFirmwareVersions[deviceId] = deviceData.FirmwareVersion;
-        }
-        else
-        {
-            deviceFirmwareVersions.TryAdd(deviceId, deviceData.FirmwareVersion);
+            if (deviceFirmwareVersions.ContainsKey(deviceId))
+            {
+                deviceFirmwareVersions[deviceId] = deviceData.FirmwareVersion;
+            }
+            else
+            {
+                deviceFirmwareVersions.TryAdd(deviceId, deviceData.FirmwareVersion);
+            }
         }
 
         // The device's data is kept for the not-onboarded path whether or not it ever receives a
@@ -402,13 +406,16 @@ public class AutomaticFirmwareUpdater : IDisposable
             }
             // Throws KeyNotFoundException when the device has no recorded version; the outer loop
             // catch ends the pass for every remaining device.
-            string currentFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(deviceFirmwareVersions[scheduleDfuRequested.DeviceId]);
+            string storedFirmwareVersion;
+            lock (deviceFirmwareVersions)
+                storedFirmwareVersion = deviceFirmwareVersions[scheduleDfuRequested.DeviceId];
+            string currentFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(storedFirmwareVersion);
             var steppedFirmwareInfo = await firmwareVersionGetter.TryGetNewerSteppedFirmwareVersion(lensProductId, currentFirmwareVersion);
             string newestFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(steppedFirmwareInfo?.Version);
 
             if(logger.IsEnabled(LogLevel.Debug))
                 logger.LogDebug($"Newest firmware for device {scheduleDfuRequested.DeviceId} is {steppedFirmwareInfo?.Version} " +
-                                $"and current device firmware is {deviceFirmwareVersions[scheduleDfuRequested.DeviceId]} ");
+                                $"and current device firmware is {storedFirmwareVersion} ");
             
             if (VersionsHelper.Compare(newestFirmwareVersion, currentFirmwareVersion) != 0 )
             {
@@ -467,8 +474,8 @@ public class AutomaticFirmwareUpdater : IDisposable
 
         if (removeDfuSchedule.DfuDisabledForDevice)
         {
-            // Unlike RemovePreviousPolicyForDevice, this matches on product id only, so schedules
-            // for other devices with the same product are removed too.
+            // Like RemovePreviousPolicyForDevice, this matches on product id and device id, so only
+            // this device's schedules are removed.
             RemoveDfuSchedulesFromMappings(deviceData);
         }
     }
@@ -483,7 +490,7 @@ public class AutomaticFirmwareUpdater : IDisposable
         foreach (var (scheduledDfuRequested, lensProductIdFromDfuMap) in DfuRequestToLensProductIdMapping)
         {
             // Device same as before
-            if (lensProductIdFromDfuMap == deviceData.LensProductId)
+            if (lensProductIdFromDfuMap == deviceData.LensProductId && scheduledDfuRequested.DeviceId == deviceData.DeviceId)
             {
                 DfuRequestToLensProductIdMapping.TryRemove(scheduledDfuRequested, out _);
             }
@@ -492,7 +499,7 @@ public class AutomaticFirmwareUpdater : IDisposable
         foreach (var (specificFirmwareDfu, lensProductIdInFirmwareMap) in FirmwareSpecificDfuToLensProductIdMapping)
         {
             // Device same as before
-            if (lensProductIdInFirmwareMap == deviceData.LensProductId)
+            if (lensProductIdInFirmwareMap == deviceData.LensProductId && specificFirmwareDfu.DeviceId == deviceData.DeviceId)
             {
                 FirmwareSpecificDfuToLensProductIdMapping.TryRemove(specificFirmwareDfu, out _);
             }
