@@ -614,6 +614,7 @@ namespace LensControlService.DfuExecution
             // Only change if actually different
             if (isInCall != this.inCallStatus)
             {
+                this.inCallStatus = isInCall;
                 // Block/unblock updates based on call status
                 dfuScheduler.BlockDfu = isInCall;
                 automaticFirmwareUpdater.BlockUpdates = isInCall;
@@ -1476,6 +1477,7 @@ namespace LensControlService.DfuExecution
             int updatesSkipped = 0;
             int devicesUpToDate = 0;
             int devicesMissing = 0;
+            var processedDeviceIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             
             // Get all connected devices first - to improve lookup performance
             var connectedDevices = dfuScheduler.GetAllDevices();
@@ -1612,6 +1614,12 @@ namespace LensControlService.DfuExecution
                         logger.LogDebug("Skipping update for device {DeviceId} - cooldown period active (last attempt: {LastAttempt})",
                             deviceKey, policyInfo.LastAttempt);
                     }
+                    updatesSkipped++;
+                    continue;
+                }
+                
+                if (!processedDeviceIds.Add(deviceInfo.DeviceId))
+                {
                     updatesSkipped++;
                     continue;
                 }
@@ -1985,7 +1993,8 @@ namespace LensControlService.DfuExecution
                         
                         // If device is connected and has updates pending, track it for immediate update
                         if (deviceLookupMap.TryGetValue(deviceKey, out var deviceData) && 
-                            policy.AttemptCount < SilentUpdatePolicyInfo.MaxAttempts)
+                            policy.AttemptCount < SilentUpdatePolicyInfo.MaxAttempts &&
+                            !devicesPendingImmediateUpdate.Contains(deviceData))
                         {
                             devicesPendingImmediateUpdate.Add(deviceData);
                         }
@@ -2040,9 +2049,8 @@ namespace LensControlService.DfuExecution
                         logger.LogInformation("Immediately executing silent updates for {DeviceCount} devices", devicesPendingImmediateUpdate.Count);
                     }
                     
-                    // A device reached by more than one policy key is listed more than once; each
-                    // later run schedules another DFU, since forceImmediate skips the attempt
-                    // limit count.
+                    // A device reached by more than one policy key is listed only once, so it
+                    // gets a single run here.
                     foreach (var deviceData in devicesPendingImmediateUpdate)
                     {
                         // Execute the device update immediately, bypassing the time check for override mode

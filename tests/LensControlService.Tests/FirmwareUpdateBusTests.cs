@@ -180,20 +180,32 @@ public class FirmwareUpdateBusTests
         Assert.True(bus.Next<DfuAutomaticUpdateSettingsChangeRequested>().DisableMTRUpdate);
     }
 
-    [Fact]
-    public void ASilentPolicyUpdatesTheDeviceOnlyOnceTheCallIsOver()
+    /// <summary>
+    /// The call is reported by the system's call state or by the room's call status.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ASilentPolicyUpdatesTheDeviceOnlyOnceTheCallIsOver(bool fromTheRoom)
     {
         using var bus = new FirmwareUpdateBus();
+        void Call(bool inCall)
+        {
+            if (fromTheRoom)
+                bus.Publish(new DeviceCallConnectionStatusChanged { CallStatus = inCall ? "connected" : "stopped", Source = "Microsoft Teams Rooms" });
+            else
+                bus.Publish(new InCallUpdated { IsInCall = inCall });
+        }
         bus.Publish(new DeviceAttached { Properties = FirmwareUpdateBus.Headset() });
         bus.Publish(new DfuBatterySufficiencyChanged { DeviceId = FirmwareUpdateTests.HeadsetLite, Sufficient = true });
-        bus.Publish(new InCallUpdated { IsInCall = true });
+        Call(true);
 
         bus.Publish(new DevicePolicyUpdateReceived { Policy = Policy("si2h0002", """ "useLatest":"false","version":"1.0.0","allowFirmwarePostponeTimes":"0" """) });
         bus.Next<SilentDfuModeChanged>(e => e.SilentDevicesUpdate);
         Thread.Sleep(1000);
         Assert.False(bus.Any<DfuStatusChanged>(e => e.ScheduleStatus == DfuStatus.Scheduled));
 
-        bus.Publish(new InCallUpdated { IsInCall = false });
+        Call(false);
         bus.Next<DfuStatusChanged>(e => e.DeviceId == FirmwareUpdateTests.HeadsetLite && e.ScheduleStatus == DfuStatus.Scheduled);
     }
 
