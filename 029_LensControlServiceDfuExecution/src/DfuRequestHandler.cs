@@ -90,7 +90,20 @@ namespace LensControlService.DfuExecution
 
             }
 
-            await this.SetDfuFirmwareFile();
+            try
+            {
+                await this.SetDfuFirmwareFile();
+            }
+            catch (Exception ex)
+            {
+                logger.LogError($"DFU request {this.dfuRequest.Id} for {this.dfuRequest.DeviceId} failed to get firmware: {ex}");
+                UpdateAndPublishStatus(this.status with
+                {
+                    ScheduleStatus = LensServiceApi.Messages.DfuStatus.Failed,
+                    DfuFileDownloadStatus = LensServiceApi.Messages.DownloadStatus.NotStarted
+                });
+                return LensServiceApi.Messages.DfuStatus.Failed;
+            }
             if (string.IsNullOrWhiteSpace(this.dfuFile))
             {
                 logger.LogDebug($"Dfu file is empty, not doing DFU. Status finished with: {this.status.ScheduleStatus} for device: {this.status.DeviceId}");
@@ -344,6 +357,10 @@ namespace LensControlService.DfuExecution
                 this.webFileDownloader.Failed += this.ReportFailed;
 
                 await this.webFileDownloader.DownloadAsync(firmwareInfo.Url, constantsOptions.DfuProgramDataPath, this.cancellation.Token);
+                if (this.canceled || this.status.DfuFileDownloadStatus == Messages.DownloadStatus.Failed)
+                {
+                    return false;
+                }
                 dfuFile = downloadedDfuFile;
 
             }
