@@ -19,7 +19,7 @@ namespace LensControlService.DfuExecution
 		private readonly ConstantsOptions? constantsOptions;
 		public bool BlockDfu { get; set; }
 
-		private readonly CancellationTokenSource cancelAllDfus = new();
+		private CancellationTokenSource cancelAllDfus = new();
 		private readonly ConcurrentDictionary<Guid, DfuData> dfuRequestIdToDfuData = new();
 		private readonly ConcurrentDictionary<string, DeviceData> deviceIdToDeviceData = new(StringComparer.OrdinalIgnoreCase);
 		public ConcurrentDictionary<string, FirmwareUpdateRequestedData> DeviceIdToFirmwareUpdateDataPairs { get; private set; } = new();
@@ -210,10 +210,11 @@ namespace LensControlService.DfuExecution
 
 			// StateChanged events for USK devices also come on serial ports, so there will be two or three.
 			// Allow multiple attempts to run the schedule DFU
-			if (DeviceEnteredDfuMode(previousState, deviceData.State))
+			if (DeviceEnteredDfuMode(previousState, deviceData.State)
+				&& dfuRequestIdToDfuData.Values.Any(dfu => dfu.Request.DeviceId == deviceData.DeviceId))
 			{
 				// ExecuteDfu uses First, which throws when no DFU is scheduled for this device;
-				// entering DFU mode without a scheduled request reaches that call.
+				// it is only called when a scheduled request exists.
 				ExecuteDfu(deviceData.DeviceId);
 			}
 
@@ -244,8 +245,9 @@ namespace LensControlService.DfuExecution
 
 		public void CancelAll()
 		{
-			// Cancel any currently running DFUs
-			cancelAllDfus.Cancel();
+			// Cancel any currently running DFUs; later DFUs link to a fresh source
+			CancellationTokenSource previous = Interlocked.Exchange(ref cancelAllDfus, new CancellationTokenSource());
+			previous.Cancel();
 		}
 
 		public void Cancel(Guid dfuRequestId)
@@ -300,8 +302,8 @@ namespace LensControlService.DfuExecution
 			_ = Task.Run(async () =>
 				  {
 					  // The linked source cancels on either the per-request token or CancelAll;
-					  // cancelling cancelAllDfus is one-way, so after CancelAll every later DFU
-					  // starts already cancelled.
+					  // CancelAll replaces cancelAllDfus, so DFUs started later are not
+					  // already cancelled.
 					  CancellationTokenSource linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(dfuData.Cancellation.Token, cancelAllDfus.Token);
 					  DfuRequestHandler dfuRequestHandler = new(serviceProvider, subscription, dfuData, linkedCancellation, constantsOptions);
 
