@@ -790,15 +790,15 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
             // The IOCTL stays pending in the driver until a pair request arrives. When it
             // completes, the 9-byte buffer pinned by UnsafePack has been filled, and the same
             // packed overlapped comes back through MonitorCompletionPort.
-            interop.CallDeviceIoControl(driverHandle, Interop.IOCTL_VALNENEX_DEVICE_PAIR_REQUESTED_NOTIFICATION, IntPtr.Zero, 0,
+            bool ioctlSucceeded = interop.CallDeviceIoControl(driverHandle, Interop.IOCTL_VALNENEX_DEVICE_PAIR_REQUESTED_NOTIFICATION, IntPtr.Zero, 0,
                 ioAsyncResult.Buffer, 9, ref bytesTransferred, packedOverlappedPtr);
 
             int error = interop.CallGetLastPInvokeError();
             // 997 is ERROR_IO_PENDING, the normal result of an overlapped DeviceIoControl whose
-            // request the driver has queued. Any other code means no completion will be posted for
-            // this packet, so the packed overlapped must be freed here or it leaks together with
-            // its pinned buffer.
-            if (error != 997)
+            // request the driver has queued. A synchronous success also posts a completion. A
+            // failure with any other code means no completion will be posted for this packet, so
+            // the packed overlapped must be freed here or it leaks together with its pinned buffer.
+            if (!ioctlSucceeded && error != 997)
             {
                 var exception = new Win32Exception(error);
                 if (logger.IsEnabled(LogLevel.Error))
