@@ -177,7 +177,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
             }
         };
 
-        if (parentToChildren.TryGetValue(device.DeviceId, out var attachedDevices))
+        if (parentToChildren.TryGetValue(device.DeviceId.ToLower(), out var attachedDevices))
         {
             foreach (var t in attachedDevices)
             {
@@ -285,7 +285,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
                 UpdateDevice(i, updateType);
             });
         }
-        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId, out var children))
+        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId.ToLower(), out var children))
         {
             foreach (var child in children)
             {
@@ -838,7 +838,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
                 continue;
             }
 
-            UpdateDevice(d with { Connected = connected }, "CHANGED");
+            ScheduleDeviceUpdate(d with { Connected = connected }, "CHANGED");
         }
     }
 
@@ -849,7 +849,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
 
     public void AddParent(string childDeviceId, string parentDeviceId)
     {
-        // Ids are lowercased so lookups by parent id in UpdateDevice match only lowercase ids.
+        // Ids are lowercased, and lookups by parent id lowercase the id as well.
         childDeviceId = childDeviceId.ToLower();
         parentDeviceId = parentDeviceId.ToLower();
 
