@@ -660,12 +660,10 @@ namespace LensControlService.DeviceLibraries.ValnenexBus
                 deviceList = System.Text.Json.JsonSerializer.Deserialize<BusDeviceList>(enumerationString, DefaultJsonOptions.Deserialize);
             }
 
-            // An empty enumeration result means Enumerated is not raised at all, and the
-            // notification pump below is not started either.
-            if (deviceList == null)
+            // An empty enumeration result means Enumerated is not raised at all, but the
+            // notification pump below is still started.
+            if (deviceList != null)
             {
-                return;
-            }
 
             // Select is lazy, so the handle map and lock entries below are filled only when a
             // subscriber enumerates the sequence. With no subscriber, nothing is recorded.
@@ -714,6 +712,7 @@ namespace LensControlService.DeviceLibraries.ValnenexBus
                 };
                 return info;
             }));
+            }
 
             // This loop hands queued notifications to consumers on a single thread. It runs until
             // the token is cancelled, so this method, and therefore InitializeAsync, does not
