@@ -64,9 +64,8 @@ public class SettingVerifier
                 return null;
             }
             
-            // A null read is passed on as if it were a value, so IsSettingEqual must cope with it
-            // or throw.
-            if (IsSettingEqual(currentSetting!, settingRequestData))
+            // A null read counts as a mismatch and is retried.
+            if (currentSetting != null && IsSettingEqual(currentSetting, settingRequestData))
             {
                 if (logger.IsEnabled(LogLevel.Trace))
                 {
