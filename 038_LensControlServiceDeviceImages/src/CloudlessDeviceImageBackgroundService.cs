@@ -41,8 +41,8 @@ public class CloudlessDeviceImageBackgroundService : BaseDeviceImageBackgroundSe
     }
 
     /// <summary>
-    /// Enumerated devices get defaults but their type is not stored, so a later request for one
-    /// whose entry was removed finds no type.
+    /// Enumerated devices get defaults and their type is stored, so a later request for one
+    /// whose entry was removed can rebuild it.
     /// </summary>
     private Task HandleDevicesEnumerated(DevicesEnumerated enumerated)
     {
@@ -51,6 +51,8 @@ public class CloudlessDeviceImageBackgroundService : BaseDeviceImageBackgroundSe
 
         foreach (var deviceProperties in enumerated.DevicesProperties)
         {
+            this.DeviceTypeCache[deviceProperties.DeviceId] = deviceProperties.DeviceType;
+
             this.UpdateCacheForDevice(deviceProperties.DeviceId, deviceProperties.DeviceType);
         }
 
