@@ -403,10 +403,10 @@ public class DeviceImageDownloaderBackgroundService : EventHandlingBackgroundSer
 
     private bool ShouldDownloadDeviceImage(DeviceData deviceData)
     {
-        // Downloads when the device has no entry or every listed file is present; a device with a
-        // missing file is skipped.
+        // Downloads when the device has no entry or any listed file is missing; a device with
+        // every file present is skipped.
         return !deviceImageDownloaded.ContainsKey(deviceData.DeviceId)
-               || !deviceImageDownloaded[deviceData.DeviceId].Any(file => !FileExists(file.Url));
+               || deviceImageDownloaded[deviceData.DeviceId].Any(file => !FileExists(file.Url));
     }
 
     private bool FileExists(string? url)

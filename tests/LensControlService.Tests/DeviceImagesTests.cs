@@ -58,12 +58,22 @@ public class DeviceImagesTests : ServiceClientTests, IClassFixture<RunningCloudS
         using var restarted = new Client(service);
         Assert.Equal(read.Setting.Value!.ToString(), restarted.Images(HeadsetLite).Setting.Value!.ToString());
         Assert.Equal(downloads, ImageDownloads);
+
+        // A picture that went missing is downloaded again when the headset comes back.
+        var side = Images(read).Single(i => i.Key == "SIDE").Url.Replace("media:///", "");
+        File.Delete(side);
+        Control("attach usb-headset-2");
+        Assert.True(SpinWait.SpinUntil(() => ImageDownloads == downloads + 1, TimeSpan.FromSeconds(15)));
+        Assert.True(File.Exists(side), side);
+        Control("detach usb-headset-2");
     }
 
     [Fact]
     public void TheEarCushionTypeTheHeadsetReportsChoosesItsPictures()
     {
         Control("attach usb-headset-2");
+        // Pictures already on disk are not downloaded again, so they are asked for.
+        client.Send(new DeviceSettingValueRequested { DeviceId = HeadsetLite, SettingName = "Product Images" });
         NextImages(HeadsetLite, "AC29-black-side.png");
         Control("setting usb-headset-2 Ear Cushion Type = \"ONEAR\"");
         Assert.EndsWith("AC29-black-onear.png", Assert.Single(Images(NextImages(HeadsetLite, "onear"))).Url);
