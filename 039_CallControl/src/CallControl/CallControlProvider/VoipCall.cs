@@ -495,7 +495,7 @@ namespace CallControl.CallControlProvider
 
         /// <summary>
         /// Answer on an active call only resends Active to the device. Any state other than
-        /// incoming or active throws.
+        /// incoming or active is logged and ignored.
         /// </summary>
         private void OnVoipAnswerRequestedEvent()
         {
@@ -524,8 +524,6 @@ namespace CallControl.CallControlProvider
                     {
                         this.logger.LogError(DecorateLog($"OnVoipAnswerRequestedEvent(): invalid state: {this.State}"));
                     }
-
-                    throw new Exception();
                 }
             }
         }
