@@ -45,9 +45,9 @@ namespace Windows.ApplicationModel.Calls
 
         public static VoipCallCoordinator GetDefault() => Default;
 
-        public VoipPhoneCall RequestNewAppInitiatedCall(string context, string contactName, string contactNumber, string serviceName, VoipPhoneCallMedia media)
+        public VoipPhoneCall RequestNewIncomingCall(string context, string contactName, string contactNumber, Uri contactImage, string serviceName, Uri brandingImage, string callDetails, Uri ringtone, VoipPhoneCallMedia media, TimeSpan ringTimeout)
         {
-            files.Log($"RequestNewAppInitiatedCall {context} \"{contactName}\" \"{contactNumber}\" \"{serviceName}\" {media}");
+            files.Log($"RequestNewIncomingCall {context} \"{contactName}\" \"{contactNumber}\" \"{serviceName}\" {media}");
             return Add(new VoipPhoneCall(this, context, contactName, media));
         }
 

@@ -212,7 +212,7 @@ public class CallControlAppTests : ServiceClientTests, IClassFixture<RunningServ
         Logged("SetZoomActiveDevice() Device activated");
 
         Tell("ZoomClientSdk", "RING_ON");
-        Acted("WindowsCalls", "RequestNewAppInitiatedCall");
+        Acted("WindowsCalls", "RequestNewIncomingCall");
         // The call's listener is set once the manager holds the call.
         Logged("callState: INCOMING");
         Tell("WindowsCalls", "AnswerRequested");

@@ -26,7 +26,7 @@ public class VoipCallControlProvider : ICallControlProvider
         string id = callId.ToString();
         // The Guid's string form becomes the system call id, so a call can be matched back to the
         // callId passed in.
-        var phoneCall = voipCallCoordinator.RequestNewAppInitiatedCall(id, contactName, contactNumber, callServiceName, VoipPhoneCallMedia.Audio);
+        var phoneCall = voipCallCoordinator.RequestNewIncomingCall(id, contactName, contactNumber, contactImage, callServiceName, null, callDetails, ringtone, VoipPhoneCallMedia.Audio, TimeSpan.FromSeconds(30));
         var controller = new WindowsSystemCallController(phoneCall, CallType.Incoming);
         // Uses the contact name held by the returned system call rather than the name passed in.
         return new VoipCall(controller, pluginId, callId, phoneCall.ContactName, CallType.Incoming, loggerFactory.CreateLogger<VoipCall>());
