@@ -346,6 +346,7 @@ public class MtrBackgroundService : BackgroundService
     {
         byte[] buffer = new byte[BufferSize];
         StringBuilder messageData = new();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
 
         do
         {
@@ -356,9 +357,10 @@ public class MtrBackgroundService : BackgroundService
                 throw new EndOfStreamException();
             }
 
-            // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across two
-            // chunks is decoded wrongly.
-            messageData.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+            // The decoder keeps the bytes of a multi-byte UTF-8 character split across two chunks
+            // until the next read completes it.
+            char[] chars = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
+            messageData.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
         } while (clientStream.IsMessageComplete == false);
         
         var message = messageData.ToString();
@@ -425,6 +427,7 @@ public class MtrBackgroundService : BackgroundService
     {
         byte[] buffer = new byte[BufferSize];
         StringBuilder messageData = new();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
 
         do
         {
@@ -434,7 +437,8 @@ public class MtrBackgroundService : BackgroundService
                 throw new EndOfStreamException();
             }
 
-            messageData.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+            char[] chars = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
+            messageData.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
         } while (clientStream.IsMessageComplete == false);
 
         var message = messageData.ToString();
