@@ -392,7 +392,7 @@ public class RoomMessagingTests(RoomMessagingService service) : IClassFixture<Ro
     [Fact]
     public async Task ARoomIsOnboardedByPinAndUploadsItsLogs()
     {
-        // What 023 (order 8) reads of the room.
+        // What the room settings (023) read of the room.
         service.Next<MtrSettingValueRequested>();
         service.Publish(new MtrSettingValueRead { Setting = new Setting { Name = "MTRUserDisplayName", ValueString = "Room 1" } });
         service.Publish(new RegisterEndUserApplicationWithTenantTokenRequested
