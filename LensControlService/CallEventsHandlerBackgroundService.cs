@@ -251,15 +251,15 @@ namespace LensControlService
         {
             lock (batchedData)
             {
-            foreach (KeyValuePair<string, List<T2>> pair in batchedData)
-            {
-                subscription.Publish(new T()
+                foreach (KeyValuePair<string, List<T2>> pair in batchedData)
                 {
-                    LensDeviceId = pair.Key,
-                    BatchedData = pair.Value
-                });
-            }
-            batchedData.Clear();
+                    subscription.Publish(new T()
+                    {
+                        LensDeviceId = pair.Key,
+                        BatchedData = pair.Value
+                    });
+                }
+                batchedData.Clear();
             }
         }
 
@@ -364,22 +364,22 @@ namespace LensControlService
                 // Creates the device list on the first event since the last flush.
                 lock (acousticIncidentBatch)
                 {
-                if (!acousticIncidentBatch.TryGetValue(lensDeviceId, out _))
-                {
-                    acousticIncidentBatch[lensDeviceId] = new();
-                }
-                acousticIncidentBatch[lensDeviceId].Add(new()
-                {
-                    LimiterBitMask = acousticIncidentOccurred.ActiveLimiters,
-                    ActiveLimiters = GetActiveLimiters(acousticIncidentOccurred.ActiveLimiters),
-                    IncidentDuration = acousticIncidentOccurred.Duration,
-                    GainThreshold = acousticIncidentOccurred.GainThreshold,
-                    DurationThreshold = acousticIncidentOccurred.DurationThreshold,
-                    AudioLevelBeforeLimiting = acousticIncidentOccurred.PreLimiterSplEstimate,
-                    AudioLevelAfterLimiting = acousticIncidentOccurred.PostLimiterSplEstimate,
-                    IncidentTime = acousticIncidentOccurred.EventTime,
-                    CallId = acousticIncidentOccurred.CallId,
-                });
+                    if (!acousticIncidentBatch.TryGetValue(lensDeviceId, out _))
+                    {
+                        acousticIncidentBatch[lensDeviceId] = new();
+                    }
+                    acousticIncidentBatch[lensDeviceId].Add(new()
+                    {
+                        LimiterBitMask = acousticIncidentOccurred.ActiveLimiters,
+                        ActiveLimiters = GetActiveLimiters(acousticIncidentOccurred.ActiveLimiters),
+                        IncidentDuration = acousticIncidentOccurred.Duration,
+                        GainThreshold = acousticIncidentOccurred.GainThreshold,
+                        DurationThreshold = acousticIncidentOccurred.DurationThreshold,
+                        AudioLevelBeforeLimiting = acousticIncidentOccurred.PreLimiterSplEstimate,
+                        AudioLevelAfterLimiting = acousticIncidentOccurred.PostLimiterSplEstimate,
+                        IncidentTime = acousticIncidentOccurred.EventTime,
+                        CallId = acousticIncidentOccurred.CallId,
+                    });
                 }
             }
         }
@@ -390,36 +390,36 @@ namespace LensControlService
             {
                 lock (conversationAnalyticsBatch)
                 {
-                if (!conversationAnalyticsBatch.TryGetValue(lensDeviceId, out _))
-                {
-                    conversationAnalyticsBatch[lensDeviceId] = new();
-                }
-                conversationAnalyticsBatch[lensDeviceId].Add(new()
-                {
-                    IncidentTime = conversationAnalyticsEventOccurred.EventTime,
-                    Periodicity = conversationAnalyticsEventOccurred.Periodicity,
-                    FarTalk = conversationAnalyticsEventOccurred.FarTalk,
-                    NearTalk = conversationAnalyticsEventOccurred.NearTalk,
-                    OverTalk = conversationAnalyticsEventOccurred.OverTalk,
-                    TxLevelIn = conversationAnalyticsEventOccurred.TxLevelIn,
-                    TxLevelOut = conversationAnalyticsEventOccurred.TxLevelOut,
-                    RxLevelIn = conversationAnalyticsEventOccurred.RxLevelIn,
-                    RxLevelOut = conversationAnalyticsEventOccurred.RxLevelOut,
-                    TxNoiseIn = conversationAnalyticsEventOccurred.TxNoiseIn,
-                    TxNoiseOut = conversationAnalyticsEventOccurred.TxNoiseOut,
-                    RxNoiseIn = conversationAnalyticsEventOccurred.RxNoiseIn,
-                    RxNoiseOut = conversationAnalyticsEventOccurred.RxNoiseOut,
-                    TxPeakIn = conversationAnalyticsEventOccurred.TxPeakIn,
-                    TxPeakOut = conversationAnalyticsEventOccurred.TxPeakOut,
-                    RxPeakIn = conversationAnalyticsEventOccurred.RxPeakIn,
-                    RxPeakOut = conversationAnalyticsEventOccurred.RxPeakOut,
-                    TxVolume = conversationAnalyticsEventOccurred.TxVolume,
-                    RxVolume = conversationAnalyticsEventOccurred.RxVolume,
-                    SideToneVolume = conversationAnalyticsEventOccurred.SideToneVolume,
-                    CallId = conversationAnalyticsEventOccurred.CallId,
-                    LineType = conversationAnalyticsEventOccurred.LineType,
-                    Type = conversationAnalyticsEventOccurred.Type
-                });
+                    if (!conversationAnalyticsBatch.TryGetValue(lensDeviceId, out _))
+                    {
+                        conversationAnalyticsBatch[lensDeviceId] = new();
+                    }
+                    conversationAnalyticsBatch[lensDeviceId].Add(new()
+                    {
+                        IncidentTime = conversationAnalyticsEventOccurred.EventTime,
+                        Periodicity = conversationAnalyticsEventOccurred.Periodicity,
+                        FarTalk = conversationAnalyticsEventOccurred.FarTalk,
+                        NearTalk = conversationAnalyticsEventOccurred.NearTalk,
+                        OverTalk = conversationAnalyticsEventOccurred.OverTalk,
+                        TxLevelIn = conversationAnalyticsEventOccurred.TxLevelIn,
+                        TxLevelOut = conversationAnalyticsEventOccurred.TxLevelOut,
+                        RxLevelIn = conversationAnalyticsEventOccurred.RxLevelIn,
+                        RxLevelOut = conversationAnalyticsEventOccurred.RxLevelOut,
+                        TxNoiseIn = conversationAnalyticsEventOccurred.TxNoiseIn,
+                        TxNoiseOut = conversationAnalyticsEventOccurred.TxNoiseOut,
+                        RxNoiseIn = conversationAnalyticsEventOccurred.RxNoiseIn,
+                        RxNoiseOut = conversationAnalyticsEventOccurred.RxNoiseOut,
+                        TxPeakIn = conversationAnalyticsEventOccurred.TxPeakIn,
+                        TxPeakOut = conversationAnalyticsEventOccurred.TxPeakOut,
+                        RxPeakIn = conversationAnalyticsEventOccurred.RxPeakIn,
+                        RxPeakOut = conversationAnalyticsEventOccurred.RxPeakOut,
+                        TxVolume = conversationAnalyticsEventOccurred.TxVolume,
+                        RxVolume = conversationAnalyticsEventOccurred.RxVolume,
+                        SideToneVolume = conversationAnalyticsEventOccurred.SideToneVolume,
+                        CallId = conversationAnalyticsEventOccurred.CallId,
+                        LineType = conversationAnalyticsEventOccurred.LineType,
+                        Type = conversationAnalyticsEventOccurred.Type
+                    });
                 }
             }
         }
@@ -430,21 +430,21 @@ namespace LensControlService
             {
                 lock (linkQualityBatch)
                 {
-                if (!linkQualityBatch.TryGetValue(lensDeviceId, out _))
-                {
-                    linkQualityBatch[lensDeviceId] = new();
-                }
-                linkQualityBatch[lensDeviceId].Add(new()
-                {
-                    Periodicity = linkQualityEventOccurred.Periodicity,
-                    RSSI = linkQualityEventOccurred.RSSI,
-                    LFOM = linkQualityEventOccurred.LFOM,
-                    RawLinkQuality = linkQualityEventOccurred.RawLinkQuality,
-                    IncidentTime = linkQualityEventOccurred.EventTime,
-                    LinkQualityVersion = linkQualityEventOccurred.LinkQualityVersion,
-                    CallId = linkQualityEventOccurred.CallId,
-                    Type = linkQualityEventOccurred.Type,
-                });
+                    if (!linkQualityBatch.TryGetValue(lensDeviceId, out _))
+                    {
+                        linkQualityBatch[lensDeviceId] = new();
+                    }
+                    linkQualityBatch[lensDeviceId].Add(new()
+                    {
+                        Periodicity = linkQualityEventOccurred.Periodicity,
+                        RSSI = linkQualityEventOccurred.RSSI,
+                        LFOM = linkQualityEventOccurred.LFOM,
+                        RawLinkQuality = linkQualityEventOccurred.RawLinkQuality,
+                        IncidentTime = linkQualityEventOccurred.EventTime,
+                        LinkQualityVersion = linkQualityEventOccurred.LinkQualityVersion,
+                        CallId = linkQualityEventOccurred.CallId,
+                        Type = linkQualityEventOccurred.Type,
+                    });
                 }
             }
         }
@@ -458,21 +458,21 @@ namespace LensControlService
             {
                 lock (twaEventBatch)
                 {
-                if (!twaEventBatch.TryGetValue(lensDeviceId, out _))
-                {
-                    twaEventBatch[lensDeviceId] = new();
-                }
-                twaEventBatch[lensDeviceId].Add(new()
-                {
-                    Periodicity = twaEvent.Periodicity,
-                    AudioLevelBeforeLimiting = twaEvent.PreLimiterSplEstimate,
-                    AudioLevelAfterLimiting = twaEvent.PostLimiterSplEstimate,
-                    Duration = twaEvent.TwaDuration,
-                    DurationThreshold = twaEvent.TwaThreshold,
-                    IncidentTime = twaEvent.EventTime,
-                    CallId = twaEvent.CallId,
-                    LineType = twaEvent.LineType
-                });
+                    if (!twaEventBatch.TryGetValue(lensDeviceId, out _))
+                    {
+                        twaEventBatch[lensDeviceId] = new();
+                    }
+                    twaEventBatch[lensDeviceId].Add(new()
+                    {
+                        Periodicity = twaEvent.Periodicity,
+                        AudioLevelBeforeLimiting = twaEvent.PreLimiterSplEstimate,
+                        AudioLevelAfterLimiting = twaEvent.PostLimiterSplEstimate,
+                        Duration = twaEvent.TwaDuration,
+                        DurationThreshold = twaEvent.TwaThreshold,
+                        IncidentTime = twaEvent.EventTime,
+                        CallId = twaEvent.CallId,
+                        LineType = twaEvent.LineType
+                    });
                 }
             }
         }

@@ -664,54 +664,53 @@ namespace LensControlService.DeviceLibraries.ValnenexBus
             // notification pump below is still started.
             if (deviceList != null)
             {
-
-            // Select is lazy, so the handle map and lock entries below are filled only when a
-            // subscriber enumerates the sequence. With no subscriber, nothing is recorded.
-            this.Enumerated?.Invoke(deviceList.List.Select(device =>
-            {
-                var deviceHandle = device.DeviceHandle;
-                var deviceData = device.Data;
-                var busDeviceId = device.DeviceId;
-                // Ids arrive as hex strings. For example, "047F" parses to 1151. An unparsable or
-                // missing value becomes 0.
-                var deviceVendorId = Int.FromHexString(deviceData.DeviceVendorId) ?? 0;
-                var deviceProductId = Int.FromHexString(deviceData.DeviceProductId) ?? 0;
-                var deviceHeadsetPid = Int.FromHexString(deviceData.AdditionalHeadsetState.HeadsetPid) ?? 0;
-
-                // The handle map lets handle-based native calls such as the DFU version query find
-                // the device. It is overwritten on re-enumeration.
-                this.deviceHandleToPathVidPid[deviceHandle] = new(busDeviceId, deviceVendorId, deviceProductId);
-
-                // Each enumerated device gets a fresh lock object, which
-                // SendBusRequestAndGetResponseAsync needs before any setting request can run.
-                this.devicePathToSettingsLock[busDeviceId] = new();
-                DeviceNotificationData info = new()
+                // Select is lazy, so the handle map and lock entries below are filled only when a
+                // subscriber enumerates the sequence. With no subscriber, nothing is recorded.
+                this.Enumerated?.Invoke(deviceList.List.Select(device =>
                 {
-                    BusDeviceId = busDeviceId,
-                    ParentBusDeviceId = device.ParentDeviceId,
-                    Connection = deviceData.Enumerator,
-                    Name = deviceData.DeviceName ?? string.Empty,
-                    Vid = deviceVendorId,
-                    Pid = deviceProductId,
-                    HeadsetPid = deviceHeadsetPid,
-                    State = deviceData.DeviceState,
-                    MultiComponentState = deviceData.MultiComponentState == null ? null : new MultiComponentState
-                        { LeftEarbud = deviceData.MultiComponentState.LeftEarbud, RightEarbud = deviceData.MultiComponentState.RightEarbud },
-                    Enumerator = deviceData.Enumerator,
-                    DfuProtocol = deviceData.DfuProtocol,
-                    Library = deviceData.DeviceLib ?? string.Empty,
-                    Interface = deviceData.Interface ?? string.Empty,
-                    HandledBy = device.HandledBy ?? string.Empty,
-                    SerialNumber = deviceData.SerialNumber ?? string.Empty,
-                    Address = deviceData.DeviceAddress ?? string.Empty,
-                    DeviceType = deviceData.DeviceType,
-                    IsAbleToBePrimaryForCallControl = deviceData.IsAbleToBePrimaryForCallControl,
-                    IsLanguageChangeForbidden = deviceData.AdditionalHeadsetState.IsLanguageChangeForbidden,
-                    HasChargeCase = deviceData.HasChargeCase,
-                    DeviceEncryption = deviceData.DeviceEncryption,
-                };
-                return info;
-            }));
+                    var deviceHandle = device.DeviceHandle;
+                    var deviceData = device.Data;
+                    var busDeviceId = device.DeviceId;
+                    // Ids arrive as hex strings. For example, "047F" parses to 1151. An unparsable or
+                    // missing value becomes 0.
+                    var deviceVendorId = Int.FromHexString(deviceData.DeviceVendorId) ?? 0;
+                    var deviceProductId = Int.FromHexString(deviceData.DeviceProductId) ?? 0;
+                    var deviceHeadsetPid = Int.FromHexString(deviceData.AdditionalHeadsetState.HeadsetPid) ?? 0;
+
+                    // The handle map lets handle-based native calls such as the DFU version query find
+                    // the device. It is overwritten on re-enumeration.
+                    this.deviceHandleToPathVidPid[deviceHandle] = new(busDeviceId, deviceVendorId, deviceProductId);
+
+                    // Each enumerated device gets a fresh lock object, which
+                    // SendBusRequestAndGetResponseAsync needs before any setting request can run.
+                    this.devicePathToSettingsLock[busDeviceId] = new();
+                    DeviceNotificationData info = new()
+                    {
+                        BusDeviceId = busDeviceId,
+                        ParentBusDeviceId = device.ParentDeviceId,
+                        Connection = deviceData.Enumerator,
+                        Name = deviceData.DeviceName ?? string.Empty,
+                        Vid = deviceVendorId,
+                        Pid = deviceProductId,
+                        HeadsetPid = deviceHeadsetPid,
+                        State = deviceData.DeviceState,
+                        MultiComponentState = deviceData.MultiComponentState == null ? null : new MultiComponentState
+                            { LeftEarbud = deviceData.MultiComponentState.LeftEarbud, RightEarbud = deviceData.MultiComponentState.RightEarbud },
+                        Enumerator = deviceData.Enumerator,
+                        DfuProtocol = deviceData.DfuProtocol,
+                        Library = deviceData.DeviceLib ?? string.Empty,
+                        Interface = deviceData.Interface ?? string.Empty,
+                        HandledBy = device.HandledBy ?? string.Empty,
+                        SerialNumber = deviceData.SerialNumber ?? string.Empty,
+                        Address = deviceData.DeviceAddress ?? string.Empty,
+                        DeviceType = deviceData.DeviceType,
+                        IsAbleToBePrimaryForCallControl = deviceData.IsAbleToBePrimaryForCallControl,
+                        IsLanguageChangeForbidden = deviceData.AdditionalHeadsetState.IsLanguageChangeForbidden,
+                        HasChargeCase = deviceData.HasChargeCase,
+                        DeviceEncryption = deviceData.DeviceEncryption,
+                    };
+                    return info;
+                }));
             }
 
             // This loop hands queued notifications to consumers on a single thread. It runs until
