@@ -2105,7 +2105,7 @@ namespace LensControlService.LensMessaging
                 if (!string.IsNullOrWhiteSpace(childProperties.ParentDeviceId))
                 {
                     logger.LogDebug("Orphaned lens device detected, caching ParentDeviceId {ParentDeviceId} and orphaned DeviceId {DeviceId}", childProperties.ParentDeviceId, childProperties.DeviceId);
-                    SaveMappingOfParentToOrhpanedDeviceId(childProperties.ParentDeviceId, childProperties.DeviceId);
+                    SaveMappingOfParentToOrphanedDeviceId(childProperties.ParentDeviceId, childProperties.DeviceId);
                 }
 
                 devicesData.RemoveParent(childLensDeviceId);
@@ -2587,9 +2587,9 @@ namespace LensControlService.LensMessaging
             lensDeviceIdToDeviceId[lensDeviceId.ToLower()] = deviceId;
         }
 
-        private void SaveMappingOfParentToOrhpanedDeviceId(string parentdDeviceId, string childDeviceId)
+        private void SaveMappingOfParentToOrphanedDeviceId(string parentDeviceId, string childDeviceId)
         {
-            orphanedChildToParentDeviceId[parentdDeviceId] = childDeviceId;
+            orphanedChildToParentDeviceId[parentDeviceId] = childDeviceId;
         }
 
         private bool RemoveMappingOfLensDeviceIdToDeviceId(string lensDeviceId)

@@ -28,7 +28,7 @@ namespace SessionEventMonitor
         /// Kept in a field so the delegate behind the native window procedure pointer is not
         /// collected while the window still calls it.
         /// </summary>
-        private WndProcDelegate ndProcDelegate;
+        private WndProcDelegate wndProcDelegate;
 
         // Import WTS API for session notifications
         [DllImport("wtsapi32.dll", SetLastError = true)]
@@ -157,11 +157,11 @@ namespace SessionEventMonitor
         {
             // Assigned before the function pointer is taken, so the pointer refers to a delegate
             // this instance keeps alive.
-            ndProcDelegate = WindowProc; // Store delegate reference
+            wndProcDelegate = WindowProc; // Store delegate reference
 
             WNDCLASS wc = new WNDCLASS
             {
-                lpfnWndProc = Marshal.GetFunctionPointerForDelegate(ndProcDelegate),
+                lpfnWndProc = Marshal.GetFunctionPointerForDelegate(wndProcDelegate),
                 lpszClassName = "HiddenSessionMonitorWindow"
             };
 

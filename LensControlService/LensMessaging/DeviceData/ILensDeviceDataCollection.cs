@@ -67,9 +67,9 @@ namespace LensControlService.LensMessaging.DeviceData
         /// Handles updates from peripherals, adds or updates the "peripherals" list in parent device
         /// </summary>
         /// <param name="device">Peripheral device info to be sent</param>
-        /// <param name="parentdDeviceId">Parent device id for the periphearal</param>
+        /// <param name="parentDeviceId">Parent device id for the peripheral</param>
         /// <param name="isRemoved">Boolean whether device is added or removed</param>
-        void UpdatePeripheral(DeviceAttachedPeripheral device, string parentdDeviceId, bool isRemoved);
+        void UpdatePeripheral(DeviceAttachedPeripheral device, string parentDeviceId, bool isRemoved);
 
         /// <summary>
         /// Sets the parent device of the specified device. If the deviceId doesn't exist, device will be created

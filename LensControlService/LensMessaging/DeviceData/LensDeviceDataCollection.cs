@@ -202,7 +202,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
         ScheduleDeviceUpdate(updatedDevice, updateType);
     }
 
-    public void UpdatePeripheral(DeviceAttachedPeripheral device, string parentdDeviceId, bool isRemoved)
+    public void UpdatePeripheral(DeviceAttachedPeripheral device, string parentDeviceId, bool isRemoved)
     {
         var connectionType = device.Connection switch
         {
@@ -251,14 +251,14 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
                     {
                         Connected = connected,
                         From = device.DeviceInfo.MacAddress,
-                        To = parentdDeviceId,
+                        To = parentDeviceId,
                         Protocol = connectionType,
                         TargetEntityType = "device",
                         Via = new List<string>(),
                         Stats = new Stats()
                     }
                 },
-            AdditionalViaDevices = connected ? new List<string>(1) { parentdDeviceId } : new List<string>()
+            AdditionalViaDevices = connected ? new List<string>(1) { parentDeviceId } : new List<string>()
         };
 
         // The peripheral must be scheduled before its attached devices. Its id is the parent in
