@@ -794,11 +794,11 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                 ioAsyncResult.Buffer, 9, ref bytesTransferred, packedOverlappedPtr);
 
             int error = interop.CallGetLastPInvokeError();
-            // 997 is ERROR_IO_PENDING, the normal result of an overlapped DeviceIoControl whose
+            // ERROR_IO_PENDING is the normal result of an overlapped DeviceIoControl whose
             // request the driver has queued. A synchronous success also posts a completion. A
             // failure with any other code means no completion will be posted for this packet, so
             // the packed overlapped must be freed here or it leaks together with its pinned buffer.
-            if (!ioctlSucceeded && error != 997)
+            if (!ioctlSucceeded && error != (int)Win32ErrorCodes.ERROR_IO_PENDING)
             {
                 var exception = new Win32Exception(error);
                 if (logger.IsEnabled(LogLevel.Error))
