@@ -23,15 +23,15 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
     /// </summary>
     public ManualResetEventSlim Ready { get; } = new ManualResetEventSlim();
     /// <summary>
-    /// Device ids are compared case-insensitively here. The other maps use ordinal keys, which is
-    /// why ids are lowercased at entry points.
+    /// Device ids are compared case-insensitively here and in parentToChildren. The other maps use
+    /// ordinal keys, which is why ids are lowercased at entry points.
     /// </summary>
     private readonly ConcurrentDictionary<string, DeviceInfoStateEntityData> devices =
         new (StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> mostRecentUpdate = new ();
     private readonly ConcurrentDictionary<string, string> updates = new ();
     private readonly ConcurrentDictionary<string, ConcurrentBag<string>> parentToChildren =
-        new ();
+        new (StringComparer.OrdinalIgnoreCase);
 
     private string proxyAgentId = string.Empty;
     private string proxyAgentVersion = string.Empty;
@@ -177,7 +177,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
             }
         };
 
-        if (parentToChildren.TryGetValue(device.DeviceId.ToLower(), out var attachedDevices))
+        if (parentToChildren.TryGetValue(device.DeviceId, out var attachedDevices))
         {
             foreach (var t in attachedDevices)
             {
@@ -285,7 +285,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
                 UpdateDevice(i, updateType);
             });
         }
-        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId.ToLower(), out var children))
+        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId, out var children))
         {
             foreach (var child in children)
             {
@@ -849,7 +849,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
 
     public void AddParent(string childDeviceId, string parentDeviceId)
     {
-        // Ids are lowercased, and lookups by parent id lowercase the id as well.
+        // Ids are lowercased; the parent map ignores case, so a lookup by parent id matches any casing.
         childDeviceId = childDeviceId.ToLower();
         parentDeviceId = parentDeviceId.ToLower();
 
