@@ -413,8 +413,7 @@ public class DeviceSettingsPolicyProcessor
             {
                 var deviceId = string.Empty;
                 // The mapping ignores case, so an ID stored with any casing is matched.
-                if (this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out deviceId) ||
-                    this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId))
+                if (this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId, out deviceId))
                 {
                     foreach (KeyValuePair<string, string> setting in settingsList)
                     {
