@@ -20,10 +20,9 @@ internal class DeviceFirmwareUpdatePolicyProcessor
     private readonly ISubscription subscription;
     private readonly IKeyValueDatabase database;
     /// <summary>
-    /// Keys are stored exactly as given. Lookups later try only the all-lower and all-upper forms,
-    /// so a mixed-case key is never matched.
+    /// Keys are stored exactly as given, and lookups ignore case.
     /// </summary>
-    private readonly ConcurrentDictionary<string, string> lensDeviceIdToDeviceIdMapping = new();
+    private readonly ConcurrentDictionary<string, string> lensDeviceIdToDeviceIdMapping = new(StringComparer.OrdinalIgnoreCase);
     private readonly string appDeviceId = string.Empty;
 
     public DeviceFirmwareUpdatePolicyProcessor(
@@ -118,8 +117,7 @@ internal class DeviceFirmwareUpdatePolicyProcessor
         {
             foreach (var lensDeviceId in lensDeviceIds)
             {
-                if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out string deviceId) ||
-                    lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId))
+                if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId, out string deviceId))
                 {
                     this.HandleClearPostponeDfuPolicy(deviceId, lensDeviceId);
                 }
@@ -131,8 +129,7 @@ internal class DeviceFirmwareUpdatePolicyProcessor
         {
             // A Lens id that equals the application id in lower case resolves to appDeviceId,
             // even when it is not mapped.
-            if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out string deviceId) ||
-                lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId) ||
+            if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId, out string deviceId) ||
                 lensDeviceId == appDeviceId.ToLower())
             {
                 if (lensDeviceId == appDeviceId.ToLower())
