@@ -63,14 +63,15 @@ namespace AuthProvider {
                 return;
             }
 
-            // A different tenant arriving without a logout is only logged. The new tenant still
-            // replaces the old one, but a refresh already scheduled for the old tenant token is
-            // not cancelled here.
+            // A different tenant arriving without a logout is logged, and the refresh or exchange
+            // still pending for the old tenant is cancelled, so it cannot publish the old JWT later.
             if ((currentUserTenantId != null) && (currentUserTenantId != currentUserCredentialsReceived.TenantId)) {
                 if (logger.IsEnabled(LogLevel.Warning)) {
                     logger.LogWarning($"User changed but previous user did not logout. User was switched but something's not right. This should be investigated. " +
                                       $"(previous tenantId: {currentUserTenantId}, new tenantId: {currentUserCredentialsReceived.TenantId})");
                 }
+                cancellationTokenSourceForTenantToken.Cancel();
+                cancellationTokenSourceForTenantToken = new CancellationTokenSource();
             }
             currentUserTenantId = currentUserCredentialsReceived.TenantId;
 
@@ -100,12 +101,13 @@ namespace AuthProvider {
                 return;
             }
             
-            // Only a logout for the current tenant clears state. It cancels the shared source, and
-            // the cancelled refresh task then replaces it with a fresh source.
+            // Only a logout for the current tenant clears state. It cancels the shared source and
+            // replaces it with a fresh one, whether or not a refresh was waiting on it.
             if (userLoggedOutEventReceived.TenantId == currentUserTenantId) {
                 subscription.Publish(new UserLoggedOut());
                 currentUserTenantId = null;
                 cancellationTokenSourceForTenantToken.Cancel();
+                cancellationTokenSourceForTenantToken = new CancellationTokenSource();
 
                 if (logger.IsEnabled(LogLevel.Debug)) {
                     logger.LogDebug("User logged out");
@@ -192,7 +194,6 @@ namespace AuthProvider {
                     await PublishJwtTokenFromTenantToken(tenantId, tenantToken, true);
                 } catch (TaskCanceledException) {
                     tenantTokenForWhichRefreshIsScheduled = null;
-                    cancellationTokenSourceForTenantToken = new CancellationTokenSource();
                 }
             });
         }

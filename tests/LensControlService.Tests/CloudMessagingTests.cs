@@ -341,13 +341,24 @@ public class CloudMessagingTests(CloudMessagingService service) : IClassFixture<
     [Fact]
     public void TheUsersCredentialsAreRefreshedBeforeTheyExpireUntilTheUserLogsOut()
     {
-        const string tenant = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a01";
+        const string tenant = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a01", other = "7a1d5c2e-4b1f-4e0a-9c3d-000000000a02";
+        // A user who signed in with a JWT, which has no refresh, logs out.
+        service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = other, JwtToken = "jwt-of-other" });
+        service.Next<CurrentUserCredentialsUpdated>(e => e.TenantId == other);
+        service.Publish(new UserLoggedOutInClient { TenantId = other });
+        service.Next<UserLoggedOut>();
+
         service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = tenant, TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a", JwtToken = "both" });
         service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = tenant, TenantToken = "tenant-token-contoso-7a1d5c2e4b1f4e0a" });
         string first = service.Next<CurrentUserCredentialsUpdated>().JwtToken;
         // The stand-in's tokens live 62 s, so the next one is fetched two seconds later.
         Assert.NotEqual(first, service.Next<CurrentUserCredentialsUpdated>().JwtToken);
-        service.Publish(new UserLoggedOutInClient { TenantId = tenant });
+
+        // Another user signs in without a logout: the first user's refresh publishes nothing more.
+        service.Publish(new CurrentUserCredentialsReceivedFromClient { TenantId = other, JwtToken = "jwt-of-other" });
+        service.Next<CurrentUserCredentialsUpdated>(e => e.TenantId == other);
+        Assert.False(SpinWait.SpinUntil(() => service.Any<CurrentUserCredentialsUpdated>(e => e.TenantId == tenant), TimeSpan.FromSeconds(3)));
+        service.Publish(new UserLoggedOutInClient { TenantId = other });
         service.Next<UserLoggedOut>();
     }
 
