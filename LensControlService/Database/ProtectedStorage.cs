@@ -65,15 +65,14 @@ public class ProtectedStorage : IProtectedStorage
                 var plainData = await ReadFileDataAsync(fs, cancellationToken);
                 using var aes = GenerateAes();
                 var protectedData = EncryptData(plainData, aes);
-                await SaveEncryptedDataToDatabaseAsync(database, logger, protectedData, aes.IV, cancellationToken);
-
-                // The plain file is emptied before the AES key is wrapped and saved. A failure
-                // after this point leaves encrypted data without a usable key, and the emptied
-                // file makes later calls skip the transfer.
-                await ClearFileContentsAsync(fs);
-
+                // The AES key is wrapped and saved before the data, and the plain file is emptied
+                // last, so a failure on the way leaves the plain file as the source for GetValue and
+                // for a later transfer.
                 using var key = GetOrCreateCngKey(useMicrosoftSoftwareKeyStorageProvider);
                 await SaveEncryptedAesKeyToDatabaseAsync(database, aes.Key, key, cancellationToken);
+                await SaveEncryptedDataToDatabaseAsync(database, logger, protectedData, aes.IV, cancellationToken);
+
+                await ClearFileContentsAsync(fs);
             }
             catch (IOException ex)
             {
