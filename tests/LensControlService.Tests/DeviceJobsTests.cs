@@ -104,6 +104,17 @@ public class DeviceJobsTests : ServiceClientTests, IClassFixture<RunningService>
         Assert.True(Update(Headset, "Mute Reminder", "Time-Based").Status);
         Assert.True(Next<DeviceSettingValueRead>(e => e.Setting.Name == "Mute Reminder Time").Setting.Meta!.Visible);
 
+        // Tracking turned off shows its mode off; turned on again, once the camera has turned it off, the mode comes back.
+        string TrackingMode() => Next<DeviceSettingValueRead>(e => e.DeviceId == Camera && e.Setting.Name == "Camera Tracking Mode").Setting.Value!.ToString()!;
+        Assert.True(Update(Camera, "Tracking Enabled", false).Status);
+        Assert.Equal("Off", TrackingMode());
+        Control("setting usb-camera-1 Camera Tracking Mode = Off");
+        Assert.Equal("Off", TrackingMode());
+        Assert.True(Update(Camera, "Tracking Enabled", true).Status);
+        Assert.Equal("Group Framing", TrackingMode());
+        Control("setting usb-camera-1 Camera Tracking Mode = Group Framing");
+        Assert.Equal("Group Framing", TrackingMode());
+
         // A headset whose ANC has two values shows it as a switch, which writes the mode and the active state.
         Control("attach usb-headset-2");
         var lite = Next<DeviceAttached>(e => e.Properties.PrimaryConnectionBusDeviceId == "usb-headset-2").Properties.DeviceId;
@@ -148,6 +159,9 @@ public class DeviceJobsTests : ServiceClientTests, IClassFixture<RunningService>
         Assert.True(Update(Headset, "Change Device Password", null, new BusListSettingsValueCompound { Name = "Old password", Type = "string", Value = "" },
             new BusListSettingsValueCompound { Name = "New password", Type = "string", Value = "n3w" }).Status);
         Assert.True(Next<DevicePasswordChangedReceived>(e => e.DeviceId == Headset).Status);
+        Assert.True(Update(Headset, "Change Device Password", null, new BusListSettingsValueCompound { Name = "Old password", Type = "string", Value = "n3w" },
+            new BusListSettingsValueCompound { Name = "New password", Type = "string", Value = "n4w" }, new BusListSettingsValueCompound { Name = "weakPassword", Type = "boolean", Value = false }).Status);
+        Assert.EndsWith("Simple Password Value = false", File.ReadAllLines(ActionLog).Last(l => l.Contains("Simple Password Value")));
 
         Assert.True(Update(Camera, "Admin Restore Defaults", true).Status);
         Assert.True(Update(Camera, "Restart Device", true).Status);

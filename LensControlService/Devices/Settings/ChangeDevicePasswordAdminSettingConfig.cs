@@ -66,8 +66,8 @@ namespace LensControlService.Devices.Settings
                 // caller's collection.
                 var localCopyValuesCompound = data.SettingValueCompound.ToList();
 
-                // Only the presence of the entry is checked, not its value, so a weakPassword
-                // entry set to false still turns Simple Password Value on.
+                // The weakPassword entry's value, as a bool or as text that parses as one, decides
+                // Simple Password Value; without the entry it is turned off.
                 var weakPasswordTrueFromTeams = localCopyValuesCompound.FirstOrDefault(x => (x.Type == BooleanType || x.Type == BoolType) && x.Name == WeakPasswordSettingName);
 
                 if (weakPasswordTrueFromTeams != null)
@@ -82,7 +82,7 @@ namespace LensControlService.Devices.Settings
                     DeviceType = device.DeviceType,
                     Path = device.PrimaryConnectionBusDeviceId,
                     SettingName = "Simple Password Value",
-                    SettingValue = weakPasswordTrueFromTeams != null
+                    SettingValue = weakPasswordTrueFromTeams?.ValueBool ?? (bool.TryParse(weakPasswordTrueFromTeams?.Value?.ToString(), out var weakPassword) && weakPassword)
                 }, cancellationToken);
 
                 // The `with` copy keeps the incoming SettingName, AutoMode and so on, and only

@@ -50,13 +50,15 @@ internal class TrackingEnabledSettingConfig : SettingConfigBase
         }
 
         if (changedSetting.ValueBool.HasValue &&
-            changedSetting.ValueBool.Value &&
-            trackingModeSetting.ValueEnum != "Off" &&
-            lastTrackingModeSettingValue.TryGetValue(device.DeviceId, out var lastSetting))
+            changedSetting.ValueBool.Value)
         {
-            // The setting has been enabled and tracking isn't off, so if the last value is stored,
-            // resume tracking
-            trackingModeSetting = lastSetting;
+            // The setting has been enabled: a live mode is reported as it is, and a mode that is
+            // off resumes the stored tracking mode, if there is one
+            if (trackingModeSetting.ValueEnum == "Off" &&
+                lastTrackingModeSettingValue.TryGetValue(device.DeviceId, out var lastSetting))
+            {
+                trackingModeSetting = lastSetting;
+            }
         }
         else
         {
@@ -67,8 +69,6 @@ internal class TrackingEnabledSettingConfig : SettingConfigBase
                 lastTrackingModeSettingValue[device.DeviceId] = trackingModeSetting;
             }
 
-            // This branch also runs when the setting is enabled but nothing is stored or the mode
-            // is already "Off", so enabling can still force the mode to "Off".
             trackingModeSetting = trackingModeSetting with { Value = "Off" };
         }
 
