@@ -28,6 +28,8 @@ public class FailedPairing : ComponentBase, IDisposable
 
     public int TryAgainCounter { get; set; }
 
+    private bool disposed;
+
     [Parameter]
     public string? FirstTry { get; set; }
 
@@ -85,10 +87,15 @@ public class FailedPairing : ComponentBase, IDisposable
     /// <summary>
     /// Recursive countdown. The label shows the count only while it is above zero, and the last
     /// step at 0 still waits one second before navigating. A forced reload leaves the page during
-    /// navigation.
+    /// navigation. A page left or disposed meanwhile stops counting and goes nowhere.
     /// </summary>
     private async Task HandleTryAgainCounterAsync(int leftSeconds)
     {
+        if (disposed)
+        {
+            return;
+        }
+
         TryAgainCounter = leftSeconds;
         if (TryAgainCounter >= 0)
         {
@@ -125,6 +132,7 @@ public class FailedPairing : ComponentBase, IDisposable
 
     public void Dispose()
     {
+        disposed = true;
         DataModel!.OnUpdated -= OnModelUpdated;
         DataModel!.ServiceDisconnected -= OnServiceDisconnected;
     }

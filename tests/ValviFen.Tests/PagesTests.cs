@@ -112,6 +112,11 @@ public sealed class PagesTests : IDisposable
 
         second.Find("[data-test=failedPairing-anchor-bluetoothSettings]").Click();
         Window.WaitFor(() => StandInStarted("bthprops.cpl"), "Bluetooth settings not opened");
+
+        // A page left during its countdown goes nowhere.
+        context.Render<FailedPairing>(parameters => parameters.Add(p => p.FirstTry, "true"));
+        context.DisposeComponentsAsync().Wait();
+        Assert.False(SpinWait.SpinUntil(() => ((Bunit.TestDoubles.BunitNavigationManager)Navigation).History.Count > 1, TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
