@@ -17,8 +17,8 @@ using Xunit;
 namespace LensControlService.Tests;
 
 /// <summary>
-/// The rules that the cloud catalog rests on: what is cached and for how long, how failed queries
-/// are retried and reported, which requests carry a token, and the device's support state.
+/// The rules that the cloud catalog rests on: what is cached and for how long, which failed
+/// queries are retried and reported, which requests carry a token, and the device's support state.
 /// </summary>
 public class CloudCatalogRulesTests
 {
@@ -59,7 +59,7 @@ public class CloudCatalogRulesTests
     /// <summary>
     /// Answers every request with the same body and keeps the requests.
     /// </summary>
-    private sealed class CloudHandler(string answer) : HttpMessageHandler
+    private sealed class CloudHandler(string answer, HttpStatusCode status = HttpStatusCode.OK) : HttpMessageHandler
     {
         public List<HttpRequestMessage> Requests { get; } = [];
 
@@ -70,7 +70,7 @@ public class CloudCatalogRulesTests
                 Requests.Add(request);
             }
 
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer, Encoding.UTF8, "application/json") });
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(answer, Encoding.UTF8, "application/json") });
         }
     }
 
@@ -85,7 +85,7 @@ public class CloudCatalogRulesTests
     }
 
     [Fact]
-    public async Task AnErrorAnswerIsRetriedThenFailsAndTheCatalogGivesNothing()
+    public async Task AnErrorAnswerFailsAtOnceAFailedSendIsRetriedAndTheCatalogGivesNothing()
     {
         var handler = new CloudHandler("""{"data":null,"errors":[{"message":"Hardware product X not found"}]}""");
         var query = Query(handler);
@@ -94,11 +94,18 @@ public class CloudCatalogRulesTests
 
         var exception = await Assert.ThrowsAsync<GraphQlQueryException>(() => query.GetFirmwareInfoByVersionAsync("X", "1.0", CancellationToken.None));
         Assert.Contains("Hardware product X not found", exception.Message);
-        Assert.Equal(2, handler.Requests.Count);
-        Assert.Single(failures);
+        Assert.Single(handler.Requests);
+        Assert.Empty(failures);
 
         Assert.Null(await query.GetDeviceCatalogDataAsync("X", CancellationToken.None));
-        Assert.Equal(4, handler.Requests.Count);
+        Assert.Equal(2, handler.Requests.Count);
+
+        var unavailable = new CloudHandler("", HttpStatusCode.ServiceUnavailable);
+        query = Query(unavailable);
+        query.QueryFailed += failures.Add;
+        await Assert.ThrowsAsync<GraphQlQueryException>(() => query.GetFirmwareInfoByVersionAsync("X", "1.0", CancellationToken.None));
+        Assert.Equal(2, unavailable.Requests.Count);
+        Assert.Single(failures);
     }
 
     [Fact]

@@ -42,8 +42,7 @@ namespace LensControlService.CloudConnectivity.GraphQl
         private readonly AsyncPolicyWrap<GraphQLResponse<dynamic>> mutationRetryPolicy;
         /// <summary>
         /// Raised once per scheduled retry, not once per failed call. It carries the exception
-        /// message, or a generic text when the retry was triggered by GraphQL errors in the
-        /// response.
+        /// message.
         /// </summary>
         public event Action<string?> QueryFailed;
 
@@ -114,21 +113,17 @@ namespace LensControlService.CloudConnectivity.GraphQl
                 logger.LogInformation("Configured GraphQL retry policy: baseInterval={BaseInterval}s cap={Cap}s retries={Retries} cumulativeDelaySeconds={CumulativeDelay}s timeoutPerAttempt={Timeout}s targetWindowHours={WindowHours}",
                     retryInterval, effectiveCap, computedRetryCount, Math.Round(cumulativeDelaySeconds, 2), timeoutSeconds, retryWindowHours);
             }
-            // A response is retried when it carries GraphQL errors, and any exception thrown by an
-            // attempt is retried too, including a per-attempt timeout rejection. When retries run
-            // out on an error response, that last response is returned, and the caller must still
-            // check it for errors.
+            // Any exception thrown by an attempt is retried, including a per-attempt timeout
+            // rejection. A response that carries GraphQL errors is the server's answer and is
+            // returned at once, and the caller must still check it for errors.
             var waitAndRetryPolicy = Policy<GraphQLResponse<dynamic>>
-               .HandleResult(response => response.Errors != null && response.Errors.Length > 0)
-               .Or<Exception>()
+               .Handle<Exception>()
                .WaitAndRetryAsync(
                    computedRetryCount,
                    attempt => TimeSpan.FromSeconds(Math.Min(retryInterval * Math.Pow(2, attempt - 1), effectiveCap)) + TimeSpan.FromMilliseconds(Jitterer.Next(0, 2000)),
                    (response, timeSpan, attempt, context) =>
                    {
-                       // For result-triggered retries there is no exception, so one is created
-                       // only to give the log and the QueryFailed event a message.
-                       var exception = response.Exception ?? new Exception("GraphQL response contains errors");
+                       var exception = response.Exception;
                        var exceptionContent = GetExceptionContent(exception);
                        if (logger.IsEnabled(LogLevel.Error))
                        {
@@ -556,8 +551,8 @@ namespace LensControlService.CloudConnectivity.GraphQl
 
         public async Task<RegisteredDeviceModelRootObject> RegisterDeviceAsync(string deviceId, string deviceName, string sipMailbox, string token, string tenantToken, string roomType, CancellationToken cancellationToken)
         {
-            // Mutations use the same retry policy as queries, so a registration whose response
-            // carries errors or throws is sent again up to the computed retry count.
+            // Mutations use the same retry policy as queries, so a registration whose send throws
+            // is sent again up to the computed retry count.
             return await ExecuteMutationAsync<RegisteredDeviceModelRootObject>(new GraphQLRequest
             {
                 Query = @"mutation registerMTRDevice($deviceId: String!, $deviceName: String!, $sipMailbox: String!, $token: String!, $tenantToken: String!, $roomType: String!) {
@@ -955,8 +950,8 @@ namespace LensControlService.CloudConnectivity.GraphQl
         }
 
         /// <summary>
-        /// Serves from cache when possible. Otherwise it sends with retries, throws on remaining
-        /// errors, and caches only non-null results, so a null deserialization is re-queried next
+        /// Serves from cache when possible. Otherwise it sends with retries, throws on the
+        /// response's errors, and caches only non-null results, so a null deserialization is re-queried next
         /// time. Cancellation is rethrown as-is, and every other failure is wrapped in
         /// GraphQlQueryException.
         /// </summary>
@@ -990,8 +985,8 @@ namespace LensControlService.CloudConnectivity.GraphQl
                     return await graphQLClient.SendQueryAsync<dynamic>(request, ct);
                 }, cancellationToken);
 
-                // Error checking must happen before deserialization, because retries can end with
-                // an error response still in hand.
+                // Error checking must happen before deserialization, because an error response is
+                // returned as it is.
                 ThrowIfResponseHasErrors(polly_response, id);
                 var responseData = DeserializeResponse<T>(polly_response);
 
