@@ -35,6 +35,7 @@ public sealed class FirmwareUpdateBus : IDisposable
     public FirmwareUpdateBus()
     {
         GlobalConstants.ClientContext = ClientContext.VANILLA;
+        File.WriteAllText(Path.Combine(Folder, "LensDesktop.plist"), "<plist><dict><key>Version</key><string>1.0.0</string></dict></plist>");
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -46,6 +47,8 @@ public sealed class FirmwareUpdateBus : IDisposable
             ["Dfu:WaitForDeviceSettingDataUpdateInSeconds"] = "0",
             ["StandaloneDfu:FireWhenAttached"] = "true",
             ["StandaloneDfu:DevicesReadyForWUSDfuRetryInSeconds"] = "1",
+            ["Dfu:SilentUpdateInitialDelayInSeconds"] = "0",
+            ["MacRegistryPlistFiles:0"] = Path.Combine(Folder, "LensDesktop.plist"),
         });
         builder.Services.AddSingleton<IClientContextProvider, ClientContextProvider>()
             .AddSingleton<IEnvironmentProvider, EnvironmentProvider>()
@@ -72,7 +75,7 @@ public sealed class FirmwareUpdateBus : IDisposable
 
         events = new RecordedEvents(host.Services.GetRequiredService<IBus>(), typeof(PoliciesUpdatePostponeChanged), typeof(FirmwareUpdateRequestChanged),
             typeof(RemoveAllDfuScheduleRequested), typeof(DfuAutomaticUpdateSettingsChangeRequested), typeof(SilentDfuModeChanged), typeof(DfuStatusChanged),
-            typeof(ScheduleDfuRequested), typeof(DeviceSettingValueRequested));
+            typeof(ScheduleDfuRequested), typeof(DeviceSettingValueRequested), typeof(LensDesktopUpdateStatusEvent));
         host.StartAsync().Wait();
         events.Start(stop.Token);
     }
@@ -178,6 +181,24 @@ public class FirmwareUpdateBusTests
 
         bus.Publish(new DevicePolicyUpdateReceived { Policy = Policy("app-1", """ "useLatest":"true","disableSoftwareUpdate":"true" """) });
         Assert.True(bus.Next<DfuAutomaticUpdateSettingsChangeRequested>().DisableMTRUpdate);
+    }
+
+    [Fact]
+    public void ASilentDesktopUpdateReportsItsEndAndIsNotStartedAgainOnceDone()
+    {
+        using var bus = new FirmwareUpdateBus();
+        bus.Publish(new ApplicationDeviceRegistered { ApplicationId = "app-1", Component = "lens-desktop-mac" });
+        // After the service's first periodic check, which it makes at its start.
+        Thread.Sleep(1000);
+        // The policy allows no postpone, and its version is installed already.
+        bus.Publish(new PoliciesUpdatePostponeChanged { LensDeviceId = "app-1", AllowUpdatePostponeTimes = 0, UseLatest = false, Version = "1.0.0" });
+        Assert.True(bus.Next<LensDesktopUpdateStatusEvent>(e => !e.UpdateInProgress).Success);
+        bus.Next<LensDesktopUpdateStatusEvent>(e => e.UpdateInProgress);
+
+        // The end of a call looks for silent updates again.
+        bus.Publish(new InCallUpdated { IsInCall = true });
+        bus.Publish(new InCallUpdated { IsInCall = false });
+        Assert.False(SpinWait.SpinUntil(() => bus.Any<LensDesktopUpdateStatusEvent>(e => e.UpdateInProgress), TimeSpan.FromSeconds(2)));
     }
 
     /// <summary>

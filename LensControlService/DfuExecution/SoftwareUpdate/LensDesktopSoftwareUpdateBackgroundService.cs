@@ -634,8 +634,9 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
                 }
             }
 
-            // For silent updates, pass publishStatusEvents=true
-            var updateResult = await ExecuteUpdateIfNewer(componentId, targetVersion, isSilentUpdate: true, publishStatusEvents: true);
+            // For silent updates, pass publishStatusEvents=false: the in-progress status is
+            // published above, and the final one below, whichever way the update ends
+            var updateResult = await ExecuteUpdateIfNewer(componentId, targetVersion, isSilentUpdate: true, publishStatusEvents: false);
             
             if (updateResult)
             {
@@ -647,11 +648,18 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
                     // Reset the postpone counter and date since we've performed the silent update
                     // This prevents any expired postpone date from triggering another update later
                     ComponentIdPostponeDataPairs[componentId].NumberOfPostpones = 0;
-                    ComponentIdPostponeDataPairs[componentId].DateWhenPostponeFinishes = DateTime.UtcNow;
+                    ComponentIdPostponeDataPairs[componentId].DateWhenPostponeFinishes = null;
                     
                     TrySavePostponeDFUData();
                 }
             }
+
+            subscription.Publish(new LensDesktopUpdateStatusEvent
+            {
+                UpdateInProgress = false,
+                Version = targetVersion,
+                Success = updateResult
+            });
         }
         catch (Exception e)
         {
@@ -1246,7 +1254,7 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
                     // Reset the postpone counter and date since we've performed the update
                     // This prevents future postpone period expirations from triggering another update
                     ComponentIdPostponeDataPairs[componentId].NumberOfPostpones = 0;
-                    ComponentIdPostponeDataPairs[componentId].DateWhenPostponeFinishes = DateTime.UtcNow;
+                    ComponentIdPostponeDataPairs[componentId].DateWhenPostponeFinishes = null;
                     
                     TrySavePostponeDFUData();
                 }
@@ -1374,7 +1382,7 @@ public class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBackgroun
                     
                     // Callers treat true as success: InitiateSilentUpdate and
                     // InitiateSilentUpdateWithoutWaiting then reset NumberOfPostpones to 0 and
-                    // DateWhenPostponeFinishes to now, even when nothing was installed.
+                    // clear DateWhenPostponeFinishes, even when nothing was installed.
                     return true; // Return true to indicate the update was handled (even though it was skipped)
                 }
             }
