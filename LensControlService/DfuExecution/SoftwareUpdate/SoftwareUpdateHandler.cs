@@ -226,7 +226,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
                 firmwareInfoUrl.Url, component, version);
 
         // Begin download and installation process
-        bool success = await TryDownloadAndInstallAsync(firmwareInfoUrl, gracefulShutdownToken, updateKey);
+        bool success = await TryDownloadAndInstallAsync(firmwareInfoUrl, cancellationSource!.Token, updateKey);
 
         if (success)
         {
