@@ -951,9 +951,9 @@ namespace LensControlService.CloudConnectivity.GraphQl
 
         /// <summary>
         /// Serves from cache when possible. Otherwise it sends with retries, throws on the
-        /// response's errors, and caches only non-null results, so a null deserialization is re-queried next
-        /// time. Cancellation is rethrown as-is, and every other failure is wrapped in
-        /// GraphQlQueryException.
+        /// response's errors, and caches only non-null results, so a null deserialization is
+        /// re-queried next time. Cancellation is rethrown as-is, and every other failure is wrapped
+        /// in GraphQlQueryException.
         /// </summary>
         private async Task<T> ExecuteQueryAsync<T>(GraphQLRequest request, CancellationToken cancellationToken)
         {
