@@ -495,11 +495,12 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
         private void StartListeningHpPairNotifications()
         {
             // A new source is created on each start, because a source cancelled by an earlier
-            // removal or stop cannot be reset. It must be assigned before the monitor task reads
-            // it.
-            CtsCompletionPortMonitor = new CancellationTokenSource();
+            // removal or stop cannot be reset. The monitor is handed this source and this port,
+            // so a monitor that wakes after the next start still sees its own cancelation.
+            var monitor = CtsCompletionPortMonitor = new CancellationTokenSource();
+            var port = completionPortHandle;
             // The task will end only after the cancelation signal has been requested.
-            tasksTracker.Add(Task.Run(MonitorCompletionPort));
+            tasksTracker.Add(Task.Run(() => MonitorCompletionPort(monitor, port)));
 
             // Mark for completion in N requests.
             for (int i = 0; i < NumberOfConcurrentEvents; i++)
@@ -608,7 +609,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
         /// <summary>
         /// Monitors completion queue for notification from the driver
         /// </summary>
-        private unsafe void MonitorCompletionPort()
+        private unsafe void MonitorCompletionPort(CancellationTokenSource monitor, nint port)
         {
             while (true)
             {
@@ -622,7 +623,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                 var packedOverlappedPtr = new IntPtr(&packedOverlapped);
 
                 // Will return after the cancelation request has been posted for this port or if we receive any notification from the driver.
-                var result = interop.CallGetQueuedCompletionStatus(completionPortHandle,
+                var result = interop.CallGetQueuedCompletionStatus(port,
                     out lpBytesTransferred, out lpCompletionKey, packedOverlappedPtr, unchecked((uint)-1));
 
                 IntPtr lpOverlapped = new IntPtr(packedOverlapped);
@@ -630,7 +631,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                 // Cancellation is checked before the result and before unpacking. A packet posted
                 // by StopListeningHpPairNotifications, or any completion that arrives after a
                 // stop, ends the loop instead of being parsed as a pair request.
-                if (CtsCompletionPortMonitor.IsCancellationRequested)
+                if (monitor.IsCancellationRequested)
                 {
                     if (logger.IsEnabled(LogLevel.Information))
                     {
@@ -655,7 +656,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
 
                     // This marks the monitor as cancelled, so the stop that follows skips posting
                     // a cancelation packet to a loop that has already ended.
-                    CtsCompletionPortMonitor.Cancel();
+                    monitor.Cancel();
 
                     if (lpOverlapped != IntPtr.Zero)
                     {
@@ -685,7 +686,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                         logger.LogError("Error AsyncResult is empty. Notification monitoring is stopping.");
                     }
 
-                    CtsCompletionPortMonitor.Cancel();
+                    monitor.Cancel();
                     overlappedWrapper.CallFree(lpOverlapped);
 
                     // Stopping can't be started on this thread.
