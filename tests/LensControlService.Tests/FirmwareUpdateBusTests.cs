@@ -95,6 +95,8 @@ public sealed class FirmwareUpdateBus : IDisposable
 
     public bool Any<T>(Func<T, bool> match) where T : IEvent => events.Any(match);
 
+    public void Forget() => events.Forget();
+
     public void Dispose()
     {
         host.StopAsync().Wait();
@@ -193,7 +195,8 @@ public class FirmwareUpdateBusTests
         // The policy allows no postpone, and its version is installed already.
         bus.Publish(new PoliciesUpdatePostponeChanged { LensDeviceId = "app-1", AllowUpdatePostponeTimes = 0, UseLatest = false, Version = "1.0.0" });
         Assert.True(bus.Next<LensDesktopUpdateStatusEvent>(e => !e.UpdateInProgress).Success);
-        bus.Next<LensDesktopUpdateStatusEvent>(e => e.UpdateInProgress);
+        // On a busy machine that first check can come late and start the same update beside the policy's.
+        bus.Forget();
 
         // The end of a call looks for silent updates again.
         bus.Publish(new InCallUpdated { IsInCall = true });
